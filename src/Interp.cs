@@ -118,7 +118,7 @@ public static class Interp
     }
 
     static QueuedSprite Q(int spr, int shad, int x, int y, int ent = 0)
-        => new(spr, shad, x, y, ent);
+        => new((ushort)spr, (ushort)shad, (ushort)x, (ushort)y, (ushort)ent);
 
     static void Check(string name, bool ok, ref int bad)
     {

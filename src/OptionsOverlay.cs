@@ -473,9 +473,9 @@ public sealed class OptionsOverlay
             return;
         }
         var k = i.Key;
-        // Unknown means no key arrived this frame. P is kept free for pause. Tab and Esc are
+        // Null means no key arrived this frame. P is kept free for pause. Tab and Esc are
         // refused so they can still cancel.
-        if (k is KeyboardKey.Unknown or KeyboardKey.P or KeyboardKey.Tab or KeyboardKey.Escape) return;
+        if (k is KeyboardKey.Null or KeyboardKey.P or KeyboardKey.Tab or KeyboardKey.Escape) return;
         int other = Array.IndexOf(cc.Keys, k);
         // A key already bound to another slot hands that slot this slot's old key, so the six keys
         // stay distinct. Example: Fire=X and Jump=LeftAlt; capturing X for Jump gives
@@ -500,7 +500,7 @@ public sealed class OptionsOverlay
             TabNext = Raylib.IsKeyPressed(KeyboardKey.PageDown),
         };
         int k;
-        while ((k = Raylib.GetKeyPressed()) != 0) if (s.Key == KeyboardKey.Unknown) s.Key = (KeyboardKey)k;
+        while ((k = Raylib.GetKeyPressed()) != 0) if (s.Key == KeyboardKey.Null) s.Key = (KeyboardKey)k;
         if (cc.JoystickActive)
         {
             int gp = cc.JoystickIndex;
