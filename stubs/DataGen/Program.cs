@@ -1,0 +1,43 @@
+// Stand-in: writes placeholder files in the formats the game's code parses, for the original
+// game's data files, which are not shipped. These are not the data: the art is blank (boxes and
+// tiles of one colour), the levels and tables are the least that lets the code run.
+namespace DataGen;
+
+public static partial class Program
+{
+    public static int Main(string[] args)
+    {
+        string dir = Path.GetFullPath(args.Length > 0 ? args[0] : "Original");
+        Directory.CreateDirectory(dir);
+        WriteArt(dir);
+        WriteLevels(dir);
+        WriteZxBum(dir);
+        WriteSound(dir);
+        Console.WriteLine($"placeholder data written to {dir}");
+        return 0;
+    }
+
+    // Each group of files is written in a file of its own.
+    static partial void WriteArt(string dir);
+    static partial void WriteLevels(string dir);
+    static partial void WriteZxBum(string dir);
+    static partial void WriteSound(string dir);
+
+    /// <summary>Packs data in the scheme PlayerLogic.PacDecode reads: length, then literal runs and repeats.</summary>
+    public static byte[] Pac(byte[] data)
+    {
+        var o = new List<byte>(BitConverter.GetBytes(data.Length));
+        int i = 0;
+        while (i < data.Length)
+        {
+            int run = 1;
+            while (i + run < data.Length && run < 130 && data[i + run] == data[i]) run++;
+            if (run >= 3) { o.Add((byte)(0x80 | (run - 3))); o.Add(data[i]); i += run; continue; }
+            int start = i, n = 0;
+            while (i < data.Length && n < 128 && !(i + 2 < data.Length && data[i] == data[i + 1] && data[i] == data[i + 2])) { i++; n++; }
+            o.Add((byte)(n - 1));
+            for (int k = start; k < i; k++) o.Add(data[k]);
+        }
+        return o.ToArray();
+    }
+}
