@@ -3,7 +3,7 @@ namespace CoolSpotPort;
 /// <summary>
 /// Lógica del player: carga del nivel, entrada, movimiento, golpes y puntos.
 /// </summary>
-public sealed class PlayerLogic
+public sealed partial class PlayerLogic
 {
     /// <summary>
     /// Desempaqueta un .pac/.pam. Formato: 4 bytes little-endian con la longitud desempaquetada,

@@ -11,7 +11,12 @@ public static partial class Program
         Directory.CreateDirectory(dir);
         WriteArt(dir);
         WriteLevels(dir);
-        WriteZxBum(dir);
+        FillZx();
+        FillZxLevels();
+        FillZxPlayer();
+        FillZxCamera();
+        // zx.bum: a 512-byte header, then the data segment (address a at file offset a + 512).
+        File.WriteAllBytes(Path.Combine(dir, "zx.bum"), new byte[512].Concat(Zx).ToArray());
         WriteSound(dir);
         Console.WriteLine($"placeholder data written to {dir}");
         return 0;
@@ -20,7 +25,15 @@ public static partial class Program
     // Each group of files is written in a file of its own.
     static partial void WriteArt(string dir);
     static partial void WriteLevels(string dir);
-    static partial void WriteZxBum(string dir);
+    // The data segment the code reads by address (RdCs), filled by the groups that read it.
+    public static readonly byte[] Zx = new byte[0x10000];
+    static partial void FillZx();
+    static partial void FillZxLevels();
+    static partial void FillZxPlayer();
+    static partial void FillZxCamera();
+
+    public static void W8(int a, int v) => Zx[a] = (byte)v;
+    public static void W16(int a, int v) { Zx[a] = (byte)v; Zx[a + 1] = (byte)(v >> 8); }
     static partial void WriteSound(string dir);
 
     /// <summary>Packs data in the scheme PlayerLogic.PacDecode reads: length, then literal runs and repeats.</summary>
