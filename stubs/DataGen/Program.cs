@@ -18,6 +18,8 @@ public static partial class Program
         // zx.bum: a 512-byte header, then the data segment (address a at file offset a + 512).
         File.WriteAllBytes(Path.Combine(dir, "zx.bum"), new byte[512].Concat(Zx).ToArray());
         WriteSound(dir);
+        WriteTransition(dir);
+        WriteMenu(dir);
         Console.WriteLine($"placeholder data written to {dir}");
         return 0;
     }
@@ -35,6 +37,8 @@ public static partial class Program
     public static void W8(int a, int v) => Zx[a] = (byte)v;
     public static void W16(int a, int v) { Zx[a] = (byte)v; Zx[a + 1] = (byte)(v >> 8); }
     static partial void WriteSound(string dir);
+    static partial void WriteTransition(string dir);
+    static partial void WriteMenu(string dir);
 
     /// <summary>Packs data in the scheme PlayerLogic.PacDecode reads: length, then literal runs and repeats.</summary>
     public static byte[] Pac(byte[] data)
