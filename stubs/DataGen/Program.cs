@@ -15,6 +15,8 @@ public static partial class Program
         FillZxLevels();
         FillZxPlayer();
         FillZxCamera();
+        FillZxArt();
+        FillZxMenu();
         // zx.bum: a 512-byte header, then the data segment (address a at file offset a + 512).
         File.WriteAllBytes(Path.Combine(dir, "zx.bum"), new byte[512].Concat(Zx).ToArray());
         WriteSound(dir);
@@ -33,6 +35,8 @@ public static partial class Program
     static partial void FillZxLevels();
     static partial void FillZxPlayer();
     static partial void FillZxCamera();
+    static partial void FillZxArt();
+    static partial void FillZxMenu();
 
     public static void W8(int a, int v) => Zx[a] = (byte)v;
     public static void W16(int a, int v) { Zx[a] = (byte)v; Zx[a + 1] = (byte)(v >> 8); }
