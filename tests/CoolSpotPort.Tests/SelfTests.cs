@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CoolSpotPort.Tests;
 
-/// The self-tests the program runs with --test-config and --test-timing.
+/// The self-tests the program runs with --test-config, --test-timing and --test-interp.
 public class SelfTests
 {
     [Fact]
@@ -15,4 +15,7 @@ public class SelfTests
 
     [Fact]
     public void FixedStepTiming() => Assert.Equal(0, FixedStepper.SelfTest());
+
+    [Fact]
+    public void SpriteInterpolation() => Assert.Equal(0, Interp.SelfTest());
 }
