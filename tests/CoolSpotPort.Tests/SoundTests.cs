@@ -1,0 +1,54 @@
+using System.Text;
+using CoolSpotPort;
+using Xunit;
+
+namespace CoolSpotPort.Tests;
+
+public class SoundTests
+{
+    [Fact]
+    public void ParseVocJoinsSoundBlocks()
+    {
+        // Header of 26 bytes, block 1 (rate byte, codec, 3 samples), block 2 (2 samples), end.
+        var voc = new List<byte>(Encoding.ASCII.GetBytes("Creative Voice File\x1A"));
+        voc.AddRange(new byte[] { 0x1A, 0, 0x0A, 0x01, 0x29, 0x11, 1, 5, 0, 0, 166, 0, 10, 20, 30, 2, 2, 0, 0, 40, 50, 0 });
+        Assert.Equal(new byte[] { 10, 20, 30, 40, 50 }, SoundBank.ParseVoc(voc.ToArray()));
+        Assert.Null(SoundBank.ParseVoc(Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt not a voice file")));
+    }
+
+    // The Sound tab's row 0 sets SoundBank.Volume at once, in steps of 5, stopping at 100.
+    [Fact]
+    public void OptionsOverlaySetsVolume()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var gc = GameConfig.LoadOrCreate(Path.Combine(dir, "Config.cfg"));
+        gc.SoundVolume = 95;
+        var ov = new OptionsOverlay(gc, ControllerConfig.LoadOrCreate(Path.Combine(dir, "Controller.cfg")))
+            { TabIndex = OptionsOverlay.TabSound, Row = 0 };
+        ov.Step(new() { Right = true });
+        ov.Step(new() { Right = true });
+        Assert.Equal(100, SoundBank.Volume);
+        ov.Step(new() { Left = true });
+        Assert.Equal(95, SoundBank.Volume);
+    }
+
+    // Uses the placeholder mus.bum in Original/ (the README's test command writes it first).
+    [Fact]
+    public void PlaceholderSongSoundsAndJingleResumes()
+    {
+        string? d = AppContext.BaseDirectory;
+        while (d != null && !Directory.Exists(Path.Combine(d, "Original"))) d = Path.GetDirectoryName(d);
+        var mus = new MusDriver();
+        Assert.True(mus.Load(Path.Combine(d!, "Original", "mus.bum")));
+        mus.PlayMusic(0);
+        var buf = new short[Opl2.Rate];
+        mus.Render(buf, buf.Length);
+        Assert.True(buf.Max(s => Math.Abs((int)s)) > 1000);
+        // Song 3 with bit 7 is a jingle; when it ends, song 0 starts again.
+        mus.PlayMusic(131);
+        Assert.Equal(3, mus.Song);
+        mus.Render(buf, buf.Length);
+        mus.Render(buf, buf.Length);
+        Assert.Equal(0, mus.Song);
+    }
+}
