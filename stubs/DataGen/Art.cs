@@ -44,25 +44,25 @@ public static partial class Program
         return p;
     }
 
-    static void U16(List<byte> o, int v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
+    static void ArtU16(List<byte> o, int v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
 
-    /// <summary>A sprite file of n frames w×h; pixel(frame, x, y) gives the colour. .xun: 4-bit
+    /// <summary>A sprite file of n frames w×h; pixel(x, y) gives the colour. .xun: 4-bit
     /// rows padded to 4 pixels in one RLE stream; .xis: each frame packed on its own, by columns.</summary>
-    static void ArtSprites(string path, int n, int w, int h, Func<int, int, int, int> pixel)
+    static void ArtSprites(string path, int n, int w, int h, Func<int, int, int> pixel)
     {
         bool xis = path.EndsWith(".xis");
         var o = new List<byte>();
-        U16(o, 6 + 6 * n); U16(o, n); U16(o, xis ? 5 : 0);
+        ArtU16(o, 6 + 6 * n); ArtU16(o, n); ArtU16(o, xis ? 5 : 0);
         var data = new List<byte>();
         for (int f = 0; f < n; f++)
         {
             var px = new List<byte>();
             if (xis)
-                for (int x = 0; x < w; x++) for (int y = 0; y < h; y++) px.Add((byte)pixel(f, x, y));
+                for (int x = 0; x < w; x++) for (int y = 0; y < h; y++) px.Add((byte)pixel(x, y));
             else
                 for (int y = 0; y < h; y++)
                     for (int x = 0; x < 4 * ((w + 3) / 4); x += 2)
-                        px.Add((byte)((x < w ? pixel(f, x, y) : 0) << 4 | (x + 1 < w ? pixel(f, x + 1, y) : 0)));
+                        px.Add((byte)((x < w ? pixel(x, y) : 0) << 4 | (x + 1 < w ? pixel(x + 1, y) : 0)));
             int start = data.Count;
             if (xis) data.Add(0x40);   // mask: 0x40 marks a 14-bit run length
             for (int i = 0; i < px.Count;)
@@ -74,21 +74,21 @@ public static partial class Program
                 data.Add(px[i]);
                 i += r;
             }
-            U16(o, w); U16(o, h); U16(o, xis ? data.Count - start : px.Count);
+            ArtU16(o, w); ArtU16(o, h); ArtU16(o, xis ? data.Count - start : px.Count);
         }
         if (!xis) data.Add(0);
         File.WriteAllBytes(path, [.. o, .. data]);
     }
 
     static void ArtBoxes(string dir, string name, int n, int w, int h, int colour)
-        => ArtSprites(Path.Combine(dir, name), n, w, h, (_, _, _) => colour);
+        => ArtSprites(Path.Combine(dir, name), n, w, h, (_, _) => colour);
 
     /// <summary>A .pam map (width, height, 16-bit cells) packed as PacDecode reads.</summary>
     static byte[] ArtMap(int w, int h, Func<int, int, int> cell)
     {
         var o = new List<byte>();
-        U16(o, w); U16(o, h);
-        for (int r = 0; r < h; r++) for (int c = 0; c < w; c++) U16(o, cell(r, c));
+        ArtU16(o, w); ArtU16(o, h);
+        for (int r = 0; r < h; r++) for (int c = 0; c < w; c++) ArtU16(o, cell(r, c));
         return Pac([.. o]);
     }
 
@@ -109,25 +109,25 @@ public static partial class Program
 
         // att.dat: per player frame id (x, y - 1): the box's top left at the player's position.
         var att = new List<byte>();
-        for (int i = 0; i < ArtFramEntries; i++) { U16(att, 0); U16(att, -1); }
+        for (int i = 0; i < ArtFramEntries; i++) { ArtU16(att, 0); ArtU16(att, -1); }
         File.WriteAllBytes(P("att.dat"), [.. att]);
 
         // fram.dat: per entry (part list, box); entry f shows part f % 229 (a common frame),
         // centred above its position. Boxes hold 256 four times until the game computes them.
         int parts = 4 * ArtFramEntries, boxes = parts + 8 * ArtParts;
         var fram = new List<byte>();
-        for (int f = 0; f < ArtFramEntries; f++) { U16(fram, parts + 8 * (f % ArtParts)); U16(fram, boxes + 8 * (f % ArtParts)); }
+        for (int f = 0; f < ArtFramEntries; f++) { ArtU16(fram, parts + 8 * (f % ArtParts)); ArtU16(fram, boxes + 8 * (f % ArtParts)); }
         for (int id = 0, file = 0, end = ArtCommon[0]; id < ArtParts; id++)
         {
             while (id + 342 >= end) end += ArtCommon[++file];   // the file holding frame id + 342
             var (w, h) = ArtCommonSize(file);
-            U16(fram, id); U16(fram, -w / 2); U16(fram, -h); U16(fram, 0xFFFF);
+            ArtU16(fram, id); ArtU16(fram, -w / 2); ArtU16(fram, -h); ArtU16(fram, 0xFFFF);
         }
-        for (int i = 0; i < 4 * ArtParts; i++) U16(fram, 256);
+        for (int i = 0; i < 4 * ArtParts; i++) ArtU16(fram, 256);
         File.WriteAllBytes(P("fram.dat"), [.. fram]);
 
         // cset.xun: the menu font, one 8×8 glyph per character of MenuFont's table, a 7×7 box.
-        ArtSprites(P("cset.xun"), 59, 8, 8, (_, x, y) => x < 7 && y < 7 ? 7 : 0);
+        ArtSprites(P("cset.xun"), 59, 8, 8, (x, y) => x < 7 && y < 7 ? 7 : 0);
         // bbc.chr: 1-bit 8×8 glyphs from code 32 to 127; space blank, the rest a 7×7 box.
         File.WriteAllBytes(P("bbc.chr"), Enumerable.Range(0, 96 * 8).Select(i => (byte)(i < 8 || i % 8 == 7 ? 0 : 0xFE)).ToArray());
 
@@ -138,7 +138,7 @@ public static partial class Program
         // data offset, 0, mask 0xFFFF = two bytes a row; 4 bytes, then 32 bytes a tile). Grass
         // below row 7 and a sign box; newa covers the sky too.
         var blk = new List<byte>();
-        for (int k = 0; k < 8; k++) { U16(blk, 0); U16(blk, 68 + 32 * k); U16(blk, 0); U16(blk, 0xFFFF); }
+        for (int k = 0; k < 8; k++) { ArtU16(blk, 0); ArtU16(blk, 68 + 32 * k); ArtU16(blk, 0); ArtU16(blk, 0xFFFF); }
         blk.AddRange(new byte[4]);
         for (int k = 0; k < 8; k++) blk.AddRange(Enumerable.Repeat((byte)k, 32));
         foreach (var name in new[] { "sign", "newa" })
@@ -151,7 +151,7 @@ public static partial class Program
         // jamie.jam: 16-byte header with the data offset (after the palette) at 14, the palette,
         // then 320×200 pixels in 14-bit runs: a yellow box on black, 0 ends.
         var jam = new List<byte>(new byte[14]);
-        U16(jam, 768);
+        ArtU16(jam, 768);
         jam.AddRange(pal);
         void Run(int n, int v) { jam.AddRange([(byte)(0x40 | (n - 1) >> 8), (byte)(n - 1), (byte)v]); }
         for (int y = 0; y < 200; y++)
