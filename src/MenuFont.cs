@@ -7,7 +7,7 @@ namespace CoolSpotPort;
 /// <summary>XUN font (cset.xun).</summary>
 public sealed class MenuFont
 {
-    private const string Table = "!\"#$%&'()*+,-./0123456789:;<=>?@abcdefghijklmnopqrstuvwxyz";
+    internal const string Table = "!\"#$%&'()*+,-./0123456789:;<=>?@abcdefghijklmnopqrstuvwxyz";
     private readonly List<SpriteFrame> glyphs;
     private readonly Color[] palette;
     private readonly Dictionary<(int glyph, int pal), Texture2D> cache = [];

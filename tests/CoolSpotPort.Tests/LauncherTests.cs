@@ -1,0 +1,24 @@
+using CoolSpotPort;
+using Xunit;
+
+namespace CoolSpotPort.Tests;
+
+/// The launcher opens a window: these tests need a display (xvfb-run).
+public class LauncherTests
+{
+    [Fact]
+    public void SelfTestPasses() =>
+        Assert.Equal(0, Launcher.SelfTest(GameFiles.Dir, Directory.CreateTempSubdirectory().FullName));
+
+    [Fact]
+    public void ReturnsOnceTheFilesAreCopiedIn()
+    {
+        string dir = Directory.CreateTempSubdirectory().FullName;
+        var run = Task.Run(() => Launcher.Run(dir, []));
+        Thread.Sleep(500);
+        Assert.False(run.IsCompleted);
+        foreach (string f in Directory.GetFiles(GameFiles.Dir))
+            File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
+        Assert.True(run.Wait(10000) && run.Result);
+    }
+}
