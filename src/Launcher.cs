@@ -20,8 +20,6 @@ public static class Launcher
     {
         string? shot = args.FirstOrDefault(x => x.StartsWith("--launcher-shot=", StringComparison.Ordinal))?[16..];
         InitWindow(W, H, "Archivos del juego");
-        // Sin pantalla no hay ventana: se sale como si se hubiera cerrado.
-        if (!IsWindowReady()) return false;
         SetTargetFPS(30);
         // Las imagenes de --gen-launcher-assets, que la compilacion copia a Assets junto al
         // ejecutable; sin ellas, fondo liso y la fuente de raylib.

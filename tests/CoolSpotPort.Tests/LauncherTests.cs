@@ -11,14 +11,16 @@ public class LauncherTests
         Assert.Equal(0, Launcher.SelfTest(GameFiles.Dir, Directory.CreateTempSubdirectory().FullName));
 
     [Fact]
-    public void ReturnsOnceTheFilesAreCopiedIn()
+    public async Task ReturnsOnceTheFilesAreCopiedIn()
     {
         string dir = Directory.CreateTempSubdirectory().FullName;
         var run = Task.Run(() => Launcher.Run(dir, []));
-        Thread.Sleep(500);
+        await Task.Delay(500);
         Assert.False(run.IsCompleted);
         foreach (string f in Directory.GetFiles(GameFiles.Dir))
             File.Copy(f, Path.Combine(dir, Path.GetFileName(f)));
-        Assert.True(run.Wait(10000) && run.Result);
+        // The folder is checked again every second.
+        Assert.Same(run, await Task.WhenAny(run, Task.Delay(10000)));
+        Assert.True(await run);
     }
 }
