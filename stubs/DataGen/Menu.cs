@@ -27,7 +27,7 @@ public static partial class Program
         int nudge = Loop(0x85, 0xFD, 1, 0, 0x85, 0xFD, 0xFF, 0);           // 3 right, 3 left
         int right = Loop(2, 0);                                              // 2 right per step
         int bob = Loop(0x85, 0xF8, 0, 0xFF, 0x85, 0xF8, 0, 1);              // 8 up, 8 down
-        int round = Loop(0x85, 0xD8, 4, 0xFE, 0x85, 0xD8, 4, 2, 0x85, 0xB0, 0xFC, 0); // 40 up-right, 40 down-right, 80 left
+        int round = Loop(0x85, 0xD8, 2, 0xFE, 0x85, 0xD8, 2, 2, 0x85, 0xB0, 0xFE, 0); // 40 up-right, 40 down-right, 80 left
         int drop = Bytes(0x85, 0xE9, 0, 4, 0x85, 0);                         // 23 steps of 4 down, then stays
 
         // Scene records: steps until the end (0 none), row 0's y and the rows' spacing (Program's
