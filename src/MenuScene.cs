@@ -15,9 +15,9 @@ public sealed class MenuScene
     /// <summary>Tabla de escenas: una palabra por escena (menu, opciones, mapa, carpeta) con la
     /// direccion de su registro: pasos hasta el fin (0 = sin fin), y de la fila 0 del menu y
     /// distancia entre filas, y los actores (x, y, animacion, camino, banderas) hasta 0xFFFF.</summary>
-    public const int SceneTable = 0xF800;
+    const int SceneTable = 0xF800;
     /// <summary>Banderas de actor: sigue la fila del menu, da la vuelta al ancho, dibujo + nivel.</summary>
-    public const int FollowRow = 1, Wrap = 2, PlusLevel = 4;
+    const int FollowRow = 1, Wrap = 2, PlusLevel = 4;
     /// <summary>Salto a partir del cual no se interpola, como Interp.MaxJump.</summary>
     const int MaxJump = 64;
     /// <summary>Columnas de la escena: las 288 del fondo a partir de MenuBackground.OffsetX.</summary>
@@ -27,6 +27,7 @@ public sealed class MenuScene
     public static Func<(int X0, int X1)>? WideExtent;
     /// <summary>Recorte de la escena en pantalla ancha, puesto solo mientras se dibuja en ese modo.</summary>
     public static int WideClipL, WideClipR;
+    /// <summary>Texturas por indice de dibujo, hechas con la paleta del fondo del menu (siempre la misma).</summary>
     static readonly Dictionary<int, Texture2D> Textures = [];
 
     /// <summary>Resultado: 0 en curso, 1 vuelta al menu, 0xFFFF fin (demo en el menu principal).</summary>
