@@ -2,7 +2,7 @@ using Raylib_cs;
 using System.Numerics;
 using System.Text.RegularExpressions;
 
-// Overlay de opciones in-game con cuatro pestanas: game, graphics, sound y
+// Overlay de opciones in-game con cuatro pestanas: graphics, sound, game y
 // controller. Actua sobre GameConfig y su propio ControllerConfig y expone
 // Closed/Action para que el caller decida. Teclado: flechas navegan,
 // Enter/Espacio activan, RePag/AvPag cambian pestana, Tab/Esc cierran.
@@ -17,8 +17,8 @@ public sealed class OptionsOverlay
     /// GraphicsFiltersRow is the row index of "filters" and also the count of rows above it, so
     /// RowCount on Graphics is 5.
     /// </summary>
-    public const int TabGame = 0, TabGraphics = 1, TabSound = 2, TabController = 3;
-    public static readonly string[] TabNames = { "game", "graphics", "sound", "controller" };
+    public const int TabGraphics = 0, TabSound = 1, TabGame = 2, TabController = 3;
+    public static readonly string[] TabNames = { "graphics", "sound", "game", "controller" };
     private static readonly string[] KeyLabels = { "left", "right", "up", "down", "fire", "jump" };
     public static readonly int[] MaxFpsPresets = { 30, 60, 75, 90, 120, 144, 165, 240 };
     public static readonly string[] FilterNames =
@@ -948,7 +948,7 @@ public sealed class OptionsOverlay
         // (280 - 277) / 2 = 1 px on the left.
         int tileW = (tw - 9) / 4;
         int pad = tx + (tw - (4 * tileW + 9)) / 2;
-        var tileIcons = new[] { BmSpot, BmMonitor, BmSpeaker, BmPad };
+        var tileIcons = new[] { BmMonitor, BmSpeaker, BmSpot, BmPad };
         for (int ti = 0; ti < TabNames.Length; ti++)
         {
             int cx = pad + ti * (tileW + 3), cy = py_ + 33;
@@ -1101,8 +1101,9 @@ public sealed class OptionsOverlay
         string cfgPath = Path.Combine(dir, "Config_overlay.cfg"), ctlPath = Path.Combine(dir, "Controller_overlay.cfg");
         File.Delete(cfgPath); File.Delete(ctlPath);
         // 45 is not one of the presets, which exercises the jump to the next preset. StartLevel is
-        // written only to check that keys the overlay does not own survive its saves.
-        File.WriteAllText(cfgPath, "MaxFps=45" + Environment.NewLine + "StartLevel=3" + Environment.NewLine);
+        // written only to check that keys the overlay does not own survive its saves. Fullscreen
+        // starts at NO (the default is ORIGINAL) so the cycle below begins there.
+        File.WriteAllText(cfgPath, "MaxFps=45" + Environment.NewLine + "StartLevel=3" + Environment.NewLine + "Fullscreen=NO" + Environment.NewLine);
         var gc = GameConfig.LoadOrCreate(cfgPath);
         var cc = ControllerConfig.LoadOrCreate(ctlPath);
         FullscreenMode? fs = null; int ctl = 0, snd = 0;

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace CoolSpotPort.Tests;
 
-/// The self-tests the program runs with --test-config, --test-timing and --test-interp.
+/// The self-tests the program runs with --test-config, --test-timing, --test-interp and --test-overlay.
 public class SelfTests
 {
     [Fact]
@@ -18,4 +18,8 @@ public class SelfTests
 
     [Fact]
     public void SpriteInterpolation() => Assert.Equal(0, Interp.SelfTest());
+
+    // Tabs, rows, filters, the volume applied at once through SoundBank.Volume, key capture.
+    [Fact]
+    public void OptionsOverlay() => Assert.Equal(0, CoolSpotPort.OptionsOverlay.SelfTest(Directory.CreateTempSubdirectory().FullName));
 }

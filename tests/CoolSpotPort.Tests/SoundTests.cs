@@ -16,22 +16,6 @@ public class SoundTests
         Assert.Null(SoundBank.ParseVoc(Encoding.ASCII.GetBytes("RIFF\0\0\0\0WAVEfmt not a voice file")));
     }
 
-    // The Sound tab's row 0 sets SoundBank.Volume at once, in steps of 5, stopping at 100.
-    [Fact]
-    public void OptionsOverlaySetsVolume()
-    {
-        string dir = Directory.CreateTempSubdirectory().FullName;
-        var gc = GameConfig.LoadOrCreate(Path.Combine(dir, "Config.cfg"));
-        gc.SoundVolume = 95;
-        var ov = new OptionsOverlay(gc, ControllerConfig.LoadOrCreate(Path.Combine(dir, "Controller.cfg")))
-            { TabIndex = OptionsOverlay.TabSound, Row = 0 };
-        ov.Step(new() { Right = true });
-        ov.Step(new() { Right = true });
-        Assert.Equal(100, SoundBank.Volume);
-        ov.Step(new() { Left = true });
-        Assert.Equal(95, SoundBank.Volume);
-    }
-
     // Uses the placeholder mus.bum in Original/ (the README's test command writes it first).
     [Fact]
     public void PlaceholderSongSoundsAndJingleResumes()
