@@ -47,6 +47,9 @@ public sealed partial class PlayerLogic
         byte[] map = PacDecode(Read(s + "_map.pac"));
         int cols = map[0] | map[1] << 8, rows = map[2] | map[3] << 8;
         Gfx.SetMap(map, cols, rows);
+        // Ancho y alto del mapa en píxeles para la cámara (CameraLogic).
+        U.WrCs(16883, (ushort)(cols * 16));
+        U.WrCs(16885, (ushort)(rows * 16));
         Coll = new LevelCollision(PacDecode(Read(s + "_fmap.pac")), cols, rows, con);
         byte[] obt = ObjectTable.Expand(Read(s + "_obt.obt"));
         Array.Clear(Seg714);

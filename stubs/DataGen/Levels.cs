@@ -48,12 +48,14 @@ public static partial class Program
             Put(s + "_map.pac", Pac(map));
             Put(s + "_fmap.pac", Pac(fmap));
             // Object table (ObjectTable.Expand): per column a column word, then one word per
-            // object, (type / 2) << 8 | row, ended by FFFF; a column word FFFF ends the table.
-            // Enemies of types 4, 86 and 14, and the pickup of type 288.
+            // object by rising row, (type / 2) << 8 | row, ended by FFFF; a column word FFFF ends
+            // the table. Spots (type 6) over the platforms, the enemies of types 4, 86 and 14 and
+            // the bonus pickup of type 288.
             var obt = new List<byte>();
-            foreach (var (col, row, type) in new[] { (16, g - 4, 288), (22, g - 2, 4), (30, g - 2, 86), (36, g - 1, 288), (52, g - 8, 14) })
-                foreach (int v in new[] { col, (type / 2) << 8 | row, 0xFFFF }) { obt.Add((byte)v); obt.Add((byte)(v >> 8)); }
-            obt.AddRange(new byte[] { 0xFF, 0xFF });
+            void Obt(params int[] words) { foreach (int v in words) { obt.Add((byte)v); obt.Add((byte)(v >> 8)); } }
+            int O(int type, int row) => (type / 2) << 8 | row;
+            Obt(14, O(6, g - 4), 0xFFFF, 16, O(288, g - 4), 0xFFFF, 22, O(6, g - 7), O(4, g - 2), 0xFFFF,
+                30, O(6, g - 10), O(86, g - 2), 0xFFFF, 52, O(14, g - 8), 0xFFFF, 0xFFFF);
             Put(s + "_obt.obt", obt.ToArray());
             // Nothing in src parses the bonus levels' .spe files; LoadLevel only opens them.
             if (level >= 11) Put(s + "_spe.spe", Array.Empty<byte>());

@@ -22,6 +22,8 @@ public class LevelTests
         EntityUpdater u = g.Updater;
         Assert.Equal(2, u.RdCs(16857));
         Assert.Equal((128, 40), (g.Logic.Gfx.Cols, g.Logic.Gfx.Rows));
+        // The camera keeps inside the map's size in pixels.
+        Assert.Equal((128 * 16, 40 * 16), (u.RdCs(16883), u.RdCs(16885)));
         Assert.Equal((124, 34 * 16 - 33), (u.RdCs(16867), u.RdCs(16869)));
         Assert.Equal((124f, 34 * 16 - 33f), (g.CurrentX, g.CurrentY));
         Assert.Equal(1, u.RdCs(1888));
