@@ -217,6 +217,7 @@ public sealed partial class EntityUpdater
 
     public void Queue9A7F(ushort ax) => QueueSprite_9A7F(ax);
     public void PathMove7512(Entity e) => EntityPathMove_7512(e);
+    public void AdvanceAnim72DD(Entity e) => EntityAdvanceAnim_72DD(e);
 
     /// <summary>
     /// Tests G2EA/G2EC against the 288x160 view at the camera, widened by w and h on each side and

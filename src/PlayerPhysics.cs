@@ -45,7 +45,7 @@ public sealed class PlayerPhysics
     /// <summary>
     /// Pasos de subida que se saltan cuando el boton de saltar no esta mantenido.
     /// </summary>
-    private static readonly bool[] JumpFlagNeg = BuildFlagNeg();
+    internal static readonly bool[] JumpFlagNeg = BuildFlagNeg();
     /// <summary>
     /// Mapa de colision del primer nivel, cargado bajo demanda.
     /// </summary>

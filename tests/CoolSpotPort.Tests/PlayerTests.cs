@@ -1,0 +1,99 @@
+using CoolSpotPort;
+using Xunit;
+
+namespace CoolSpotPort.Tests;
+
+/// The player in play on the generated level 0, stepped through GameState.Step.
+public class PlayerTests
+{
+    static string Zx()
+    {
+        string? d = AppContext.BaseDirectory;
+        while (d != null && !File.Exists(Path.Combine(d, "Original", "zx.bum"))) d = Path.GetDirectoryName(d);
+        Assert.NotNull(d);
+        GameFiles.Set(Path.Combine(d!, "Original"));
+        return Path.Combine(d!, "Original", "zx.bum");
+    }
+
+    static void Idle(GameState g) => g.Step(false, false, false, false, false, false);
+    static short W(GameState g, int o) => (short)g.Heap.Rd16(g.PlayerOff + o);
+
+    static void Settle(GameState g)
+    {
+        for (int i = 0; i < 100 && W(g, 64) != 0; i++) Idle(g);
+        Assert.Equal(0, W(g, 64));
+    }
+
+    [Fact]
+    public void WalksRightJumpsAndLands()
+    {
+        var g = new GameState(Zx(), 0, -1);
+        Settle(g);
+        short x0 = W(g, 14), y0 = W(g, 16);
+        for (int i = 0; i < 10; i++) g.Step(false, true, false, false, false, false);
+        Assert.Equal(x0 + 10 * PlayerPhysics.WalkSpeed, W(g, 14));
+        Settle(g);
+        short yGround = W(g, 16), top = yGround;
+        // Held jump: rises by the table, then falls back onto the ground.
+        for (int i = 0; i < 14; i++) { g.Step(false, false, false, false, false, true); top = Math.Min(top, W(g, 16)); }
+        Assert.True(yGround - top >= 100, $"held jump rose {yGround - top}");
+        Settle(g);
+        Assert.Equal(0, g.Heap.RdB(g.PlayerOff + 83));
+        // A tap cuts the rise short.
+        short tapTop = W(g, 16), before = tapTop;
+        g.Step(false, false, false, false, false, true);
+        for (int i = 0; i < 40 && W(g, 64) != 0; i++) { Idle(g); tapTop = Math.Min(tapTop, W(g, 16)); }
+        Assert.InRange(before - tapTop, 1, 40);
+        Assert.False(g.Dying);
+        Assert.Empty(g.Logic.Stubs);
+    }
+
+    [Fact]
+    public void EnemyContactDrainsEnergyAndItsDeathCostsALife()
+    {
+        var g = new GameState(Zx(), 0, -1);
+        Settle(g);
+        bool inv = GameConfig.Current.Invincible;
+        try
+        {
+            g.Updater.WrCs(16889, 3);
+            g.Updater.WrCs(16891, 1);
+            ushort b = g.Heap.AllocBlock(58);
+            g.Heap.InitDefaults(b, 0, g.Heap.Rd16(g.PlayerOff + 14), g.Heap.Rd16(g.PlayerOff + 16));
+            g.Heap.Wr16(b + 8, 38432);
+            g.Heap.Wr16(b + 12, 0x6000);
+            GameConfig.Current.Invincible = true;
+            Idle(g);
+            Assert.Equal(1, g.Updater.RdCs(16891));
+            Assert.False(g.Dying);
+            GameConfig.Current.Invincible = false;
+            Idle(g);
+            Assert.Equal(0, g.Updater.RdCs(16891));
+            Assert.True(g.Dying);
+            for (int i = 0; i < 2000 && g.Dying; i++) Idle(g);
+            Assert.False(g.Dying);
+            Assert.Equal(2, g.Updater.RdCs(16889));
+        }
+        finally { GameConfig.Current.Invincible = inv; }
+    }
+
+    [Fact]
+    public void TouchingASpotScoresAndRaisesTheShare()
+    {
+        var g = new GameState(Zx(), 0, -1);
+        Settle(g);
+        int share = GameConfig.Current.SpotPorcent;
+        try
+        {
+            // A share of 1% makes a single spot worth the whole 100.
+            GameConfig.Current.SpotPorcent = 1;
+            ushort score = g.Updater.RdCs(16861);
+            g.Updater.SpawnObjectEntry(new byte[8], 0, 6, W(g, 14), W(g, 16));
+            Idle(g);
+            Assert.Equal(score + 10, g.Updater.RdCs(16861));
+            Assert.Equal(100, g.Updater.RdCs(16881));
+            Assert.Empty(g.Logic.Stubs);
+        }
+        finally { GameConfig.Current.SpotPorcent = share; }
+    }
+}
