@@ -97,8 +97,6 @@ public sealed partial class PlayerLogic
         ushort raw = e.Frame28;
         if (e.Flip != 0) raw |= 0x8000;
         U.WrCs(16947, raw);
-        U.WrCs(3496, (ushort)(e.X - U.Cam744));
-        U.WrCs(3498, (ushort)(e.Y - U.Cam746));
     }
 
     int Foot(Entity e, int y) => y + (short)e.W(24) + (short)e.W(28);
@@ -403,11 +401,12 @@ public sealed partial class PlayerLogic
         return 0;
     }
 
-    /// <summary>Genera el tipo en la posición del player y devuelve su bloque (+8 = hook), o 0xFFFF.</summary>
+    /// <summary>Genera el tipo a los pies del player (las entidades se apoyan en su Y) y devuelve su bloque (+8 = hook), o 0xFFFF.</summary>
     ushort SpawnAtPlayer(ushort pl, int type, ushort hook, out int entry)
     {
         entry = FirstEntry(type);
-        U.SpawnObjectEntry(Seg714, entry, type, (short)U.Heap.Rd16(pl + 14), (short)U.Heap.Rd16(pl + 16));
+        var p = new Entity(U.Heap, pl);
+        U.SpawnObjectEntry(Seg714, entry, type, (short)p.X, Foot(p, (short)p.Y));
         for (int o = 0; o < EntityHeap.Size;)
         {
             ushort hdr = U.Heap.Rd16(o);

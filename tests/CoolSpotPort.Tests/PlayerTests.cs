@@ -88,7 +88,8 @@ public class PlayerTests
             // A share of 1% makes a single spot worth the whole 100.
             GameConfig.Current.SpotPorcent = 1;
             ushort score = g.Updater.RdCs(16861);
-            g.Updater.SpawnObjectEntry(new byte[8], 0, 6, W(g, 14), W(g, 16));
+            // Entities stand on their Y, so the spot goes at the player's feet.
+            g.Updater.SpawnObjectEntry(new byte[8], 0, 6, W(g, 14), W(g, 16) + PlayerPhysics.FootOffset);
             Idle(g);
             Assert.Equal(score + 10, g.Updater.RdCs(16861));
             Assert.Equal(100, g.Updater.RdCs(16881));
