@@ -463,10 +463,12 @@ public sealed partial class PlayerLogic
         var h = U.Heap;
         bool inv = GameConfig.Current.Invincible;
         GameConfig.Current.Invincible = false;
+        // Enemigo a los pies del player con caja de 16x16; su update (8808) no hace nada.
+        var p = new Entity(h, pl);
         ushort b = h.AllocBlock(58);
-        h.InitDefaults(b, 0, h.Rd16(pl + 14), h.Rd16(pl + 16));
-        h.Wr16(b + 8, 38432);
-        h.Wr16(b + 12, 0x6000);
+        h.InitDefaults(b, 0, p.X, (ushort)Foot(p, (short)p.Y));
+        foreach (var (o, v) in new[] { (8, 38432), (12, 0x6000), (22, -8), (24, -16), (26, 16), (28, 16) })
+            h.Wr16(b + o, (ushort)v);
         h.Wr16(pl + 62, 0);
         U.WrCs(16891, FullEnergy);
         U.WrCs(16895, 0);
@@ -488,7 +490,6 @@ public sealed partial class PlayerLogic
         // Por el dispatch: el manejador del player encuentra al enemigo por contacto.
         GameConfig.Current.Invincible = false;
         CamOnPlayer(pl);
-        h.Wr16(b + 14, h.Rd16(pl + 14)); h.Wr16(b + 16, h.Rd16(pl + 16));
         U.DispatchAll_2172();
         Check(U.RdCs(16891) == 6, $"DispatchAll_2172: contacto con el enemigo, energia {U.RdCs(16891)}");
         Check(Stubs.Count == 0, $"sin stubs [{string.Join(",", Stubs)}]");

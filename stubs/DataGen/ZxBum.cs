@@ -32,8 +32,12 @@ public static partial class Program
         Anims(0xFFFF, 23874, 23918, 22828, 22870, 23848, 23714, 28635, 25868, 24142, 26456, 25522,
             26674, 26588, 25928, 25798, 25000, 24778, 24824, 24090, 24354, 24392, 24598, 26768);
         // GameState's death, game-over and level-end effects: after 30 steps the 0xFFEC command
-        // writes 0xFFFF at 16853, which ends StepDying's loop.
-        foreach (int a in new[] { 22682, 21684, 22992, 28418 }) Put(a, 90, Frame, 0xFFEC, 16853, 0xFFFF, 0xFFFF);
+        // writes 0xFFFF at 16853, which ends StepDying's loop. The out-of-time death's effect
+        // takes 106 steps (--test-death); the energy death's 21684 only ends, as the player's
+        // animation (DataGen/Player.cs) times that death.
+        foreach (int a in new[] { 22992, 28418 }) Put(a, 90, Frame, 0xFFEC, 16853, 0xFFFF, 0xFFFF);
+        Put(22682, 315, Frame, 0xFFEC, 16853, 0xFFFF, 0xFFFF);
+        Anims(0xFFFF, 21684);
 
         // Paths (EntityPathMove_7512) the spawners, Update80_AC55, UpdateB003 and ProjectileStubs
         // start: 0x85 0 ends each at once, so the entity keeps its place.

@@ -59,9 +59,10 @@ public class PlayerTests
             g.Updater.WrCs(16889, 3);
             g.Updater.WrCs(16891, 1);
             ushort b = g.Heap.AllocBlock(58);
-            g.Heap.InitDefaults(b, 0, g.Heap.Rd16(g.PlayerOff + 14), g.Heap.Rd16(g.PlayerOff + 16));
-            g.Heap.Wr16(b + 8, 38432);
-            g.Heap.Wr16(b + 12, 0x6000);
+            // An enemy standing at the player's feet with a 16x16 box; its update does nothing.
+            g.Heap.InitDefaults(b, 0, (ushort)W(g, 14), (ushort)(W(g, 16) + PlayerPhysics.FootOffset));
+            foreach (var (o, v) in new[] { (8, 38432), (12, 0x6000), (22, -8), (24, -16), (26, 16), (28, 16) })
+                g.Heap.Wr16(b + o, (ushort)v);
             GameConfig.Current.Invincible = true;
             Idle(g);
             Assert.Equal(1, g.Updater.RdCs(16891));
