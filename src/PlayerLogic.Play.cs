@@ -7,9 +7,10 @@ namespace CoolSpotPort;
 /// Parte 2: el player en juego. Palabras del bloque del player (102 bytes, SpawnPlayer):
 /// +14/+16 X (centro) e Y (arriba); +22..+28 caja de contacto (-12, -1, 24x32), el pie en
 /// Y + [+24] + [+28]; +36..+40 animación; +46 mira a la izquierda (FF); +58 espera del disparo;
-/// +62 tiempo de golpe (lo ponen también C3AC/A560: mientras corre no hay daño y parpadea);
-/// +64 índice de salto (0 en el suelo); +70 bit 0 ocultar sprite; +72 dy del paso (con signo);
-/// +76 empuje horizontal del golpe; byte +83 FF en el aire; +95 agarrado (A40A); +96 atrapado (A65A).
+/// +62 tiempo de golpe (lo ponen también C3AC/A560 y el soltarse de A40A: mientras corre no hay
+/// daño y parpadea); +64 índice de salto (0 en el suelo); +70 bit 0 ocultar sprite; +72 dy del
+/// paso (con signo); +76 empuje horizontal del golpe; byte +83 FF en el aire; +93 FF en un bloque
+/// recién creado; +95 agarrado (A40A); +96 atrapado (A65A).
 /// Datos en el segmento: 16861 puntos por pasar al marcador, 16881 porcentaje de spots,
 /// 16873 bonus cogido, 16879 disparos vivos, 16891 energía (7 llena), 16895 muerte por energía,
 /// 16947 frame del player; 698 y 16871 cuentan pasos.
@@ -20,8 +21,8 @@ public sealed partial class PlayerLogic
     public const int KeyLeft = 1, KeyRight = 2, KeyUp = 4, KeyDown = 8, KeyFire = 16, KeyJump = 32;
     // Animaciones propias (DataGen/Player.cs); la de reposo es la de SpawnPlayer.
     public const ushort AnimIdle = 21264, AnimWalk = 0xE800, AnimJump = 0xE812, AnimFall = 0xE818,
-        AnimHurt = 0xE81E, AnimShot = 0xE830;
-    const int MaxShots = 3, ShotSpeed = 8, ShotWait = 6, HurtSteps = 42, FullEnergy = 7, StepUp = 8;
+        AnimHurt = 0xE81E, AnimShot = 0xE830, AnimKnock = 20454;
+    const int MaxShots = 3, ShotSpeed = 8, ShotWait = 6, HurtSteps = 42, ReleaseSteps = 16, FullEnergy = 7, StepUp = 8;
 
     /// <summary>Ganchos de contacto (+8) alcanzados sin tratar; "hit:XXXX" por cada uno.</summary>
     public readonly List<string> Stubs = new();
@@ -64,10 +65,15 @@ public sealed partial class PlayerLogic
     void PlayerHandler(ushort off)
     {
         var e = new Entity(U.Heap, off);
+        // Bloque nuevo (SpawnPlayer deja +93 a FF): vida nueva, energía llena y sin disparos vivos.
+        if (e.B(93) != 0) { e.SetB(93, 0); U.WrCs(16891, FullEnergy); U.WrCs(16879, 0); }
         short x = (short)e.X, y = (short)e.Y;
         short hurt = (short)e.W(62);
         bool held = e.B(95) != 0, trapped = e.B(96) != 0;
         if (hurt > 0) e.SetW(62, (ushort)--hurt);
+        // Derribado (A560): sin control mientras dura su animación.
+        int input = Input;
+        if (hurt > 0 && e.Anim26 == AnimKnock && e.Anim24 != 0) Input = 0;
 
         if (trapped)
         {
@@ -76,15 +82,15 @@ public sealed partial class PlayerLogic
         }
         else if (held)
         {
-            // Agarrado: el que agarra lo mueve; saltar lo suelta.
-            if (Pressed(KeyJump)) { e.SetB(95, 0); StartJump(e); }
+            // Agarrado: el que agarra lo mueve; saltar lo suelta, con un momento en que A40A no
+            // lo vuelve a coger (+62).
+            if (Pressed(KeyJump)) { e.SetB(95, 0); e.SetW(62, ReleaseSteps); StartJump(e); }
         }
         else
         {
             int dir = (Input & KeyLeft) != 0 ? -1 : (Input & KeyRight) != 0 ? 1 : 0;
             if (dir != 0) e.Flip = dir < 0 ? (byte)0xFF : (byte)0;
             int dx = dir * PlayerPhysics.WalkSpeed + (short)e.W(76);
-            if (hurt == 0) e.SetW(76, 0);
             x = Walk(e, x, y, dx);
             y = Vertical(e, x, y);
             e.X = (ushort)x; e.Y = (ushort)y;
@@ -92,6 +98,7 @@ public sealed partial class PlayerLogic
             Contacts(e);
             ChooseAnim(e, dir);
         }
+        Input = input;
         e.SetW(70, (ushort)(hurt > 0 && (hurt & 2) != 0 ? 1 : 0));
         U.AdvanceAnim72DD(e);
         ushort raw = e.Frame28;
@@ -189,6 +196,7 @@ public sealed partial class PlayerLogic
             {
                 e.SetW(64, 0);
                 e.SetW(72, 0);
+                e.SetW(76, 0);
                 e.SetB(83, 0);
                 return (short)(y + s.Value - foot);
             }
@@ -347,7 +355,7 @@ public sealed partial class PlayerLogic
     /// <summary>Animación según el estado: golpe, aire, andar o reposo.</summary>
     void ChooseAnim(Entity e, int dir)
     {
-        if ((short)e.W(62) > 0 && e.Anim26 == AnimHurt && e.Anim24 != 0) return;
+        if ((short)e.W(62) > 0 && (e.Anim26 == AnimHurt || e.Anim26 == AnimKnock) && e.Anim24 != 0) return;
         if (e.B(83) != 0) SetAnim(e, (short)e.W(72) < 0 ? AnimJump : AnimFall);
         else if (dir != 0) SetAnim(e, AnimWalk);
         // La animación de reaparecer (20150) termina antes de pasar a reposo.
