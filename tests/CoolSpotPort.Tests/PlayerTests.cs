@@ -18,8 +18,11 @@ public class PlayerTests
     static void Idle(GameState g) => g.Step(false, false, false, false, false, false);
     static short W(GameState g, int o) => (short)g.Heap.Rd16(g.PlayerOff + o);
 
+    // Steps idle at least once (the first step of a new player block starts its life) until
+    // the player stands.
     static void Settle(GameState g)
     {
+        Idle(g);
         for (int i = 0; i < 100 && W(g, 64) != 0; i++) Idle(g);
         Assert.Equal(0, W(g, 64));
     }
