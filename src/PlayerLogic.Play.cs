@@ -22,7 +22,7 @@ public sealed partial class PlayerLogic
     // Animaciones propias (DataGen/Player.cs); la de reposo es la de SpawnPlayer.
     public const ushort AnimIdle = 21264, AnimWalk = 0xE800, AnimJump = 0xE812, AnimFall = 0xE818,
         AnimHurt = 0xE81E, AnimShot = 0xE830, AnimKnock = 20454;
-    const int MaxShots = 3, ShotSpeed = 8, ShotWait = 6, HurtSteps = 42, ReleaseSteps = 16, FullEnergy = 7, StepUp = 8;
+    const int MaxShots = 3, ShotSpeed = 8, ShotWait = 6, HurtSteps = 42, ReleaseSteps = 16, KnockSet = 124, KnockSpeed = 4, FullEnergy = 7, StepUp = 8;
 
     /// <summary>Ganchos de contacto (+8) alcanzados sin tratar; "hit:XXXX" por cada uno.</summary>
     public readonly List<string> Stubs = new();
@@ -69,11 +69,20 @@ public sealed partial class PlayerLogic
         if (e.B(93) != 0) { e.SetB(93, 0); U.WrCs(16891, FullEnergy); U.WrCs(16879, 0); }
         short x = (short)e.X, y = (short)e.Y;
         short hurt = (short)e.W(62);
-        bool held = e.B(95) != 0, trapped = e.B(96) != 0;
+        bool held = e.B(95) != 0, trapped = e.B(96) != 0, knocked = hurt == KnockSet;
         if (hurt > 0) e.SetW(62, (ushort)--hurt);
-        // Derribado (A560): sin control mientras dura su animación.
+        // Derribado (A560 pone +62 = 124): sin control mientras dura su animación; al golpe salta
+        // hacia atrás, alejándose.
         int input = Input;
-        if (hurt > 0 && e.Anim26 == AnimKnock && e.Anim24 != 0) Input = 0;
+        if (e.Anim26 == AnimKnock && e.Anim24 != 0)
+        {
+            Input = 0;
+            if (knocked && !held && !trapped)
+            {
+                e.SetW(64, 12); e.SetB(83, 0xFF);
+                e.SetW(76, (ushort)(e.Flip != 0 ? KnockSpeed : -KnockSpeed));
+            }
+        }
 
         if (trapped)
         {
