@@ -336,6 +336,7 @@ public sealed partial class PlayerLogic
     void Spot(ushort ent, int points)
     {
         int level = U.RdCs(16857);
+        // Al coger el primero del nivel la tabla aún tiene todos, éste incluido.
         if (level != _spotLevel)
         {
             _spotLevel = level; _spotsGot = 0; _spotsTotal = 0;
@@ -345,8 +346,6 @@ public sealed partial class PlayerLogic
                 for (o += 2; Word(o) != 0xFFFF; o += 4)
                     if (Array.IndexOf(SpotTypes, Word(o + 2)) >= 0) _spotsTotal++;
             }
-            // Los que ya se cogieron tienen el tipo anulado; éste es uno de ellos ahora.
-            _spotsTotal++;
         }
         Collect(ent, points);
         _spotsGot++;

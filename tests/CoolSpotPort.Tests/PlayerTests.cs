@@ -82,21 +82,30 @@ public class PlayerTests
     }
 
     [Fact]
-    public void TouchingASpotScoresAndRaisesTheShare()
+    public void TouchingASpotScoresRaisesTheShareAndClearsItsEntry()
     {
         var g = new GameState(Zx(), 0, -1);
         Settle(g);
+        // The level's spots (type 6) in the object table: column word, (row, type) pairs, FFFF.
+        byte[] t = g.Logic.Seg714;
+        int Wd(int o) => t[o] | t[o + 1] << 8;
+        int spots = 0, entry = -1;
+        for (int o = 0; Wd(o) != 0xFFFF; o += 2)
+            for (o += 2; Wd(o) != 0xFFFF; o += 4)
+                if (Wd(o + 2) == 6) { spots++; if (entry < 0) entry = o; }
+        Assert.True(spots > 0);
         int share = GameConfig.Current.SpotPorcent;
         try
         {
-            // A share of 1% makes a single spot worth the whole 100.
-            GameConfig.Current.SpotPorcent = 1;
+            // With a share of 100% every spot of the level counts.
+            GameConfig.Current.SpotPorcent = 100;
             ushort score = g.Updater.RdCs(16861);
             // Entities stand on their Y, so the spot goes at the player's feet.
-            g.Updater.SpawnObjectEntry(new byte[8], 0, 6, W(g, 14), W(g, 16) + PlayerPhysics.FootOffset);
+            g.Updater.SpawnObjectEntry(t, entry, 6, W(g, 14), W(g, 16) + PlayerPhysics.FootOffset);
             Idle(g);
             Assert.Equal(score + 10, g.Updater.RdCs(16861));
-            Assert.Equal(100, g.Updater.RdCs(16881));
+            Assert.Equal(100 / spots, g.Updater.RdCs(16881));
+            Assert.Equal(0, Wd(entry + 2));
             Assert.Empty(g.Logic.Stubs);
         }
         finally { GameConfig.Current.SpotPorcent = share; }
