@@ -67,7 +67,7 @@ public static partial class Program
         W16(0x4A9C, 0xFFFF);
         // 0x4630: CreditsText_45AD's letter spacing per step; 0x8000 moves to the next line at
         // 41106 (set by GameState.Phase_449F), where an empty line ends the scene.
-        Put(0x4630, 16, 0x8000);
+        Put(0x4630, [.. Enumerable.Repeat(16, 40), 0x8000]);
         for (int i = 0; i < 5; i++) W8(41106 + i, "END\0\0"[i]);
         // 16859: the level time (seconds) before PlayerLogic.LoadLevel sets it; TimeBonus_47C6 counts it.
         W16(16859, 300);

@@ -107,7 +107,7 @@ public class ProgramTests
     public void CaptureIsWritten(string args, string png)
     {
         string path = Path.Combine(Tmp, png);
-        File.Delete(path);
+        if (File.Exists(path)) File.Delete(path);
         Ok(args);
         Assert.True(File.Exists(path), $"{args}: no {path}");
     }
@@ -150,7 +150,6 @@ public class ProgramTests
     [Fact]
     public void UnknownFlagIsIgnored()
     {
-        File.Delete(Path.Combine(Tmp, "snapshot.png"));
         Assert.Contains("snapshot menu:", Ok("--no-such-flag --snapshot"));
     }
 
