@@ -123,7 +123,7 @@ public class ProgramTests
     public void NamedCaptureIsWritten(string args)
     {
         string path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "shot.png");
-        Ok(args + path);
+        Ok(args + path, 45);
         Assert.True(File.Exists(path), $"{args}: no {path}");
     }
 
