@@ -2700,9 +2700,11 @@ void main()
             }
             UnloadRenderTexture(canvas);
             // Keys and characters typed in the overlay are drained so they do not reach the menu
-            // or the game.
+            // or the game, and the input is polled once more so the Tab that closed the overlay
+            // is not taken as a new press that opens it again.
             while (GetKeyPressed() != 0) { }
             while (GetCharPressed() != 0) { }
+            PollInputEvents();
             return overlay.Action;
         }
 
