@@ -1560,6 +1560,8 @@ void main()
             if (tc != expected) countFails++;
         }
         Console.WriteLine(countFails == 0 ? "TileCount OK" : $"{countFails} fallos TileCount");
+        // TMP is git-ignored, so a fresh checkout has none.
+        Directory.CreateDirectory(Path.Combine(root, "TMP"));
         using (FileStream fs = File.Create(Path.Combine(root, "TMP", "tiles.ppm")))
         {
             // A binary PPM (P6) header followed by raw RGB.
