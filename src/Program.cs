@@ -1613,6 +1613,7 @@ void main()
         string projectDir = Environment.GetEnvironmentVariable("COOLSPOT_ROOT")
             ?? (Directory.Exists(Path.Combine(Path.GetDirectoryName(originalDir) ?? "", "Original"))
                 ? Path.GetDirectoryName(originalDir) : AppContext.BaseDirectory);
+        Directory.CreateDirectory(Path.Combine(projectDir, "TMP"));
         _originalDir = originalDir;
         var bank = new SpriteBank(originalDir, false);
         _hiddenPending = !snapshot;
@@ -2295,7 +2296,7 @@ void main()
                     if (!IsKeyDown(KeyboardKey.P)) pauseLatched = false;
                     game.PausePressed = pausePending || IsKeyDown(KeyboardKey.P) && !pauseLatched;
                     pausePending = false;
-                    game.EscDown = false;
+                    game.EscDown = IsKeyDown(KeyboardKey.Escape);
                     bool joy = cfg.JoystickActive;
                     if (keyMap != null)
                     {
