@@ -27,8 +27,8 @@ public static partial class Program
         int nudge = Loop(0x85, 0xFD, 1, 0, 0x85, 0xFD, 0xFF, 0);           // 3 right, 3 left
         int right = Loop(2, 0);                                              // 2 right per step
         int bob = Loop(0x85, 0xF8, 0, 0xFF, 0x85, 0xF8, 0, 1);              // 8 up, 8 down
-        int round = Loop(0x85, 0xD8, 2, 0xFE, 0x85, 0xD8, 2, 2, 0x85, 0xB0, 0xFE, 0); // 40 up-right, 40 down-right, 80 left
-        int drop = Bytes(0x85, 0xE9, 0, 4, 0x85, 0);                         // 23 steps of 4 down, then stays
+        int round = Loop(0x85, 0xD8, 2, 0xFF, 0x85, 0xD8, 2, 1, 0x85, 0xB0, 0xFE, 0); // 40 up-right, 40 down-right, 80 left
+        int drop = Bytes(0x85, 0xE0, 0, 4, 0x85, 0);                         // 32 steps of 4 down, then stays
 
         // Scene records: steps until the end (0 none), row 0's y and the rows' spacing (Program's
         // DrawMenu), then actors (x, y, animation, path, flags 1 follow row, 2 wrap, 4 frame + level).
@@ -40,9 +40,9 @@ public static partial class Program
             76, 0, pointer, nudge, 1,
             100, 170, walk, right, 2, 0xFFFF);
         int map = Words(160, 0, 0,
-            60, 120, marker, round, 0, 0xFFFF);
+            60, 150, marker, round, 0, 0xFFFF);
         int folder = Words(120, 0, 0,
-            136, -40 & 0xFFFF, sign, drop, 4,
+            152, -40 & 0xFFFF, sign, drop, 4,
             16, 160, walk, right, 2, 0xFFFF);
         at = 0xF800;
         Words(main, options, map, folder);
