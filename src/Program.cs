@@ -1560,6 +1560,8 @@ void main()
             if (tc != expected) countFails++;
         }
         Console.WriteLine(countFails == 0 ? "TileCount OK" : $"{countFails} fallos TileCount");
+        // TMP is git-ignored, so a fresh checkout has none.
+        Directory.CreateDirectory(Path.Combine(root, "TMP"));
         using (FileStream fs = File.Create(Path.Combine(root, "TMP", "tiles.ppm")))
         {
             // A binary PPM (P6) header followed by raw RGB.
@@ -1611,6 +1613,7 @@ void main()
         string projectDir = Environment.GetEnvironmentVariable("COOLSPOT_ROOT")
             ?? (Directory.Exists(Path.Combine(Path.GetDirectoryName(originalDir) ?? "", "Original"))
                 ? Path.GetDirectoryName(originalDir) : AppContext.BaseDirectory);
+        Directory.CreateDirectory(Path.Combine(projectDir, "TMP"));
         _originalDir = originalDir;
         var bank = new SpriteBank(originalDir, false);
         _hiddenPending = !snapshot;
@@ -2293,7 +2296,7 @@ void main()
                     if (!IsKeyDown(KeyboardKey.P)) pauseLatched = false;
                     game.PausePressed = pausePending || IsKeyDown(KeyboardKey.P) && !pauseLatched;
                     pausePending = false;
-                    game.EscDown = false;
+                    game.EscDown = IsKeyDown(KeyboardKey.Escape);
                     bool joy = cfg.JoystickActive;
                     if (keyMap != null)
                     {
@@ -2700,9 +2703,11 @@ void main()
             }
             UnloadRenderTexture(canvas);
             // Keys and characters typed in the overlay are drained so they do not reach the menu
-            // or the game.
+            // or the game, and the input is polled once more so the Tab that closed the overlay
+            // is not taken as a new press that opens it again.
             while (GetKeyPressed() != 0) { }
             while (GetCharPressed() != 0) { }
+            PollInputEvents();
             return overlay.Action;
         }
 
