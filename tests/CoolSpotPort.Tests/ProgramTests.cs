@@ -89,7 +89,8 @@ public class ProgramTests
     [InlineData("--test-score92e8")]
     public void FileSelfTestRuns(string flag) => Ok($"{flag} {Zx}");
 
-    // Captures into TMP/: --snapshot stops after the first frame (menu, game or scene).
+    // Captures into TMP/: --snapshot stops after the first frame (menu, game, or with --nomenu a
+    // scene).
     [Theory]
     [InlineData("--snapshot", "snapshot.png")]
     [InlineData("--snapshot --nomenu", "snapshot.png")]
@@ -101,8 +102,8 @@ public class ProgramTests
     [InlineData("--snapshot --menuoptions", "snapshot.png")]
     [InlineData("--snapshot --menuredef", "snapshot.png")]
     [InlineData("--snapshot --menuscenedebug --steps 20", "snapshot.png")]
-    [InlineData("--snapshot --mapscene --steps 20", "snapshot_map.png")]
-    [InlineData("--snapshot --folderscene=0 --steps 20", "snapshot_map.png")]
+    [InlineData("--snapshot --nomenu --mapscene --steps 20", "snapshot_map.png")]
+    [InlineData("--snapshot --nomenu --folderscene=0 --steps 20", "snapshot_map.png")]
     [InlineData("--introshot", "intro.png")]
     public void CaptureIsWritten(string args, string png)
     {
