@@ -39,9 +39,13 @@ public sealed partial class PlayerLogic
         U.Ground8BF8 = Ground8BF8;
     }
 
-    public void SetKeys(bool left, bool right, bool up, bool down, bool fire, bool jump) =>
+    /// <summary>Entrada del paso; el byte 540 es la tecla de fuego pulsada, que lee FireWait_9772.</summary>
+    public void SetKeys(bool left, bool right, bool up, bool down, bool fire, bool jump)
+    {
         Input = (left ? KeyLeft : 0) | (right ? KeyRight : 0) | (up ? KeyUp : 0) | (down ? KeyDown : 0)
               | (fire ? KeyFire : 0) | (jump ? KeyJump : 0);
+        U.WrCsB(540, (byte)(fire ? 1 : 0));
+    }
 
     /// <summary>Fila i de Flags: [2i] tecla principal, [2i+1] alternativa (o joystick).</summary>
     public void SetControls(ControlMap cm)

@@ -2320,13 +2320,12 @@ void main()
                         game.Updater.WrCs(16915, 0xFFFF);
                         game.Updater.WrCs(16893, 0xFFFF);
                     }
-                    // For end shots of phase 4, a byte is written at 540 after 60 frames in phase
-                    // 3.
-                    if (ending && _presentShot != null && endShotPhase == 4 && game.Dying && game.EndPhase == 3 && ++holdFrames >= 60)
-                        game.Updater.WrCsB(540, 1);
+                    // For end shots of phase 4, fire is held after 60 frames in phase 3 (the byte
+                    // at 540 that FireWait_9772 reads).
+                    bool endFire = ending && _presentShot != null && endShotPhase == 4 && game.Dying && game.EndPhase == 3 && ++holdFrames >= 60;
                     // Raw scan bytes go in only with --controlmap. Otherwise the pad map is used
                     // when the joystick is active, and no map when it is not.
-                    game.Step(cfg.KeyDown(0), cfg.KeyDown(1), cfg.KeyDown(2), cfg.KeyDown(3), cfg.KeyDown(4), cfg.KeyDown(5), keyMap ?? (joy ? padMap : null));
+                    game.Step(cfg.KeyDown(0), cfg.KeyDown(1), cfg.KeyDown(2), cfg.KeyDown(3), cfg.KeyDown(4) || endFire, cfg.KeyDown(5), keyMap ?? (joy ? padMap : null));
                     if (game.KeyTableCleared)
                     {
                         game.KeyTableCleared = false;
