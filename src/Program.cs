@@ -2535,6 +2535,7 @@ void main()
         {
             inDemo = false;
             menu = savedMenu;
+            menu.StartGame = false;
             menu.Current = Menu.Screen.Main;
             menu.Enter();
             game = null;
