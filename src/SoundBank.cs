@@ -79,11 +79,11 @@ public static class SoundBank
         if (MusicEnabled) _mus?.PlayMusic(song);
     }
 
-    /// <summary>Cada frame: rellena con MusDriver.Render los buffers del stream ya consumidos.</summary>
+    /// <summary>Cada frame: rellena con MusDriver.Render el buffer del stream ya consumido, uno por llamada.</summary>
     public static unsafe void UpdateMusic()
     {
         if (_mus == null) return;
-        while (IsAudioStreamProcessed(_stream))
+        if (IsAudioStreamProcessed(_stream))
         {
             _mus.Render(_buf, StreamFrames);
             fixed (short* p = _buf) UpdateAudioStream(_stream, p, StreamFrames);
