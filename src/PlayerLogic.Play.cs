@@ -444,15 +444,18 @@ public sealed partial class PlayerLogic
         U.Cam746 = (ushort)Math.Max(0, (short)U.Heap.Rd16(pl + 16) - 80);
     }
 
+    // Self-tests: fallos del último y una línea OK/FALLO por comprobación.
+    int _fails;
+    void Check(bool ok, string what)
+    {
+        if (!ok) _fails++;
+        Console.WriteLine((ok ? "OK    " : "FALLO ") + what);
+    }
+
     /// <summary>Spots 935B (tipo 0x118) y 934E (tipo 6): el contacto los libera, anula su entrada y cuenta.</summary>
     public void SelfTestHit935B_934E(ushort pl)
     {
-        int fails = 0;
-        void Check(bool ok, string what)
-        {
-            if (!ok) fails++;
-            Console.WriteLine((ok ? "OK    " : "FALLO ") + what);
-        }
+        _fails = 0;
         foreach (var (type, hook, points) in new[] { (0x118, (ushort)37723, 50), (0x06, (ushort)37710, 10) })
         {
             ushort b = SpawnAtPlayer(pl, type, hook, out int entry);
@@ -468,18 +471,13 @@ public sealed partial class PlayerLogic
                 $"spots {got} -> {_spotsGot} de {_spotsTotal}, porcentaje [41F1] {pct} -> {U.RdCs(16881)} (SpotPorcent {GameConfig.Current.SpotPorcent})");
             Check(Stubs.Count == stubs, "sin stubs nuevos");
         }
-        Console.WriteLine(fails == 0 ? "SELFTEST hit935b-934e: OK" : $"SELFTEST hit935b-934e: {fails} FALLOS");
+        Console.WriteLine(_fails == 0 ? "SELFTEST hit935b-934e: OK" : $"SELFTEST hit935b-934e: {_fails} FALLOS");
     }
 
     /// <summary>Enemigo 9620: quita energía, da tiempo sin daño, mata a energía 0 y no hace nada con Invincible.</summary>
     public void SelfTestHit9620(ushort pl)
     {
-        int fails = 0;
-        void Check(bool ok, string what)
-        {
-            if (!ok) fails++;
-            Console.WriteLine((ok ? "OK    " : "FALLO ") + what);
-        }
+        _fails = 0;
         var h = U.Heap;
         bool inv = GameConfig.Current.Invincible;
         GameConfig.Current.Invincible = false;
@@ -517,18 +515,13 @@ public sealed partial class PlayerLogic
         h.Wr16(pl + 62, 0);
         U.WrCs(16891, FullEnergy);
         GameConfig.Current.Invincible = inv;
-        Console.WriteLine(fails == 0 ? "SELFTEST hit9620: OK" : $"SELFTEST hit9620: {fails} FALLOS");
+        Console.WriteLine(_fails == 0 ? "SELFTEST hit9620: OK" : $"SELFTEST hit9620: {_fails} FALLOS");
     }
 
     /// <summary>Spot 92E8 (tipo 0x6E): 1000 puntos por el gancho y otra vez por contacto en el dispatch.</summary>
     public void SelfTestScore92E8(ushort pl)
     {
-        int fails = 0;
-        void Check(bool ok, string what)
-        {
-            if (!ok) fails++;
-            Console.WriteLine((ok ? "OK    " : "FALLO ") + what);
-        }
+        _fails = 0;
         for (int pass = 0; pass < 2; pass++)
         {
             ushort b = SpawnAtPlayer(pl, 0x6E, 37608, out int entry);
@@ -541,18 +534,14 @@ public sealed partial class PlayerLogic
                 $"{(pass == 0 ? "gancho" : "contacto en DispatchAll_2172")}: [41DD] {score} -> {U.RdCs(16861)}, bloque liberado");
         }
         Check(Stubs.Count == 0, $"sin stubs [{string.Join(",", Stubs)}]");
-        Console.WriteLine(fails == 0 ? "SELFTEST score92e8: OK" : $"SELFTEST score92e8: {fails} FALLOS");
+        Console.WriteLine(_fails == 0 ? "SELFTEST score92e8: OK" : $"SELFTEST score92e8: {_fails} FALLOS");
     }
 
     /// <summary>SetKeys y SetControls (teclas principales, alternativas y joystick) dan la misma máscara.</summary>
     public void SelfTestInputMask()
     {
-        int fails = 0, bad = 0;
-        void Check(bool ok, string what)
-        {
-            if (!ok) fails++;
-            Console.WriteLine((ok ? "OK    " : "FALLO ") + what);
-        }
+        _fails = 0;
+        int bad = 0;
         bool B(int m, int k) => (m & k) != 0;
         for (int m = 0; m < 64; m++)
         {
@@ -583,6 +572,6 @@ public sealed partial class PlayerLogic
         Check(U.RdCs(698) == (ushort)(c698 + 1) && U.RdCs(16871) == (ushort)(c41e7 + 1), "EndOfStep cuenta [2BA] y [41E7]");
         SetKeys(false, false, false, false, false, false);
         EndOfStep();
-        Console.WriteLine(fails == 0 ? "SELFTEST inputmask: OK" : $"SELFTEST inputmask: {fails} FALLOS");
+        Console.WriteLine(_fails == 0 ? "SELFTEST inputmask: OK" : $"SELFTEST inputmask: {_fails} FALLOS");
     }
 }
