@@ -146,24 +146,28 @@ public sealed partial class PlayerLogic
         if (Coll != null && Coll.TryLand(x, from, to, out int s, out _, out _) && s >= from) best = s;
         // Plataformas: bit 0x4000 de la cabecera, caja en +66..+72 (B3EB).
         var h = U.Heap;
+        foreach (int o in UsedBlocks())
+            if ((h.Rd16(o) & 0x4000) != 0 && h.Rd16(o + 6) == 46112)
+            {
+                short top = (short)h.Rd16(o + 68);
+                if (top >= from && top <= to && x >= (short)h.Rd16(o + 66) && x <= (short)h.Rd16(o + 70)
+                    && (best == null || top < best)) best = top;
+            }
+        return best;
+    }
+
+    /// <summary>Bloques vivos del heap (cabecera con 0x8000), en orden, hasta NUsed.</summary>
+    IEnumerable<int> UsedBlocks()
+    {
+        var h = U.Heap;
         for (int o = 0, n = h.NUsed; n > 0 && o < EntityHeap.Size;)
         {
             ushort hdr = h.Rd16(o);
             int size = hdr & 0x7FF;
-            if (size == 0) break;
-            if ((hdr & 0x8000) != 0)
-            {
-                n--;
-                if ((hdr & 0x4000) != 0 && h.Rd16(o + 6) == 46112)
-                {
-                    short top = (short)h.Rd16(o + 68);
-                    if (top >= from && top <= to && x >= (short)h.Rd16(o + 66) && x <= (short)h.Rd16(o + 70)
-                        && (best == null || top < best)) best = top;
-                }
-            }
+            if (size == 0) yield break;
+            if ((hdr & 0x8000) != 0) { n--; yield return o; }
             o += size;
         }
-        return best;
     }
 
     void StartJump(Entity e)
@@ -247,23 +251,13 @@ public sealed partial class PlayerLogic
         int l = (short)e.X + (short)e.W(22), t = (short)e.Y + (short)e.W(24);
         int r = l + (short)e.W(26), b = t + (short)e.W(28);
         var hits = new List<ushort>();
-        for (int o = 0, n = h.NUsed; n > 0 && o < EntityHeap.Size;)
-        {
-            ushort hdr = h.Rd16(o);
-            int size = hdr & 0x7FF;
-            if (size == 0) break;
-            if ((hdr & 0x8000) != 0)
+        foreach (int o in UsedBlocks())
+            if (o != e.Off && (h.Rd16(o + 12) & 0x4000) != 0)
             {
-                n--;
-                if (o != e.Off && (h.Rd16(o + 12) & 0x4000) != 0)
-                {
-                    int el = (short)h.Rd16(o + 14) + (short)h.Rd16(o + 22), et = (short)h.Rd16(o + 16) + (short)h.Rd16(o + 24);
-                    if (el < r && el + (short)h.Rd16(o + 26) >= l && et < b && et + (short)h.Rd16(o + 28) >= t)
-                        hits.Add((ushort)o);
-                }
+                int el = (short)h.Rd16(o + 14) + (short)h.Rd16(o + 22), et = (short)h.Rd16(o + 16) + (short)h.Rd16(o + 24);
+                if (el < r && el + (short)h.Rd16(o + 26) >= l && et < b && et + (short)h.Rd16(o + 28) >= t)
+                    hits.Add((ushort)o);
             }
-            o += size;
-        }
         // Los ganchos liberan bloques: se llaman después del recorrido.
         foreach (ushort o in hits)
             if ((h.Rd16(o) & 0x8000) != 0) Contact(e.Off, o, h.Rd16(o + 8));
@@ -427,13 +421,8 @@ public sealed partial class PlayerLogic
         entry = FirstEntry(type);
         var p = new Entity(U.Heap, pl);
         U.SpawnObjectEntry(Seg714, entry, type, (short)p.X, Foot(p, (short)p.Y));
-        for (int o = 0; o < EntityHeap.Size;)
-        {
-            ushort hdr = U.Heap.Rd16(o);
-            if ((hdr & 0x7FF) == 0) break;
-            if ((hdr & 0x8000) != 0 && U.Heap.Rd16(o + 8) == hook && U.Heap.Rd16(o + 4) == entry) return (ushort)o;
-            o += hdr & 0x7FF;
-        }
+        foreach (int o in UsedBlocks())
+            if (U.Heap.Rd16(o + 8) == hook && U.Heap.Rd16(o + 4) == entry) return (ushort)o;
         return 0xFFFF;
     }
 
