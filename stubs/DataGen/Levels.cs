@@ -50,11 +50,11 @@ public static partial class Program
             // Object table (ObjectTable.Expand): per column a column word, then one word per
             // object by rising row, (type / 2) << 8 | row, ended by FFFF; a column word FFFF ends
             // the table. Spots (type 6) over the platforms, the enemies of types 4, 86 and 14 and
-            // the bonus pickup of type 288.
+            // the bonus pickup of type 288; a spot high in column 8, in --test-obt's window (rows 20-34).
             var obt = new List<byte>();
             void Obt(params int[] words) { foreach (int v in words) { obt.Add((byte)v); obt.Add((byte)(v >> 8)); } }
             int O(int type, int row) => (type / 2) << 8 | row;
-            Obt(14, O(6, g - 4), 0xFFFF, 16, O(288, g - 4), 0xFFFF, 22, O(6, g - 7), O(4, g - 2), 0xFFFF,
+            Obt(8, O(6, 20), 0xFFFF, 14, O(6, g - 4), 0xFFFF, 16, O(288, g - 4), 0xFFFF, 22, O(6, g - 7), O(4, g - 2), 0xFFFF,
                 30, O(6, g - 10), O(86, g - 2), 0xFFFF, 52, O(14, g - 8), 0xFFFF, 0xFFFF);
             Put(s + "_obt.obt", obt.ToArray());
             // Nothing in src parses the bonus levels' .spe files; LoadLevel only opens them.
