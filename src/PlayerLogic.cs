@@ -76,8 +76,13 @@ public sealed partial class PlayerLogic
         Reset_140A();
     }
 
-    /// <summary>Reinicio antes de volver a jugar: el tiempo del nivel (16859).</summary>
-    public void Reset_140A() => U.WrCs(16859, U.RdCs((ushort)(LevelTable + 8 * U.RdCs(16857) + 4)));
+    /// <summary>Reinicio antes de volver a jugar: el tiempo del nivel (16859) y el reloj en marcha
+    /// (332), que la muerte paró.</summary>
+    public void Reset_140A()
+    {
+        U.WrCs(16859, U.RdCs((ushort)(LevelTable + 8 * U.RdCs(16857) + 4)));
+        U.WrCs(332, 1);
+    }
 
     /// <summary>
     /// Desempaqueta un .pac/.pam. Formato: 4 bytes little-endian con la longitud desempaquetada,

@@ -82,6 +82,25 @@ public class PlayerTests
     }
 
     [Fact]
+    public void AfterATimeOutDeathTheRespawnedLevelClockRunsAgain()
+    {
+        string zx = Zx();
+        var g = new GameState(zx, 0, -1);
+        g.Hud = new Hud(g.Updater, null!, Path.GetDirectoryName(zx)!, 3);
+        Settle(g);
+        g.Updater.WrCs(16859, 0);
+        Idle(g);
+        Assert.True(g.Dying);
+        for (int i = 0; i < 2000 && g.Dying; i++) Idle(g);
+        Assert.False(g.Dying);
+        ushort time = g.Updater.RdCs(16859);
+        Assert.True(time > 3);
+        // 70 running steps make 3 seconds.
+        for (int i = 0; i < 71; i++) Idle(g);
+        Assert.Equal(time - 3, g.Updater.RdCs(16859));
+    }
+
+    [Fact]
     public void TouchingASpotScoresRaisesTheShareAndClearsItsEntry()
     {
         var g = new GameState(Zx(), 0, -1);
