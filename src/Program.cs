@@ -2289,6 +2289,13 @@ void main()
                         continue;
                     }
                 }
+                // A demo ends when the counter at 698 reaches 510, or on any key or pad press. It is
+                // checked in every frame, since a press is seen only in the frame it arrives in.
+                if (inDemo && (game.Updater.RdCs(698) >= 510 || GetKeyPressed() != 0 || cfg.AnyPadPressed()))
+                {
+                    ReturnToMenu();
+                    continue;
+                }
                 if (stepper.Advance(dt))
                 {
                     // pauseLatched stops a P that was held while the game cleared its key table
@@ -2402,12 +2409,6 @@ void main()
                             LoadGame(0, -1);
                             QueueLevelMusic();
                         }
-                        continue;
-                    }
-                    // A demo ends when the counter at 698 reaches 510, or on any key or pad press.
-                    if (inDemo && (game.Updater.RdCs(698) >= 510 || GetKeyPressed() != 0 || cfg.AnyPadPressed()))
-                    {
-                        ReturnToMenu();
                         continue;
                     }
                 }
