@@ -681,7 +681,7 @@ public sealed partial class EntityUpdater
     /// Only vulnerable while byte +48 is set; otherwise the shot bounces.
     /// </summary>
     short Hit_BA20(ushort di)
-        => Heap.RdB(di + 48) == 0 ? Hit_915B(di) : (short)1;
+        => Heap.RdB(di + 48) != 0 ? Hit_915B(di) : (short)1;
 
     /// <summary>
     /// Vulnerable only while byte +48 is set. Otherwise the animation restarts and the shot

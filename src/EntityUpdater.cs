@@ -1698,6 +1698,7 @@ public sealed partial class EntityUpdater
         {
             e.SetW(62, (ushort)(e.W(62) - 1));
             EntityPathMove_7512(e);
+            e.X = G2EA; e.Y = G2EC;
         }
         else
         {
@@ -1832,8 +1833,8 @@ public sealed partial class EntityUpdater
     short Hit_915B(ushort di)
     {
         ushort sc = 1;
-        bool dead = (Heap.Rd16(di + 12) & 0x8000) == 0;
-        if (dead)
+        bool dead = (Heap.Rd16(di + 12) & 0x8000) != 0;
+        if (!dead)
         {
             ushort hp = (ushort)(Heap.Rd16(di + 32) - 1);
             Heap.Wr16(di + 32, hp);
@@ -1922,8 +1923,8 @@ public sealed partial class EntityUpdater
     /// </summary>
     short Hit_91BF(ushort di)
     {
-        bool dead = (Heap.Rd16(di + 12) & 0x8000) == 0;
-        if (dead)
+        bool dead = (Heap.Rd16(di + 12) & 0x8000) != 0;
+        if (!dead)
         {
             ushort hp = (ushort)(Heap.Rd16(di + 32) - 1);
             Heap.Wr16(di + 32, hp);

@@ -40,23 +40,53 @@ public class ZxTests
         Assert.Empty(u.SpawnList(31824));
     }
 
-    [Fact]
-    public void BouncedShotLeavesTheWindow()
+    // A shot at (100, 105) flying right into a 20x20 target at (130, 100) whose hit handler is h.
+    static (EntityHeap, EntityUpdater, ushort target, ushort shot) ShotAtTarget(ushort h, ushort flags)
     {
         var heap = new EntityHeap();
         var u = Updater(heap);
-        // A target whose hit handler (Hit_AF9B, byte +48 clear) bounces the shot.
         ushort t = heap.AllocBlock(58);
         heap.InitDefaults(t, 0, 130, 100);
-        heap.Wr16(t + 6, 8805); heap.Wr16(t + 10, 44955); heap.Wr16(t + 12, 0x2000); heap.Wr16(t + 30, 1);
+        heap.Wr16(t + 6, 8805); heap.Wr16(t + 10, h); heap.Wr16(t + 12, flags); heap.Wr16(t + 30, 1);
         heap.Wr16(t + 26, 20); heap.Wr16(t + 28, 20);
         ushort s = heap.AllocBlock(64);
         heap.InitDefaults(s, 0, 100, 105);
         heap.Wr16(s + 6, 36798); heap.Wr16(s + 58, 4); heap.Wr16(s + 62, 0);
         heap.Wr16(s + 26, 8); heap.Wr16(s + 28, 8);
         u.WrCs(0x41EF, 1);
-        for (int i = 0; i < 500 && u.RdCs(0x41EF) != 0; i++) u.DispatchAll_2172();
+        return (heap, u, t, s);
+    }
+
+    // Hit handlers that bounce the shot while the target's byte +48 is clear: Hit_AF9B, Hit_BA20.
+    [Theory]
+    [InlineData(44955)]
+    [InlineData(47648)]
+    public void BouncedShotLeavesTheWindow(int handler)
+    {
+        var (heap, u, t, s) = ShotAtTarget((ushort)handler, 0x2000);
+        int cooling = 0;
+        for (int i = 0; i < 500 && u.RdCs(0x41EF) != 0; i++)
+        {
+            // During the cooldown after the bounce the shot takes two steps of its path (up 8) a frame.
+            short y = (short)heap.Rd16(s + 16);
+            bool cools = heap.Rd16(s + 62) != 0;
+            u.DispatchAll_2172();
+            if (cools && u.RdCs(0x41EF) != 0) { cooling++; Assert.Equal(y - 16, (short)heap.Rd16(s + 16)); }
+        }
         Assert.Equal(0, u.RdCs(0x41EF));
+        Assert.True(cooling > 0);
+        Assert.True((short)heap.Rd16(t) < 0);   // the target lives on
+    }
+
+    // Hit_915B: the flag 0x8000 at +12 kills at once, whatever the hit points at +32.
+    [Fact]
+    public void ShotKillsATargetWithTheLethalFlagAtOnce()
+    {
+        var (heap, u, t, _) = ShotAtTarget(37211, 0xA000);
+        heap.Wr16(t + 32, 5);
+        ushort score = u.RdCs(0x41DD);
+        for (int i = 0; i < 20 && u.RdCs(0x41EF) != 0; i++) u.DispatchAll_2172();
+        Assert.Equal(score + 100, u.RdCs(0x41DD));
     }
 
     [Fact]
