@@ -921,6 +921,8 @@ public sealed class GameState
         Dying = false;
         HidePlayer = false;
         EndKind = 0;
+        Heap.NUsed = 0;
+        Heap.Wr16(0, 4096);
         Hud?.ResetGame_13A4();
         // Game and level parameters are reset and the start delay recomputed before the respawn.
         // The respawn does not restart music.

@@ -101,6 +101,22 @@ public class PlayerTests
     }
 
     [Fact]
+    public void AContinueRespawnsOnAnEmptiedHeap()
+    {
+        var g = new GameState(Zx(), 0, -1);
+        Settle(g);
+        // No life left and one continue: the time-out death plays the continue scene.
+        g.Updater.WrCs(16889, 0); g.Updater.WrCs(16913, 1); g.Updater.WrCs(16859, 0);
+        Idle(g);
+        for (int i = 0; i < 4000 && g.Dying; i++) Idle(g);
+        Assert.False(g.Dying);
+        Assert.Equal(0, g.Updater.RdCs(16913));
+        // The continue scene's player block (handler 40930) is gone with the rest of the scene.
+        for (int o = 0, size; o < EntityHeap.Size && (size = g.Heap.Rd16(o) & 0x7FF) != 0; o += size)
+            Assert.False((g.Heap.Rd16(o) & 0x8000) != 0 && g.Heap.Rd16(o + 6) == 40930, $"block {o}");
+    }
+
+    [Fact]
     public void TouchingASpotScoresRaisesTheShareAndClearsItsEntry()
     {
         var g = new GameState(Zx(), 0, -1);
