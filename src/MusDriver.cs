@@ -393,7 +393,8 @@ public sealed class MusDriver
     {
         if (m[0x89E] == 0x7F)            // estado final silencioso
         {
-            OplClearRegs();
+            // Channel 0 is left alone while an effect plays, as OplKeyOff does.
+            if (m[0x3558] != 0xFF) OplClearRegs();
             return;
         }
         for (int di = 0; di != 9; di++)

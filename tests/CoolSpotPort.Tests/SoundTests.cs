@@ -34,5 +34,15 @@ public class SoundTests
         mus.Render(buf, buf.Length);
         mus.Render(buf, buf.Length);
         Assert.Equal(0, mus.Song);
+        // Song 3 alone ends silent; an effect then holds channel 0 keyed on for its 12 ticks.
+        mus.PlayMusic(3);
+        mus.Render(buf, buf.Length);
+        mus.Render(buf, buf.Length);
+        Assert.True(mus.Silent);
+        int n = 0, on = -1, off = -1;
+        mus.Trace = (reg, v) => { if (reg == 0xB0 && (v & 0x20) != 0) on = n; else if (reg == 0xB0 && on >= 0 && off < 0) off = n; };
+        mus.PlayEffect(5);
+        for (var one = new short[1]; n < buf.Length; n++) mus.Render(one, 1);
+        Assert.True(on >= 0 && off - on > 11 * Opl2.Rate / 70, $"key on at {on}, off at {off}");
     }
 }
