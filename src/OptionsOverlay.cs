@@ -2,7 +2,7 @@ using Raylib_cs;
 using System.Numerics;
 using System.Text.RegularExpressions;
 
-// Overlay de opciones in-game con cuatro pestanas: graphics, sound, game y
+// Overlay de opciones in-game con cuatro pestanas: game, graphics, sound y
 // controller. Actua sobre GameConfig y su propio ControllerConfig y expone
 // Closed/Action para que el caller decida. Teclado: flechas navegan,
 // Enter/Espacio activan, RePag/AvPag cambian pestana, Tab/Esc cierran.
@@ -17,8 +17,8 @@ public sealed class OptionsOverlay
     /// GraphicsFiltersRow is the row index of "filters" and also the count of rows above it, so
     /// RowCount on Graphics is 5.
     /// </summary>
-    public const int TabGraphics = 0, TabSound = 1, TabGame = 2, TabController = 3;
-    public static readonly string[] TabNames = { "graphics", "sound", "game", "controller" };
+    public const int TabGame = 0, TabGraphics = 1, TabSound = 2, TabController = 3;
+    public static readonly string[] TabNames = { "game", "graphics", "sound", "controller" };
     private static readonly string[] KeyLabels = { "left", "right", "up", "down", "fire", "jump" };
     public static readonly int[] MaxFpsPresets = { 30, 60, 75, 90, 120, 144, 165, 240 };
     public static readonly string[] FilterNames =
@@ -948,7 +948,7 @@ public sealed class OptionsOverlay
         // (280 - 277) / 2 = 1 px on the left.
         int tileW = (tw - 9) / 4;
         int pad = tx + (tw - (4 * tileW + 9)) / 2;
-        var tileIcons = new[] { BmMonitor, BmSpeaker, BmSpot, BmPad };
+        var tileIcons = new[] { BmSpot, BmMonitor, BmSpeaker, BmPad };
         for (int ti = 0; ti < TabNames.Length; ti++)
         {
             int cx = pad + ti * (tileW + 3), cy = py_ + 33;
@@ -1114,14 +1114,14 @@ public sealed class OptionsOverlay
             Pads = () => new() { (0, PadType.Sony, "Sony Joy #1"), (2, PadType.Microsoft, "Microsoft Joy #3"), (3, PadType.Compatible, "Compatible Joy #4") },
             OnFullscreen = m => fs = m, OnControllerChanged = () => ctl++, OnSound = _ => snd++
         };
-        Ok("inicio: foco en pestanas, Graphics", ov.TabIndex == TabGraphics && ov.Row == -1);
-        ov.Step(RightIn());                        // derecha en el foco de pestanas: Sound
-        Ok("derecha: Sound", ov.TabIndex == TabSound);
+        Ok("inicio: foco en pestanas, Game", ov.TabIndex == TabGame && ov.Row == -1);
+        ov.Step(RightIn());                        // derecha en el foco de pestanas: Graphics
+        Ok("derecha: Graphics", ov.TabIndex == TabGraphics);
         ov.Step(RightIn()); ov.Step(RightIn()); ov.Step(RightIn());
-        Ok("derecha x3 mas: vuelve a Graphics (circular)", ov.TabIndex == TabGraphics);
+        Ok("derecha x3 mas: vuelve a Game (circular)", ov.TabIndex == TabGame);
         ov.Step(LeftIn());                        // hacia tras: Controller
-        Ok("izquierda desde Graphics: Controller", ov.TabIndex == TabController);
-        ov.Step(new() { TabNext = true });    // pgdn: Graphics
+        Ok("izquierda desde Game: Controller", ov.TabIndex == TabController);
+        ov.Step(new() { TabNext = true }); ov.Step(new() { TabNext = true });    // pgdn x2: Game, Graphics
         Ok("TabNext: Graphics", ov.TabIndex == TabGraphics);
         ov.Step(DownIn());                        // abajo: fila 0 fullscreen
         Ok("abajo: fila 0", ov.Row == 0);
@@ -1186,7 +1186,7 @@ public sealed class OptionsOverlay
         for (int k = 0; k < 30; k++) ov.Step(LeftIn());   // piso en 0
         Ok("volumen piso 0", gc.SoundVolume == 0 && SoundBank.Volume == 0);
         // Game tab: lives + accion exit game
-        ov.Step(UpIn()); ov.Step(RightIn()); ov.Step(DownIn());   // arriba a pestanas, derecha, fila 0
+        ov.Step(UpIn()); ov.Step(LeftIn()); ov.Step(LeftIn()); ov.Step(DownIn());   // arriba a pestanas, izquierda x2, fila 0
         Ok("Game fila 0", ov.TabIndex == TabGame && ov.Row == 0);
         for (int k = 0; k < 9; k++) ov.Step(RightIn());    // sube hasta el tope 6
         Ok("vidas tope 6 (no mayor)", gc.LivesAtStart == 6 && File.ReadAllText(cfgPath).Contains("LivesAtStart=6"));
@@ -1202,7 +1202,7 @@ public sealed class OptionsOverlay
         var ov0e = new OptionsOverlay(gc, cc) { TabIndex = TabGame, Row = 1 };
         ov0e.Step(DownIn()); ov0e.Step(DownIn()); ov0e.Step(ActivateIn());
         Ok("Enter en exit game: cierra con ExitGame", ov0e.Closed && ov0e.Action == OptionsOverlay.OverlayAction.ExitGame && ov0e.Row == 2);
-        ov.Step(UpIn()); ov.Step(RightIn()); ov.Step(DownIn());   // arriba a pestanas, Controller, fila 0
+        ov.Step(UpIn()); ov.Step(LeftIn()); ov.Step(DownIn());   // arriba a pestanas, izquierda (circular): Controller, fila 0
         Ok("Controller fila 0 = device, teclado: 7 filas", ov.TabIndex == TabController && ov.Row == 0 && ov.RowCount == 7 && ov.RowValue(0) == "keyboard");
         ov.Step(RightIn());                               // device -> primer mando (Sony)
         Ok("device -> Sony Joy #1 (joystick, 3 filas)", cc.UseJoystick && cc.JoystickIndex == 0 && ov.RowValue(0) == "Sony Joy #1" && ov.RowCount == 3 && ctl == 1);
