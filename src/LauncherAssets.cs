@@ -38,7 +38,8 @@ public static class LauncherAssets
                     for (int x = 0; x < 16; x++)
                         Raylib.ImageDrawPixel(ref sky, tc * 16 + x, tr * 16 + y, pal[pac[off + y * 16 + x]]);
             }
-        Raylib.ExportImage(sky, Path.Combine(outDir, "launcher_sky.png"));
+        bool written = Raylib.ExportImage(sky, Path.Combine(outDir, "launcher_sky.png"));
+        Raylib.UnloadImage(sky);
 
         // --- Fuente XUN (glifos 8x8): atlas con los colores de la paleta ---
         var cset = XunSprite.Load(Path.Combine(originalDir, "cset.xun"));
@@ -53,10 +54,11 @@ public static class LauncherAssets
                     // Index 0 is never painted, so it stays transparent and is not listed as used.
                     if (ci != 0) { Raylib.ImageDrawPixel(ref font, g * 8 + x, y, pal[ci]); used.Add(ci); }
                 }
-        Raylib.ExportImage(font, Path.Combine(outDir, "launcher_font.png"));
+        written &= Raylib.ExportImage(font, Path.Combine(outDir, "launcher_font.png"));
+        Raylib.UnloadImage(font);
         Console.WriteLine($"glifos={cset.Count} indices usados=" + string.Join(",", used));
         foreach (byte ci in used)
             Console.WriteLine($"  pal[{ci}]=({pal[ci].R},{pal[ci].G},{pal[ci].B})");
-        return 0;
+        return written ? 0 : 1;
     }
 }
