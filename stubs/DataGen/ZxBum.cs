@@ -1,5 +1,5 @@
 // Stand-in: the tables of zx.bum that the entity code reads by fixed address (EntityUpdater and its
-// level part, entities.cs, GameState): animation and path scripts that end or loop, the spawn lists,
+// level part, Entities.cs, GameState): animation and path scripts that end or loop, the spawn lists,
 // the shot bounce paths, the Pal720 runs, the credits text, a level time and the music per level.
 // Each holds the least that lets the code run; none is the original data.
 namespace DataGen;
