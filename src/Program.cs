@@ -371,7 +371,7 @@ void main()
             float ps = d.Height / _content.H;
             for (int line = 0; line < _content.H; line++)
             {
-                int fr = (int)Math.Round(line * ps + ps * VibranceAmount);
+                int fr = (int)Math.Round(line * ps + ps * 0.6f);
                 int to = (int)Math.Round((line + 1) * ps);
                 // A line is skipped when rounding leaves nothing to darken, which happens at very
                 // small scales.
@@ -1826,9 +1826,8 @@ void main()
                 bool skip = IsKeyDown(KeyboardKey.Space) || IsKeyDown(KeyboardKey.Enter)
                     || cfg.UseJoystick && IsGamepadButtonDown(cfg.JoystickIndex, cfg.PadFire);
                 // The logo leaves on Space, Enter or pad fire, or by itself after 200 ticks
-                // (ScreenHeight used as a tick count, about 2.86 s). It then fades out over 16
-                // ticks.
-                if (!leaving && (skip || (int)(t * 70) >= ScreenHeight))
+                // (about 2.86 s). It then fades out over 16 ticks.
+                if (!leaving && (skip || (int)(t * 70) >= 200))
                 {
                     leaving = true;
                     leaveT = 0;
