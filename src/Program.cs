@@ -502,7 +502,7 @@ void main()
         Rectangle d = DstRect;
         // The text scale follows the box width and is never below 1. Windowed 960 / (320 x 3) x 2
         // gives 2, and a 1440-wide box gives 3.
-        int step = Math.Max(1, (int)Math.Round(d.Width / (_content.W * 3f) * 2f));
+        int step = Math.Max(1, (int)Math.Round(d.Width / (_content.W * DisplayScale) * 2f));
         string s = _fpsShown.ToString();
         // In widescreen the side bars hold picture, so the counter moves to the screen's left
         // edge.
@@ -1266,7 +1266,7 @@ void main()
                             int off = 0;
                             // The heap is walked by block size, stopping at a zero size or past
                             // 4096 bytes. The update word at +6 of each used block is collected.
-                            while (off < 4096)
+                            while (off < EntityHeap.Size)
                             {
                                 ushort hdr = g.Heap.Rd16(off);
                                 int size = hdr & 0x7FF;
