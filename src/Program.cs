@@ -421,11 +421,11 @@ void main()
             // This is output pixels per virtual pixel. FSR's sharpening pass samples its
             // neighbours 1/outScale apart, which is one screen pixel. For example, 1440/320 = 4.5.
             float* osc = stackalloc float[] { d.Width / vw, d.Height / _content.H };
-            int m = mode; float v = vib ? VibranceAmount : 0f;
+            float v = vib ? VibranceAmount : 0f;
             SetShaderValue(_scaler, _slTexSize, tsz, ShaderUniformDataType.Vec2);
             SetShaderValue(_scaler, _slBounds, bnd, ShaderUniformDataType.Vec4);
             SetShaderValue(_scaler, _slOutScale, osc, ShaderUniformDataType.Vec2);
-            SetShaderValue(_scaler, _slMode, &m, ShaderUniformDataType.Int);
+            SetShaderValue(_scaler, _slMode, &mode, ShaderUniformDataType.Int);
             SetShaderValue(_scaler, _slVib, &v, ShaderUniformDataType.Float);
             BeginShaderMode(_scaler);
             DrawTexturePro(tex, s, d, Vector2.Zero, 0, tint);
@@ -561,7 +561,7 @@ void main()
     /// </summary>
     private static void FinishCapture(ref Image cap)
     {
-        ImageCrop(ref cap, new((float)_content.X0, (float)_content.Y0, (float)_content.W, (float)_content.H));
+        ImageCrop(ref cap, new(_content.X0, _content.Y0, _content.W, _content.H));
         ImageResizeNN(ref cap, _content.W * 3, _content.H * 3);
     }
 
@@ -1262,7 +1262,7 @@ void main()
                             g.Updater.WrCs(16859, 512);
                             g.Step(false, false, false, false, false, false, null);
                             steps++;
-                            peak = Math.Max(peak, (int)g.Heap.NUsed);
+                            peak = Math.Max(peak, g.Heap.NUsed);
                             int off = 0;
                             // The heap is walked by block size, stopping at a zero size or past
                             // 4096 bytes. The update word at +6 of each used block is collected.
