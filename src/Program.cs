@@ -1572,18 +1572,18 @@ void main()
 
     private static void TestPlayer(string[] args)
     {
-        var logic = new GameState(Path.Combine(Environment.GetEnvironmentVariable("COOLSPOT_ROOT") ?? FindProjectRoot(), "Original", "zx.bum"), 0, -1);
+        var g = new GameState(Path.Combine(Environment.GetEnvironmentVariable("COOLSPOT_ROOT") ?? FindProjectRoot(), "Original", "zx.bum"), 0, -1);
         int testPlayer = Array.IndexOf(args, "--test-player");
         int steps = testPlayer + 1 < args.Length && int.TryParse(args[testPlayer + 1], out var s) ? s : 10;
         // Without --idle the second input is held on every step. With it, nothing is pressed.
         bool idle = !Array.Exists(args, a => a == "--idle");
         for (int step = 0; step < steps; step++)
         {
-            logic.Step(false, idle, false, false, false, false, null);
-            Console.WriteLine($"paso {step + 1}: x={(short)logic.Heap.Rd16(logic.PlayerOff + 14)} y={(short)logic.Heap.Rd16(logic.PlayerOff + 16)} anim=0x{logic.Heap.Rd16(logic.PlayerOff + 36):X4} frame28=0x{logic.Heap.Rd16(logic.PlayerOff + 40):X4} flip={logic.Heap.RdB(logic.PlayerOff + 46)} 3E={logic.Heap.Rd16(logic.PlayerOff + 62)} 53={logic.Heap.RdB(logic.PlayerOff + 83)}");
+            g.Step(false, idle, false, false, false, false, null);
+            Console.WriteLine($"paso {step + 1}: x={(short)g.Heap.Rd16(g.PlayerOff + 14)} y={(short)g.Heap.Rd16(g.PlayerOff + 16)} anim=0x{g.Heap.Rd16(g.PlayerOff + 36):X4} frame28=0x{g.Heap.Rd16(g.PlayerOff + 40):X4} flip={g.Heap.RdB(g.PlayerOff + 46)} 3E={g.Heap.Rd16(g.PlayerOff + 62)} 53={g.Heap.RdB(g.PlayerOff + 83)}");
         }
-        foreach (string stub in logic.Logic.Stubs) Console.WriteLine("  stub: " + stub);
-        foreach (ushort h in logic.Updater.Unported) Console.WriteLine($"  handler sin portar: 0x{h:X4}");
+        foreach (string stub in g.Logic.Stubs) Console.WriteLine("  stub: " + stub);
+        foreach (ushort h in g.Updater.Unported) Console.WriteLine($"  handler sin portar: 0x{h:X4}");
     }
 
     private static void RunGame(string[] args, bool seeded)
