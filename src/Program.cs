@@ -2651,14 +2651,14 @@ void main()
                 {
                     // Controller changes go to the visible menu, or to the saved one while a game
                     // runs.
-                    Menu target2 = menu ?? savedMenu;
-                    if (target2 == null) return;
+                    Menu targetMenu = menu ?? savedMenu;
+                    if (targetMenu == null) return;
                     for (int k = 0; k < 6; k++)
                     {
                         byte scan = KeyRedefiner.ScanOf(cfg.Keys[k]);
-                        if (scan != 0) target2.Keys.Primary[k] = scan;
+                        if (scan != 0) targetMenu.Keys.Primary[k] = scan;
                     }
-                    target2.Controls075C = cfg.UseJoystick ? 2 : 0;
+                    targetMenu.Controls075C = cfg.UseJoystick ? 2 : 0;
                 }
             };
             string tabArg = args.FirstOrDefault(x => x.StartsWith("--overlay-tab="));
