@@ -17,7 +17,7 @@ public sealed partial class EntityUpdater
     static byte[]? _fram;
     /// <summary>
     /// Every address given to RdCs, WrCs16, RdCsB and WrCsB is shifted by this many bytes into zx.
-    /// The instance Rd16 hardcodes the same 512, so the two must stay equal.
+    /// The instance Rd16 and EntityPathMove_7512 apply the same shift.
     /// </summary>
     const int CsToFileOff = 512;
     public byte[]? Seg714;
@@ -80,9 +80,9 @@ public sealed partial class EntityUpdater
     }
 
     /// <summary>
-    /// Little-endian word at csOff + 512; the 512 matches CsToFileOff.
+    /// Little-endian word at csOff + CsToFileOff.
     /// </summary>
-    ushort Rd16(int csOff) => (ushort)(zx[csOff + 512] | zx[csOff + 513] << 8);
+    ushort Rd16(int csOff) => (ushort)(zx[csOff + CsToFileOff] | zx[csOff + CsToFileOff + 1] << 8);
 
     /// <summary>
     /// Stored X/Y are relative to the camera. The camera offset is added for the animation, path
@@ -376,10 +376,10 @@ public sealed partial class EntityUpdater
         if (ip == 0) return;
         for (int g = 0; g < 4096; g++)
         {
-            byte b = zx[ip + 0x200]; ip++;
+            byte b = zx[ip + CsToFileOff]; ip++;
             if (b == 0x85)
             {
-                sbyte arg = (sbyte)zx[ip + 0x200]; ip++;
+                sbyte arg = (sbyte)zx[ip + CsToFileOff]; ip++;
                 // The count lands in Counter38, and Field34 is saved after the escape so later
                 // frames resume at the pair. 85 FD then 02 FF moves (+2, -1) for 3 frames: +6, -3
                 // in total.
@@ -404,7 +404,7 @@ public sealed partial class EntityUpdater
                 default: return;
                 }
             }
-            byte v = zx[ip + 0x200]; ip++;
+            byte v = zx[ip + CsToFileOff]; ip++;
             ushort d2 = e.Counter38;
             short step = (sbyte)b, up = (sbyte)v;
             // Field34 moves past the pair only when no count is pending or the count just reached
