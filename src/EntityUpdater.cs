@@ -558,7 +558,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType56_A73C(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -572,7 +572,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType62_A8BB(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -588,7 +588,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnTypeA337(ushort ax, ushort si, ushort bx, ushort dx)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -721,7 +721,7 @@ public sealed partial class EntityUpdater
     /// </summary>
     ushort SpawnTypePair_A7BD(ushort ax, ushort si)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, ax, G2EA, G2EC);
         Heap.Wr16(a + 4, si);
         Heap.Wr16(a + 18, G2EA);
@@ -730,7 +730,7 @@ public sealed partial class EntityUpdater
         Heap.Wr16(a + 10, 43018);
         Heap.Wr16(a + 12, 0x2000);
         Heap.SetAnimClear(a, 23472);
-        ushort b = Heap.AllocBlock(58);
+        ushort b = Heap.AllocBlock(Entity.Size);
         G2EC -= 10;
         Heap.InitDefaults(b, ax, G2EA, G2EC);
         Heap.Wr16(b + 4, si);
@@ -796,7 +796,7 @@ public sealed partial class EntityUpdater
     /// </summary>
     ushort SpawnType66_A9F5(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         G2EA -= 8; G2EC += 1;
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
@@ -839,7 +839,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType80_AC26(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -883,7 +883,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType278_A87E(ushort ax, ushort si, ushort bx, ushort dx)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, ax, G2EA, G2EC);
         Heap.Wr16(a + 4, si);
         Heap.Wr16(a + 18, G2EA);
@@ -940,7 +940,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnTypeB537(ushort ax, ushort si)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, ax, G2EA, G2EC);
         Heap.Wr16(a + 4, si);
         Heap.Wr16(a + 18, G2EA); Heap.Wr16(a + 20, G2EC);
@@ -1067,7 +1067,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType14_15_63_Body_BB28(ushort ax, ushort si, ushort bx)
     {
-        ushort da = Heap.AllocBlock(58);
+        ushort da = Heap.AllocBlock(Entity.Size);
         // Y is moved 16 down and stays moved for the caller.
         G2EC += 0x10;
         Heap.InitDefaults(da, ax, G2EA, G2EC);
@@ -1140,7 +1140,7 @@ public sealed partial class EntityUpdater
     /// </summary>
     public void SpawnProjectile_95D2(Entity parent, ushort bx, ushort dx)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, 0, G2EA, G2EC);
         Heap.Wr16(a + 6, 38222);
         Heap.Wr16(a + 10, 37311);
@@ -1497,7 +1497,7 @@ public sealed partial class EntityUpdater
             e.SetB(89, 0);
             return 20062;
         case 25572:
-            LastDi = Heap.AllocBlock(58);
+            LastDi = Heap.AllocBlock(Entity.Size);
             Heap.InitDefaults(LastDi, 29683, G2EA, G2EC);
             Heap.Wr16(LastDi + 16, (ushort)(Heap.Rd16(LastDi + 16) + 14));
             Heap.Wr16(LastDi + 6, 38156);
@@ -1747,7 +1747,7 @@ public sealed partial class EntityUpdater
             // A trail block is spawned on every 4th frame ([0x41E7] low two bits clear).
             if ((RdCs(0x41E7) & 3) == 0)
             {
-                ushort trail = Heap.AllocBlock(58);
+                ushort trail = Heap.AllocBlock(Entity.Size);
                 Heap.InitDefaults(trail, 0, G2EA, G2EC);
                 Heap.Wr16(trail + 6, 38156);
                 Heap.SetField34(trail, 30656);
@@ -1905,7 +1905,7 @@ public sealed partial class EntityUpdater
         ushort r = Random_F56D_CF(sum > 65535);
         r = (ushort)(r + RdCs(0x4201) + this.Rd16(0x9747 + v));
         if (r < 30) { WrCs16(0x4201, r); return r; }
-        ushort e = Heap.AllocBlock(58);
+        ushort e = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(e, r, G2EA, G2EC);
         Heap.Wr16(e + 6, 38156);
         Heap.Wr16(e + 8, 0x93AB);
