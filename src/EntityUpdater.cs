@@ -135,7 +135,7 @@ public sealed partial class EntityUpdater
                     if ((hdr & 0x8000) != 0) break;
                     // A zero header or an offset past 0x1000 ends the whole dispatch, including
                     // the final call for block 0.
-                    if (hdr == 0 || off >= 0x1000) return;
+                    if (hdr == 0 || off >= EntityHeap.Size) return;
                     off += hdr;
                 }
                 // The mark is set before the handler runs; pass 2 uses it to skip this block.
