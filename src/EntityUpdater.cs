@@ -1250,20 +1250,20 @@ public sealed partial class EntityUpdater
         G2EA = e.X; G2EC = e.Y;
         if (!OnScreenWindow_9818(e, 140, 80)) return;
 
-        bool stopped = e.B(48) != 0;
+        bool walking = e.B(48) != 0;
         bool forced = false;
-        if (stopped) EntityPathMove_7512(e);
+        if (walking) EntityPathMove_7512(e);
         for (; ; )
         {
-            if (stopped)
+            if (walking)
             {
-                bool timer = forced;
-                if (!timer)
+                bool turn = forced;
+                if (!turn)
                 {
                     e.SetW(58, (ushort)(e.W(58) - 1));
-                    timer = e.W(58) == 0;
+                    turn = e.W(58) == 0;
                 }
-                if (timer)
+                if (turn)
                 {
                     e.SetW(58, e.W(60));
                     if (e.B(49) != 0) FaceTowardsPlayer_96CE(e);
@@ -1295,7 +1295,7 @@ public sealed partial class EntityUpdater
             if (TileWall8A70 == null) { Unported.Add(35440); break; }
             if (TileWall8A70(de) != 0) break;
             e.SetW(62, 0xFFFF);
-            stopped = forced = true;
+            walking = forced = true;
         }
         e.X = G2EA; e.Y = G2EC;
         if ((short)e.W(66) >= 0) SpriteBox_9BD3(e, e.Frame28);
