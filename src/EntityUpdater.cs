@@ -405,17 +405,17 @@ public sealed partial class EntityUpdater
                 }
             }
             byte v = zx[ip + CsToFileOff]; ip++;
-            ushort d2 = e.Counter38;
-            short step = (sbyte)b, up = (sbyte)v;
+            ushort count = e.Counter38;
+            short dx = (sbyte)b, dy = (sbyte)v;
             // Field34 moves past the pair only when no count is pending or the count just reached
             // 0. A count of N repeats the pair N times, and 0 plays it once.
-            if (d2 == 0) e.Field34 = ip;
-            else { d2--; e.Counter38 = d2; if (d2 == 0) e.Field34 = ip; }
-            G2EA = (ushort)(e.Flip != 0 ? G2EA - step : G2EA + step);
+            if (count == 0) e.Field34 = ip;
+            else { count--; e.Counter38 = count; if (count == 0) e.Field34 = ip; }
+            G2EA = (ushort)(e.Flip != 0 ? G2EA - dx : G2EA + dx);
             // The last applied step is left in G41C5/G41C7 for the caller.
-            G41C5 = (ushort)step;
-            G2EC = (ushort)(G2EC + up);
-            G41C7 = (ushort)up;
+            G41C5 = (ushort)dx;
+            G2EC = (ushort)(G2EC + dy);
+            G41C7 = (ushort)dy;
             return;
         }
     }
