@@ -1398,7 +1398,7 @@ public sealed partial class EntityUpdater
                 {
                     short sprite = (short)FramRd(fram, p);
                     if (sprite < 0 || ++guard > 4096) break;
-                    int sizeIdx = (ushort)(sprite + 342);
+                    int sizeIdx = sprite + 342;
                     int w, h;
                     if (sizeIdx >= sizes.Count) { w = 0; h = 0; }
                     else (w, h) = sizes[sizeIdx];
@@ -1572,7 +1572,7 @@ public sealed partial class EntityUpdater
                     restart = true;
                     continue;
                 }
-                switch ((ushort)(a ^ 0xFFFF))
+                switch (a ^ 0xFFFF)
                 {
                 case 0:
                     e.Anim24 = 0;
