@@ -17,7 +17,7 @@ public sealed partial class EntityUpdater
     static byte[]? _fram;
     /// <summary>
     /// Every address given to RdCs, WrCs16, RdCsB and WrCsB is shifted by this many bytes into zx.
-    /// The instance Rd16 hardcodes the same 512, so the two must stay equal.
+    /// The instance Rd16 and EntityPathMove_7512 apply the same shift.
     /// </summary>
     const int CsToFileOff = 512;
     public byte[]? Seg714;
@@ -80,9 +80,9 @@ public sealed partial class EntityUpdater
     }
 
     /// <summary>
-    /// Little-endian word at csOff + 512; the 512 matches CsToFileOff.
+    /// Little-endian word at csOff + CsToFileOff.
     /// </summary>
-    ushort Rd16(int csOff) => (ushort)(zx[csOff + 512] | zx[csOff + 513] << 8);
+    ushort Rd16(int csOff) => (ushort)(zx[csOff + CsToFileOff] | zx[csOff + CsToFileOff + 1] << 8);
 
     /// <summary>
     /// Stored X/Y are relative to the camera. The camera offset is added for the animation, path
@@ -135,7 +135,7 @@ public sealed partial class EntityUpdater
                     if ((hdr & 0x8000) != 0) break;
                     // A zero header or an offset past 0x1000 ends the whole dispatch, including
                     // the final call for block 0.
-                    if (hdr == 0 || off >= 0x1000) return;
+                    if (hdr == 0 || off >= EntityHeap.Size) return;
                     off += hdr;
                 }
                 // The mark is set before the handler runs; pass 2 uses it to skip this block.
@@ -376,10 +376,10 @@ public sealed partial class EntityUpdater
         if (ip == 0) return;
         for (int g = 0; g < 4096; g++)
         {
-            byte b = zx[ip + 0x200]; ip++;
+            byte b = zx[ip + CsToFileOff]; ip++;
             if (b == 0x85)
             {
-                sbyte arg = (sbyte)zx[ip + 0x200]; ip++;
+                sbyte arg = (sbyte)zx[ip + CsToFileOff]; ip++;
                 // The count lands in Counter38, and Field34 is saved after the escape so later
                 // frames resume at the pair. 85 FD then 02 FF moves (+2, -1) for 3 frames: +6, -3
                 // in total.
@@ -404,18 +404,18 @@ public sealed partial class EntityUpdater
                 default: return;
                 }
             }
-            byte v = zx[ip + 0x200]; ip++;
-            ushort d2 = e.Counter38;
-            short step = (sbyte)b, up = (sbyte)v;
+            byte v = zx[ip + CsToFileOff]; ip++;
+            ushort count = e.Counter38;
+            short dx = (sbyte)b, dy = (sbyte)v;
             // Field34 moves past the pair only when no count is pending or the count just reached
             // 0. A count of N repeats the pair N times, and 0 plays it once.
-            if (d2 == 0) e.Field34 = ip;
-            else { d2--; e.Counter38 = d2; if (d2 == 0) e.Field34 = ip; }
-            G2EA = (ushort)(e.Flip != 0 ? G2EA - step : G2EA + step);
+            if (count == 0) e.Field34 = ip;
+            else { count--; e.Counter38 = count; if (count == 0) e.Field34 = ip; }
+            G2EA = (ushort)(e.Flip != 0 ? G2EA - dx : G2EA + dx);
             // The last applied step is left in G41C5/G41C7 for the caller.
-            G41C5 = (ushort)step;
-            G2EC = (ushort)(G2EC + up);
-            G41C7 = (ushort)up;
+            G41C5 = (ushort)dx;
+            G2EC = (ushort)(G2EC + dy);
+            G41C7 = (ushort)dy;
             return;
         }
     }
@@ -558,7 +558,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType56_A73C(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -572,7 +572,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType62_A8BB(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -588,7 +588,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnTypeA337(ushort ax, ushort si, ushort bx, ushort dx)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -721,7 +721,7 @@ public sealed partial class EntityUpdater
     /// </summary>
     ushort SpawnTypePair_A7BD(ushort ax, ushort si)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, ax, G2EA, G2EC);
         Heap.Wr16(a + 4, si);
         Heap.Wr16(a + 18, G2EA);
@@ -730,7 +730,7 @@ public sealed partial class EntityUpdater
         Heap.Wr16(a + 10, 43018);
         Heap.Wr16(a + 12, 0x2000);
         Heap.SetAnimClear(a, 23472);
-        ushort b = Heap.AllocBlock(58);
+        ushort b = Heap.AllocBlock(Entity.Size);
         G2EC -= 10;
         Heap.InitDefaults(b, ax, G2EA, G2EC);
         Heap.Wr16(b + 4, si);
@@ -796,7 +796,7 @@ public sealed partial class EntityUpdater
     /// </summary>
     ushort SpawnType66_A9F5(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         G2EA -= 8; G2EC += 1;
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
@@ -839,7 +839,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType80_AC26(ushort ax, ushort si)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(d, ax, G2EA, G2EC);
         Heap.Wr16(d + 4, si);
         Heap.Wr16(d + 18, G2EA);
@@ -883,7 +883,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType278_A87E(ushort ax, ushort si, ushort bx, ushort dx)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, ax, G2EA, G2EC);
         Heap.Wr16(a + 4, si);
         Heap.Wr16(a + 18, G2EA);
@@ -940,7 +940,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnTypeB537(ushort ax, ushort si)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, ax, G2EA, G2EC);
         Heap.Wr16(a + 4, si);
         Heap.Wr16(a + 18, G2EA); Heap.Wr16(a + 20, G2EC);
@@ -1067,7 +1067,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnType14_15_63_Body_BB28(ushort ax, ushort si, ushort bx)
     {
-        ushort da = Heap.AllocBlock(58);
+        ushort da = Heap.AllocBlock(Entity.Size);
         // Y is moved 16 down and stays moved for the caller.
         G2EC += 0x10;
         Heap.InitDefaults(da, ax, G2EA, G2EC);
@@ -1140,7 +1140,7 @@ public sealed partial class EntityUpdater
     /// </summary>
     public void SpawnProjectile_95D2(Entity parent, ushort bx, ushort dx)
     {
-        ushort a = Heap.AllocBlock(58);
+        ushort a = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(a, 0, G2EA, G2EC);
         Heap.Wr16(a + 6, 38222);
         Heap.Wr16(a + 10, 37311);
@@ -1250,20 +1250,20 @@ public sealed partial class EntityUpdater
         G2EA = e.X; G2EC = e.Y;
         if (!OnScreenWindow_9818(e, 140, 80)) return;
 
-        bool stopped = e.B(48) != 0;
+        bool walking = e.B(48) != 0;
         bool forced = false;
-        if (stopped) EntityPathMove_7512(e);
+        if (walking) EntityPathMove_7512(e);
         for (; ; )
         {
-            if (stopped)
+            if (walking)
             {
-                bool timer = forced;
-                if (!timer)
+                bool turn = forced;
+                if (!turn)
                 {
                     e.SetW(58, (ushort)(e.W(58) - 1));
-                    timer = e.W(58) == 0;
+                    turn = e.W(58) == 0;
                 }
-                if (timer)
+                if (turn)
                 {
                     e.SetW(58, e.W(60));
                     if (e.B(49) != 0) FaceTowardsPlayer_96CE(e);
@@ -1295,7 +1295,7 @@ public sealed partial class EntityUpdater
             if (TileWall8A70 == null) { Unported.Add(35440); break; }
             if (TileWall8A70(de) != 0) break;
             e.SetW(62, 0xFFFF);
-            stopped = forced = true;
+            walking = forced = true;
         }
         e.X = G2EA; e.Y = G2EC;
         if ((short)e.W(66) >= 0) SpriteBox_9BD3(e, e.Frame28);
@@ -1398,7 +1398,7 @@ public sealed partial class EntityUpdater
                 {
                     short sprite = (short)FramRd(fram, p);
                     if (sprite < 0 || ++guard > 4096) break;
-                    int sizeIdx = (ushort)(sprite + 342);
+                    int sizeIdx = sprite + 342;
                     int w, h;
                     if (sizeIdx >= sizes.Count) { w = 0; h = 0; }
                     else (w, h) = sizes[sizeIdx];
@@ -1497,7 +1497,7 @@ public sealed partial class EntityUpdater
             e.SetB(89, 0);
             return 20062;
         case 25572:
-            LastDi = Heap.AllocBlock(58);
+            LastDi = Heap.AllocBlock(Entity.Size);
             Heap.InitDefaults(LastDi, 29683, G2EA, G2EC);
             Heap.Wr16(LastDi + 16, (ushort)(Heap.Rd16(LastDi + 16) + 14));
             Heap.Wr16(LastDi + 6, 38156);
@@ -1572,7 +1572,7 @@ public sealed partial class EntityUpdater
                     restart = true;
                     continue;
                 }
-                switch ((ushort)(a ^ 0xFFFF))
+                switch (a ^ 0xFFFF)
                 {
                 case 0:
                     e.Anim24 = 0;
@@ -1747,7 +1747,7 @@ public sealed partial class EntityUpdater
             // A trail block is spawned on every 4th frame ([0x41E7] low two bits clear).
             if ((RdCs(0x41E7) & 3) == 0)
             {
-                ushort trail = Heap.AllocBlock(58);
+                ushort trail = Heap.AllocBlock(Entity.Size);
                 Heap.InitDefaults(trail, 0, G2EA, G2EC);
                 Heap.Wr16(trail + 6, 38156);
                 Heap.SetField34(trail, 30656);
@@ -1905,7 +1905,7 @@ public sealed partial class EntityUpdater
         ushort r = Random_F56D_CF(sum > 65535);
         r = (ushort)(r + RdCs(0x4201) + this.Rd16(0x9747 + v));
         if (r < 30) { WrCs16(0x4201, r); return r; }
-        ushort e = Heap.AllocBlock(58);
+        ushort e = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(e, r, G2EA, G2EC);
         Heap.Wr16(e + 6, 38156);
         Heap.Wr16(e + 8, 0x93AB);
