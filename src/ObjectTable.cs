@@ -22,12 +22,10 @@ public static class ObjectTable
     {
         var o = new List<byte>(src.Length * 2);
         int si = 0;
-        byte[] src2 = src;
         void Emit(ushort v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
         // Words are read little-endian. Reading past the end of src throws, so the input must end
         // with an FFFF stamp.
-        ushort Rd() { ushort v = (ushort)(src2[Si0()] | src2[Si0() + 1] << 8); si += 2; return v; }
-        int Si0() => si;
+        ushort Rd() { ushort v = (ushort)(src[si] | src[si + 1] << 8); si += 2; return v; }
 
         for (; ; )
         {
