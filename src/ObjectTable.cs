@@ -77,7 +77,7 @@ public static class ObjectTable
             int sello = PeekSello(si);
             si += 2;
             if (sello == 0xFFFF) break;
-            if (sello < sello1) { Fitrab(); continue; }
+            if (sello < sello1) { SkipRow(); continue; }
             // Rows must be in ascending stamp order, because the first row at or past sello2 ends
             // the whole sweep.
             if (sello >= sello2) break;
@@ -101,7 +101,7 @@ public static class ObjectTable
                 if (dl < y1) continue;
                 // Entries in a row must be ordered by y, because the first one past y2 drops the
                 // rest of the row.
-                if (dl > y2) { Fitrab(); break; }
+                if (dl > y2) { SkipRow(); break; }
                 int palabraOff = si - 4;
                 // parcheo: byte alto de la palabra a 255 (no se repite en barridos posteriores)
                 t[palabraOff + 1] = 0xFF;
@@ -114,7 +114,7 @@ public static class ObjectTable
         // throwing.
         int PeekSello(int o) => o + 1 < t.Length ? t[o] | t[o + 1] << 8 : 0xFFFF;
         int PeekW(int o) => o + 1 < t.Length ? t[o] | t[o + 1] << 8 : 0xFFFF;
-        void Fitrab()
+        void SkipRow()
         {
             while (true)
             {
