@@ -87,11 +87,11 @@ public static class ObjectTable
                 int palabra = PeekW(si);
                 si += 2;
                 if (palabra == 0xFFFF) break;
-                int sy = PeekW(si);
+                int tipo = PeekW(si);
                 si += 2;
                 // This is tested before the mark check, so even an already marked entry with type
                 // >= 306 stops the sweep. The entries gathered so far are still returned.
-                if (sy >= 306)
+                if (tipo >= 306)
                 {
                     error = true;
                     return entradas;
@@ -105,7 +105,7 @@ public static class ObjectTable
                 int palabraOff = si - 4;
                 // parcheo: byte alto de la palabra a 255 (no se repite en barridos posteriores)
                 t[palabraOff + 1] = 0xFF;
-                entradas.Add((palabraOff, sy, spx, dl * 16));
+                entradas.Add((palabraOff, tipo, spx, dl * 16));
             }
         }
         return entradas;
