@@ -60,7 +60,7 @@ public static class ObjectTable
     /// Si el byte bajo supera ese rango se abandona el resto de la fila. Un tipo &gt;=306 detiene
     /// el barrido con error. La palabra generada se marca (byte alto a 0ffh) para no repetirla.
     /// </summary>
-    public static List<(int per, int tipo, int px, int py)> Sweep(byte[] t, ushort cam744, ushort cam746, out bool error, int wideRight = 0)
+    public static List<(int off, int tipo, int px, int py)> Sweep(byte[] t, ushort cam744, ushort cam746, out bool error, int wideRight = 0)
     {
         var entradas = new List<(int, int, int, int)>();
         error = false;
@@ -160,7 +160,7 @@ public static class ObjectTable
         var g = Sweep(exp, 0x0000, 352, out bool err);
         Console.WriteLine($"barrido: {g.Count} entradas a generar, error={err}");
         foreach (var e in g.Take(8))
-            Console.WriteLine($"  entrada@{e.per} tipo={e.tipo} px=({e.px},{e.py})");
+            Console.WriteLine($"  entrada@{e.off} tipo={e.tipo} px=({e.px},{e.py})");
 
         // Generación de las entradas barridas en las dificultades 1 y 2.
         foreach (int dif in new[] { 1, 2 })
@@ -172,7 +172,7 @@ public static class ObjectTable
             var upd = new EntityUpdater(File.ReadAllBytes(Path.Combine(zxRootDir, "Original", "zx.bum")), heap) { Difficulty41D7 = dif };
             var g2 = Sweep(exp2, 0x0000, 352, out _);
             foreach (var e in g2)
-                upd.SpawnObjectEntry(exp2, e.per, e.tipo, e.px, e.py);
+                upd.SpawnObjectEntry(exp2, e.off, e.tipo, e.px, e.py);
             Console.WriteLine($"dificultad {dif}: entradas={g2.Count} bloques_heap={heap.NUsed} sin_portar={string.Join(",", upd.UnportedTypes)}");
         }
     }
