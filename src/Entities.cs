@@ -89,7 +89,7 @@ public static class Entities
         var upd = new EntityUpdater(zx, heap);
         var A = new Entity(heap, heap.Spawn9608(0, 0x592C, 0x7878, 100, 100));   // inside, anim 0x7878
         var B = new Entity(heap, heap.Spawn9608(0, 0x592C, 0x7878, 600, 100));   // outside
-        B.SetW(0x0C, Entities.CsToFile); B.SetW(0x12, 50); B.SetW(0x14, 60);
+        B.SetW(0x0C, 0x200); B.SetW(0x12, 50); B.SetW(0x14, 60);
         var C = new Entity(heap, heap.Spawn9608(0, 0x592C, 0x7878, 600, 100));   // outside, no flag
         var D = new Entity(heap, heap.Spawn9608(0, 0x592C, 0x7878, 100, 100));   // without anim
         D.Anim24 = 0x0000;
