@@ -50,7 +50,7 @@ public static class Entities
             ushort x = Rd16(zx, p); p += 2;
             ushort flipFlag = Rd16(zx, p); p += 2;
 
-            ushort off = heap.AllocBlock(0x3A);
+            ushort off = heap.AllocBlock(Entity.Size);
             // This subtraction wraps as ushort. Y=0x0050 gives 0x0040, and Y=0x0008 gives 0xFFF8,
             // which reads as -8 when cast to short.
             ushort w22 = (ushort)(y - 0x10);                           // extra: Y bumped up 16 px

@@ -125,7 +125,7 @@ namespace CoolSpotPort
         /// <summary>Pickup 9608: handler 38156, anim = bx, field34 = dx.</summary>
         public ushort Spawn9608(ushort ax, ushort bx, ushort dx, ushort g2EA, ushort g2EC)
         {
-            ushort di = AllocBlock(0x3A);
+            ushort di = AllocBlock(Entity.Size);
             InitDefaults(di, ax, g2EA, g2EC);
             // The handler is written after InitDefaults, which sets its own value at offset 6.
             Wr16(di + 6, 38156); SetAnimClear(di, bx); SetField34(di, dx);

@@ -120,7 +120,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnB187(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 38156);
         Heap.Wr16(d + 10, 37211);
         Heap.Wr16(d + 8, 38432);
@@ -131,7 +131,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnB0DF(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48678);
         Heap.SetAnimClear(d, 25040);
         return d;
@@ -139,7 +139,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnB117(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 45389);
         Heap.Wr16(d + 10, 37211);
         Heap.Wr16(d + 8, 38473);
@@ -151,7 +151,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnB1B6(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 45534);
         Heap.Wr16(d + 8, 45562);
         Heap.Wr16(d + 12, 16384);
@@ -203,7 +203,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnB95D(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 47507);
         Heap.Wr16(d + 10, 37211);
         Heap.Wr16(d + 8, 38432);
@@ -215,7 +215,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnB9EA(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48678);
         Heap.Wr16(d + 10, 47648);
         Heap.Wr16(d + 8, 38432);
@@ -227,7 +227,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBA4D(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48678);
         Heap.Wr16(d + 10, 47740);
         Heap.Wr16(d + 8, 38432);
@@ -238,7 +238,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnAF65(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48706);
         Heap.Wr16(d + 10, 44955);
         Heap.Wr16(d + 8, 38432);
@@ -250,7 +250,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnAFCE(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 45059);
         Heap.Wr16(d + 10, 37211);
         Heap.Wr16(d + 8, 38432);
@@ -262,7 +262,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnAD03(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48706);
         Heap.Wr16(d + 10, 37211);
         Heap.Wr16(d + 8, 38432);
@@ -299,7 +299,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBC81(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48678);
         Heap.Wr16(d + 10, 48307);
         Heap.Wr16(d + 8, 48304);
@@ -310,7 +310,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBonusPickup_BD06(ushort ax, ushort si, ushort bx)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48678);
         Heap.Wr16(d + 8, 48427);
         Heap.Wr16(d + 12, 16384);
@@ -320,7 +320,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBonus180_BD5E(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48517);
         Heap.Wr16(d + 12, 512);
         Heap.SetAnimClear(d, 26742);
@@ -356,7 +356,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBDFE(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 48678);
         Heap.Wr16(d + 8, 37679);
         Heap.Wr16(d + 12, 16384);
@@ -366,7 +366,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBB63(ushort ax, ushort si, ushort dy, ushort anim)
     {
-        ushort d = Heap.AllocBlock(58);
+        ushort d = Heap.AllocBlock(Entity.Size);
         // Raised by dy; G2EC stays raised for the caller.
         G2EC -= dy;
         Heap.InitDefaults(d, ax, G2EA, G2EC);
@@ -383,7 +383,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnBAF5(ushort ax, ushort si)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 38156);
         Heap.SetAnimClear(d, 26366);
         return d;
@@ -418,7 +418,7 @@ public sealed partial class EntityUpdater
 
     ushort SpawnA9AC(ushort ax, ushort si, ushort bx)
     {
-        ushort d = NewEnt(58, ax, si);
+        ushort d = NewEnt(Entity.Size, ax, si);
         Heap.Wr16(d + 6, 38156);
         Heap.Wr16(d + 8, bx);
         Heap.Wr16(d + 12, 0x4000);
@@ -588,7 +588,7 @@ public sealed partial class EntityUpdater
             G22C = 30;
             int r = Random_F56D_CF(t == 0) + 20;
             e.SetB(50, (byte)r);
-            ushort s = Heap.AllocBlock(58);
+            ushort s = Heap.AllocBlock(Entity.Size);
             Heap.InitDefaults(s, (ushort)r, G2EA, G2EC);
             Heap.Wr16(s + 6, 46756);
             Heap.Wr16(s + 10, 37211);

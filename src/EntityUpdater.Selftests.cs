@@ -18,7 +18,7 @@ public sealed partial class EntityUpdater
         Heap.Wr16(target + 26, 20);
         Heap.Wr16(target + 28, 20);
         Heap.WrB(target + 48, 0);
-        ushort shot = Heap.AllocBlock(58);
+        ushort shot = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(shot, 0, 100, 100);
         Heap.Wr16(shot + 26, 8);
         Heap.Wr16(shot + 28, 8);
@@ -110,7 +110,7 @@ public sealed partial class EntityUpdater
                 ushort kind = Heap.Rd16(off + 2);
                 ushort handler = Heap.Rd16(off + 6);
                 if (kind == 42259) okA513 = size == 68 && handler == 42336 && Heap.Rd16(off + 10) == 42509 && Heap.Rd16(off + 12) == 0x2000 && Heap.Rd16(off + 58) == 0xFFF6 && Heap.Rd16(off + 36) == 23170;
-                if (kind == 41746) okA337 = size == 58 && handler == 41817 && Heap.Rd16(off + 8) == 37710 && Heap.Rd16(off + 36) == 23018;
+                if (kind == 41746) okA337 = size == Entity.Size && handler == 41817 && Heap.Rd16(off + 8) == 37710 && Heap.Rd16(off + 36) == 23018;
                 if (kind == 41917) okA3BD = size == 68 && handler == 41994 && Heap.Rd16(off + 60) == 70 && Heap.Rd16(off + 36) == 23148;
             }
             off += size;
@@ -162,7 +162,7 @@ public sealed partial class EntityUpdater
 
         Difficulty41D7 = 2;
         Cam744 = 0; Cam746 = 0;
-        ushort gate = Heap.AllocBlock(58);
+        ushort gate = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(gate, 0, 100, 100);
         Heap.Wr16(gate + 10, 43018);
         Heap.Wr16(gate + 12, 0x2000);
@@ -403,7 +403,7 @@ public sealed partial class EntityUpdater
     {
         ushort Make(ushort w20, ushort flags)
         {
-            ushort d = Heap.AllocBlock(58);
+            ushort d = Heap.AllocBlock(Entity.Size);
             Heap.InitDefaults(d, 0, 100, 100);
             Heap.Wr16(d + 10, 37311);
             Heap.Wr16(d + 12, flags);
