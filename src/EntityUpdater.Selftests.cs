@@ -265,7 +265,7 @@ public sealed partial class EntityUpdater
             SpawnObjectEntry(t, entry, type, px, row * 16);
             ushort found = 0;
             bool located = false;
-            for (int off = 0; off < 4096 && !located; )
+            for (int off = 0; off < EntityHeap.Size && !located; )
             {
                 ushort hdr = Heap.Rd16(off);
                 int size = hdr & 0x7FF;
@@ -330,7 +330,7 @@ public sealed partial class EntityUpdater
         SpawnObjectEntry(t, entry, 86, px, y * 16);
         ushort ent = 0;
         bool located = false;
-        for (int off = 0; off < 4096 && !located; )
+        for (int off = 0; off < EntityHeap.Size && !located; )
         {
             ushort hdr = Heap.Rd16(off);
             int size = hdr & 0x7FF;
@@ -357,7 +357,7 @@ public sealed partial class EntityUpdater
             if ((Heap.Rd16(ent) & 0x8000) == 0) break;
         }
         bool alive = false;
-        for (int off = 0; off < 4096; )
+        for (int off = 0; off < EntityHeap.Size; )
         {
             ushort hdr = Heap.Rd16(off);
             int size = hdr & 0x7FF;
