@@ -494,9 +494,8 @@ public sealed partial class EntityUpdater
         EntityPathMove_7512(e);
         if ((RdCs(0x41E7) & 1) == 0)
         {
-            if (PlayerOff is { } pb)
+            if (PlayerOff is { } p)
             {
-                ushort p = pb;
                 ushort limitY = (ushort)(Heap.Rd16(p + 16) - 24);
                 G2EC++;
                 if (G2EC >= limitY) G2EC -= 3;
