@@ -8,8 +8,8 @@ namespace CoolSpotPort;
 
 /// <summary>
 /// Stage entities. The spawn list of the stage is read entry by entry. Each entry holds a kind,
-/// a stage parameter, Y, X and a flip flag, and ends at 0xFFFF. Each entry gets a 0x3A-byte block.
-/// Its Y is bumped up 16 px, and the stage parameter goes to word +0x34. Each entity uses the
+/// a stage parameter, X, Y and a flip flag, and ends at 0xFFFF. Each entry gets a 0x3A-byte block.
+/// Its X is moved 16 px left, and the stage parameter goes to word +0x34. Each entity uses the
 /// shared stage handler (0x99E7).
 /// </summary>
 public static class Entities
@@ -46,15 +46,14 @@ public static class Entities
             ushort kind = Rd16(zx, p); p += 2;
             if (kind == 0xFFFF) break;                                 // terminator
             ushort ka = Rd16(zx, p); p += 2;
-            ushort y = Rd16(zx, p); p += 2;
             ushort x = Rd16(zx, p); p += 2;
+            ushort y = Rd16(zx, p); p += 2;
             ushort flipFlag = Rd16(zx, p); p += 2;
 
             ushort off = heap.AllocBlock(Entity.Size);
-            // This subtraction wraps as ushort. Y=0x0050 gives 0x0040, and Y=0x0008 gives 0xFFF8,
+            // This subtraction wraps as ushort. X=0x0050 gives 0x0040, and X=0x0008 gives 0xFFF8,
             // which reads as -8 when cast to short.
-            ushort w22 = (ushort)(y - 0x10);                           // extra: Y bumped up 16 px
-            heap.InitDefaults(off, x, w22, x);
+            heap.InitDefaults(off, y, (ushort)(x - 0x10), y);          // extra: X moved 16 px left
             var e = new Entity(heap, off);
             // Only the low byte of the flip word is kept.
             e.Flip = (byte)flipFlag;
