@@ -45,7 +45,7 @@ public static class Entities
             // list with no terminator reads until Rd16 runs past the file and throws.
             ushort kind = Rd16(zx, p); p += 2;
             if (kind == 0xFFFF) break;                                 // terminator
-            ushort ka = Rd16(zx, p); p += 2;
+            ushort stageParam = Rd16(zx, p); p += 2;
             ushort x = Rd16(zx, p); p += 2;
             ushort y = Rd16(zx, p); p += 2;
             ushort flipFlag = Rd16(zx, p); p += 2;
@@ -59,7 +59,7 @@ public static class Entities
             e.Flip = (byte)flipFlag;
             e.Handler = SpawnHandler;
             heap.SetAnimClear(off, kind);
-            heap.SetField34(off, ka);                                  // extra: word +0x34 = stage param
+            heap.SetField34(off, stageParam);                          // extra: word +0x34 = stage param
             list.Add(e);
         }
         return list;
