@@ -22,12 +22,10 @@ public static class ObjectTable
     {
         var o = new List<byte>(src.Length * 2);
         int si = 0;
-        byte[] src2 = src;
         void Emit(ushort v) { o.Add((byte)v); o.Add((byte)(v >> 8)); }
         // Words are read little-endian. Reading past the end of src throws, so the input must end
         // with an FFFF stamp.
-        ushort Rd() { ushort v = (ushort)(src2[Si0()] | src2[Si0() + 1] << 8); si += 2; return v; }
-        int Si0() => si;
+        ushort Rd() { ushort v = (ushort)(src[si] | src[si + 1] << 8); si += 2; return v; }
 
         for (; ; )
         {
@@ -62,7 +60,7 @@ public static class ObjectTable
     /// Si el byte bajo supera ese rango se abandona el resto de la fila. Un tipo &gt;=306 detiene
     /// el barrido con error. La palabra generada se marca (byte alto a 0ffh) para no repetirla.
     /// </summary>
-    public static List<(int per, int tipo, int px, int py)> Sweep(byte[] t, ushort cam744, ushort cam746, out bool error, int wideRight = 0)
+    public static List<(int off, int tipo, int px, int py)> Sweep(byte[] t, ushort cam744, ushort cam746, out bool error, int wideRight = 0)
     {
         var entradas = new List<(int, int, int, int)>();
         error = false;
@@ -79,7 +77,7 @@ public static class ObjectTable
             int sello = PeekSello(si);
             si += 2;
             if (sello == 0xFFFF) break;
-            if (sello < sello1) { Fitrab(); continue; }
+            if (sello < sello1) { SkipRow(); continue; }
             // Rows must be in ascending stamp order, because the first row at or past sello2 ends
             // the whole sweep.
             if (sello >= sello2) break;
@@ -89,11 +87,11 @@ public static class ObjectTable
                 int palabra = PeekW(si);
                 si += 2;
                 if (palabra == 0xFFFF) break;
-                int sy = PeekW(si);
+                int tipo = PeekW(si);
                 si += 2;
                 // This is tested before the mark check, so even an already marked entry with type
                 // >= 306 stops the sweep. The entries gathered so far are still returned.
-                if (sy >= 306)
+                if (tipo >= 306)
                 {
                     error = true;
                     return entradas;
@@ -103,11 +101,11 @@ public static class ObjectTable
                 if (dl < y1) continue;
                 // Entries in a row must be ordered by y, because the first one past y2 drops the
                 // rest of the row.
-                if (dl > y2) { Fitrab(); break; }
+                if (dl > y2) { SkipRow(); break; }
                 int palabraOff = si - 4;
                 // parcheo: byte alto de la palabra a 255 (no se repite en barridos posteriores)
                 t[palabraOff + 1] = 0xFF;
-                entradas.Add((palabraOff, sy, spx, dl * 16));
+                entradas.Add((palabraOff, tipo, spx, dl * 16));
             }
         }
         return entradas;
@@ -116,7 +114,7 @@ public static class ObjectTable
         // throwing.
         int PeekSello(int o) => o + 1 < t.Length ? t[o] | t[o + 1] << 8 : 0xFFFF;
         int PeekW(int o) => o + 1 < t.Length ? t[o] | t[o + 1] << 8 : 0xFFFF;
-        void Fitrab()
+        void SkipRow()
         {
             while (true)
             {
@@ -162,7 +160,7 @@ public static class ObjectTable
         var g = Sweep(exp, 0x0000, 352, out bool err);
         Console.WriteLine($"barrido: {g.Count} entradas a generar, error={err}");
         foreach (var e in g.Take(8))
-            Console.WriteLine($"  entrada@{e.per} tipo={e.tipo} px=({e.px},{e.py})");
+            Console.WriteLine($"  entrada@{e.off} tipo={e.tipo} px=({e.px},{e.py})");
 
         // Generación de las entradas barridas en las dificultades 1 y 2.
         foreach (int dif in new[] { 1, 2 })
@@ -174,7 +172,7 @@ public static class ObjectTable
             var upd = new EntityUpdater(File.ReadAllBytes(Path.Combine(zxRootDir, "Original", "zx.bum")), heap) { Difficulty41D7 = dif };
             var g2 = Sweep(exp2, 0x0000, 352, out _);
             foreach (var e in g2)
-                upd.SpawnObjectEntry(exp2, e.per, e.tipo, e.px, e.py);
+                upd.SpawnObjectEntry(exp2, e.off, e.tipo, e.px, e.py);
             Console.WriteLine($"dificultad {dif}: entradas={g2.Count} bloques_heap={heap.NUsed} sin_portar={string.Join(",", upd.UnportedTypes)}");
         }
     }
