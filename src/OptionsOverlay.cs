@@ -394,7 +394,7 @@ public sealed class OptionsOverlay
                 if (Row != 0) break;
                 int v = gc.LivesAtStart + d;
                 // Same rule as volume, over 1..6: Enter from 6 gives 1, and Right at 6 stays at 6.
-                v = (wrap && v > 6) ? 1 : Math.Clamp(v, 1, 6);
+                v = (wrap && v > GameConfig.MaxLives) ? 1 : Math.Clamp(v, 1, GameConfig.MaxLives);
                 if (v != gc.LivesAtStart)
                 {
                     gc.LivesAtStart = v;
