@@ -979,15 +979,15 @@ public sealed class OptionsOverlay
             // center.
             int ry = py_ + 51 + r * 15, iy = ry + 6;
             bool sel = r == Row;
-            // cap marks the game action rows. cborder marks exit game, which gets danger styling
+            // action marks the game action rows. danger marks exit game, which gets danger styling
             // when not selected.
-            bool cap = TabIndex == TabGame && r >= 1;
+            bool action = TabIndex == TabGame && r >= 1;
             bool keys = TabIndex == TabController && r >= 1;
             bool act = TabIndex == TabGraphics && r == 4;
-            bool cflt = TabIndex == TabGraphics && (r == 1 || r == 3);
-            bool cborder = TabIndex == TabGame && r == 2;
+            bool toggle = TabIndex == TabGraphics && (r == 1 || r == 3);
+            bool danger = TabIndex == TabGame && r == 2;
             bool vol = TabIndex == TabSound;
-            Card(tx, ry, tw, 13, sel, cborder, Capturing && sel, pulse);
+            Card(tx, ry, tw, 13, sel, danger, Capturing && sel, pulse);
             Badge(tx + 3, iy, RowIcon(r), sel);
             string lbl = RowLabel(r);
             string val = Show(RowValue(r));
@@ -996,10 +996,10 @@ public sealed class OptionsOverlay
             float maxW = X1 - (lx + W(lbl)) - 10;
             // The switch id is TabIndex*100 + r, at most 304, so it never collides with the filter
             // ids from 1000, and each switch keeps its own animation.
-            if (cflt) Switch(f, TabIndex * 100 + r, X1, iy, val == "on", sel);
-            else if (cap)
+            if (toggle) Switch(f, TabIndex * 100 + r, X1, iy, val == "on", sel);
+            else if (action)
             {
-                Dot(X1 - 5, iy, 5, cborder ? (sel ? AccentHi : Accent) : (sel ? new Color(60, 130, 190, 255) : new Color(36, 84, 130, 255)));
+                Dot(X1 - 5, iy, 5, danger ? (sel ? AccentHi : Accent) : (sel ? new Color(60, 130, 190, 255) : new Color(36, 84, 130, 255)));
                 Chev(X1 - 7, iy, true, TextOn);
             }
             else if (act)
