@@ -936,14 +936,14 @@ public sealed class OptionsOverlay
 
         // The panel is a fixed 296x192 render pixels, centered in c and lowered by the entry
         // slide.
-        int px_ = c.x + (c.w - 296) / 2, py_ = c.y + (c.h - 192) / 2 + _dy;
+        int px = c.x + (c.w - 296) / 2, py = c.y + (c.h - 192) / 2 + _dy;
         Raylib.DrawRectangleGradientV(c.x, c.y, c.w, c.h, A(ScrimTop), A(ScrimBot));
-        Frame(f, px_, py_, 296, 192, InFilters ? "filters" : "options");
+        Frame(f, px, py, 296, 192, InFilters ? "filters" : "options");
 
-        if (InFilters) { DrawFilters(f, px_, py_, 296, 192, now, pulse); return; }
+        if (InFilters) { DrawFilters(f, px, py, 296, 192, now, pulse); return; }
 
         // 4 pestanas de ancho fijo centradas sobre el panel.
-        int tx = px_ + 8, tw = 280, X1 = tx + tw - 5;
+        int tx = px + 8, tw = 280, X1 = tx + tw - 5;
         // tileW = (280 - 9) / 4 = 67. Four tiles plus three 3-px gaps take 277 px, so pad adds
         // (280 - 277) / 2 = 1 px on the left.
         int tileW = (tw - 9) / 4;
@@ -951,7 +951,7 @@ public sealed class OptionsOverlay
         var tileIcons = new[] { BmSpot, BmMonitor, BmSpeaker, BmPad };
         for (int ti = 0; ti < TabNames.Length; ti++)
         {
-            int cx = pad + ti * (tileW + 3), cy = py_ + 33;
+            int cx = pad + ti * (tileW + 3), cy = py + 33;
             bool sel = ti == TabIndex, onRow = sel && Row < 0;
             if (onRow)
             {
@@ -977,7 +977,7 @@ public sealed class OptionsOverlay
         {
             // Rows sit 15 px apart starting 51 px below the panel top. iy is the row's vertical
             // center.
-            int ry = py_ + 51 + r * 15, iy = ry + 6;
+            int ry = py + 51 + r * 15, iy = ry + 6;
             bool sel = r == Row;
             // action marks the game action rows. danger marks exit game, which gets danger styling
             // when not selected.
@@ -1045,7 +1045,7 @@ public sealed class OptionsOverlay
         }
 
         // The hint line sits just below the last row, so it moves with RowCount.
-        int foot = py_ + 51 + rows * 15 + 1;
+        int foot = py + 51 + rows * 15 + 1;
         string? hint = TabIndex == TabGame ? "applies to a new game"
             : (TabIndex == TabController && cc.UseJoystick ? "d-pad / stick: left, right"
             : (TabIndex == TabController && Pads().Count == 0 ? "no joystick detected" : null));
@@ -1054,7 +1054,7 @@ public sealed class OptionsOverlay
             Dot(tx + 7, foot + 4, 2, Cyan);
             Txt(f, tx + 14, foot, hint, TextDim);
         }
-        Footer(f, px_, py_, 296, 192, false);
+        Footer(f, px, py, 296, 192, false);
     }
 
     void DrawFilters(MenuFont f, int px, int py, int pw, int ph, double now, float pulse)
