@@ -1130,7 +1130,7 @@ public sealed class OptionsOverlay
         ov.Step(RightIn());
         Ok("-> WIDESCREEN", gc.Fullscreen == FullscreenMode.Widescreen && fs == FullscreenMode.Widescreen && File.ReadAllText(cfgPath).Contains("Fullscreen=WIDESCREEN"));
         ov.Step(ActivateIn());                        // Enter cicla de vuelta a NO
-        Ok("Enter cicla -> NO", (int)gc.Fullscreen == 0 && File.ReadAllText(cfgPath).Contains("Fullscreen=NO"));
+        Ok("Enter cicla -> NO", gc.Fullscreen == FullscreenMode.No && File.ReadAllText(cfgPath).Contains("Fullscreen=NO"));
         ov.Step(DownIn()); ov.Step(ActivateIn());         // fila 1 show fps
         Ok("Show FPS alterna a T", gc.ShowFps && File.ReadAllText(cfgPath).Contains("ShowFps=T"));
         // max fps + remove borders + submenu filters
@@ -1159,7 +1159,7 @@ public sealed class OptionsOverlay
         ov.Step(DownIn()); ov.Step(RightIn());         // fila 1 sharp bilinear sustituye a bilinear
         Ok("Sharp Bilinear on desactiva Bilinear (un filtro por grupo)",
             gc.FilterScaling == FilterScaling.SharpBilinear && !ov.FilterOn(0) && File.ReadAllText(cfgPath).Contains("FilterScaling=SharpBilinear"));
-        ov.Step(RightIn()); Ok("Sharp Bilinear off -> Off", (int)gc.FilterScaling == 0 && File.ReadAllText(cfgPath).Contains("FilterScaling=Off"));
+        ov.Step(RightIn()); Ok("Sharp Bilinear off -> Off", gc.FilterScaling == FilterScaling.Off && File.ReadAllText(cfgPath).Contains("FilterScaling=Off"));
         ov.Step(DownIn()); ov.Step(RightIn());         // fsr
         Ok("FSR seleccionable (on)", gc.FilterScaling == FilterScaling.FSR && ov.FilterValue(2) == "on");
         ov.Step(DownIn()); ov.Step(RightIn()); ov.Step(DownIn()); ov.Step(RightIn()); // xbr luego scale3x
@@ -1172,8 +1172,8 @@ public sealed class OptionsOverlay
         ov.Step(new() { Close = true });      // esc vuelve a Graphics del overlay, no lo cierra
         Ok("Esc vuelve a Graphics sin cerrar el overlay", !ov.InFilters && !ov.Closed && ov.Row == 4);
         // Resets the filters before the reload check so the cfg ends with every group off.
-        gc.FilterScaling = 0; gc.FilterPixelArt = 0; gc.FilterEffects = 0; gc.SaveOverlayKeys();
-        Ok("Config.cfg releido conserva filtros", (int)GameConfig.LoadOrCreate(cfgPath).FilterScaling == 0 && File.ReadAllText(cfgPath).Contains("FilterEffects=Off"));
+        gc.FilterScaling = FilterScaling.Off; gc.FilterPixelArt = FilterPixelArt.Off; gc.FilterEffects = FilterEffects.Off; gc.SaveOverlayKeys();
+        Ok("Config.cfg releido conserva filtros", GameConfig.LoadOrCreate(cfgPath).FilterScaling == FilterScaling.Off && File.ReadAllText(cfgPath).Contains("FilterEffects=Off"));
         for (int k = 0; k < 5; k++) ov.Step(UpIn());      // de la fila 4 a las pestanas
         Ok("arriba x5: foco en pestanas", ov.Row == -1);
         ov.Step(RightIn()); ov.Step(DownIn()); // tab Sound
