@@ -185,7 +185,7 @@ namespace CoolSpotPort
         /// branch.
         /// </summary>
         public static string FullscreenText(FullscreenMode m) => m switch { FullscreenMode.Original => "ORIGINAL", FullscreenMode.Widescreen => "WIDESCREEN", _ => "NO" };
-        /// <summary>Guarda las calidades/gráficos del overlay + los que vienen del juego, EN EL MISMO config.ini.</summary>
+        /// <summary>Guarda las calidades/gráficos del overlay + los que vienen del juego, EN EL MISMO Config.cfg.</summary>
         public void SaveOverlayKeys()
         {
             // Each Set reads and rewrites the file, so this writes it nine times. StartLevel,
@@ -202,7 +202,7 @@ namespace CoolSpotPort
             Set("FilterEffects", FilterEffects.ToString());
         }
 
-        /// <summary>Test: crea/carga/guarda el config.ini con el que se trabaja en el juego. Devuelve 0 si todo OK.</summary>
+        /// <summary>Test: crea/carga/guarda el Config.cfg con el que se trabaja en el juego. Devuelve 0 si todo OK.</summary>
         public static int SelfTest(string path)
         {
             // The file at path is deleted and, at the end, left holding only MaxFps and
