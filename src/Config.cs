@@ -445,7 +445,7 @@ namespace CoolSpotPort
         public bool KeyDown(int i) => Raylib.IsKeyDown(Keys[i]);
 
         /// <summary>Bits active-low de fire/jump y el eje X/Y del mando elegido, leidos cada frame.</summary>
-        public (byte p0, bool active, ushort jx, ushort jy, ushort ext, ushort mem) PollHook()
+        public (byte p0, bool active, ushort jx, ushort jy, ushort centerX, ushort centerY) PollHook()
         {
             // Active-low: 0xFF means nothing pressed. Fire clears 0x10 and jump clears 0x20, so
             // both held gives 0xCF.
