@@ -460,21 +460,21 @@ namespace CoolSpotPort
         }
 
         // Navegacion de las pestanas (SOUND/Config) con el mando: stick/D-pad arriba-abajo, fire/jump = derecha.
-        private bool pu, pd;
+        private bool prevUp, prevDown;
         /// <summary>(arriba, abajo, derecha) pulsados de este frame en el mando seleccionado.</summary>
         public (bool u, bool d, bool right) NavPoll()
         {
-            // Returns early without updating pu and pd.
+            // Returns early without updating prevUp and prevDown.
             if (!JoystickActive) return (false, false, false);
             int g = JoystickIndex;
             float ay = Raylib.GetGamepadAxisMovement(g, GamepadAxis.LeftY);
             bool up = ay < -0.5f || Raylib.IsGamepadButtonDown(g, GamepadButton.LeftFaceUp);
             bool dn = ay > 0.5f || Raylib.IsGamepadButtonDown(g, GamepadButton.LeftFaceDown);
-            bool dq = Raylib.IsGamepadButtonPressed(g, PadFire) || Raylib.IsGamepadButtonPressed(g, PadJump);
+            bool fireOrJump = Raylib.IsGamepadButtonPressed(g, PadFire) || Raylib.IsGamepadButtonPressed(g, PadJump);
             // Up and down report true only on the frame they start, using last frame's state. This
             // must be called once per frame, or presses are missed or repeated.
-            var r = (up && !pu, dn && !pd, dq);
-            pu = up; pd = dn;
+            var r = (up && !prevUp, dn && !prevDown, fireOrJump);
+            prevUp = up; prevDown = dn;
             return r;
         }
 
