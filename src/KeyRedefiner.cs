@@ -61,7 +61,7 @@ public sealed class KeyRedefiner
         0x32, 0x33, 0x30, 0x2E, 0x00, 0x00, 0x5C,
     };
     private static readonly string[] ModNames = { "shift", "ctrl", "alt", "caps", "numlock" };
-    public CoolSpotPort.ControllerConfig? Cfg;   // where a redefined key is stored
+    public ControllerConfig? Cfg;   // where a redefined key is stored
     public KeyRedefiner(ControlMap map) { this.map = map; }
 
     /// <summary>
