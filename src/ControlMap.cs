@@ -24,7 +24,7 @@ public sealed class ControlMap
     {
         // A press byte (bit 7 clear) stores 0x80 and a release stores 0; the mask keeps the index
         // inside the 128-entry table.
-        KeyState[al & 0x7F] = (byte)(((al & 0x80) ^ 0x80));
+        KeyState[al & 0x7F] = (byte)((al & 0x80) ^ 0x80);
     }
 
     private void ClearDirButtons()
