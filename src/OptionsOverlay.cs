@@ -322,8 +322,7 @@ public sealed class OptionsOverlay
             {
                 // The three fullscreen modes cycle in both directions. Adding 3 keeps the operand
                 // non-negative before the modulo.
-                int idx = ((int)gc.Fullscreen + d + 3) % 3;
-                gc.Fullscreen = (FullscreenMode)idx;
+                gc.Fullscreen = (FullscreenMode)(((int)gc.Fullscreen + d + 3) % 3);
                 gc.SaveOverlayKeys();
                 OnFullscreen?.Invoke(gc.Fullscreen);
                 break;
