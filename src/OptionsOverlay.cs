@@ -62,7 +62,7 @@ public sealed class OptionsOverlay
     /// TTF text is queued in render coordinates with its center y, and the queue is drawn and
     /// cleared by DrawText.
     /// </summary>
-    readonly List<(float x, float y, string t, Color c, float size)> q = new();
+    readonly List<(float x, float y, string t, Color c, float size)> _textQueue = new();
     float _fade = 1;
     const double EnterSecs = 0.15;
     double _t0 = -1, _lastNow;
@@ -622,7 +622,7 @@ public sealed class OptionsOverlay
     {
         // The queued y is the line's vertical center (top + HalfH). DrawText later centers the
         // capital height on it.
-        if (Ttf(size, out _)) q.Add((x, y + HalfH(size), Pretty(t), A(c), size));
+        if (Ttf(size, out _)) _textQueue.Add((x, y + HalfH(size), Pretty(t), A(c), size));
         else f.PrintPx((int)x, (int)y, t, 0, A(c), size >= TitleSize ? 2 : 1);
     }
 
@@ -631,7 +631,7 @@ public sealed class OptionsOverlay
     {
         // Must run after Draw in the same frame: Draw clears the queue at its start, and this
         // method clears it at the end.
-        foreach (var (x, y, t, c2, size) in q)
+        foreach (var (x, y, t, c2, size) in _textQueue)
         {
             int px = (int)Math.Round(size * _scale);
             if (!TryFont(px, out Font fo)) continue;
@@ -642,7 +642,7 @@ public sealed class OptionsOverlay
             // per-axis scale.
             Raylib.DrawTextEx(fo, t, new Vector2(dst.X + (x - c.x) * _sx, by), px, Spc * _scale, c2);
         }
-        q.Clear();
+        _textQueue.Clear();
     }
 
     /// <summary>
@@ -916,7 +916,7 @@ public sealed class OptionsOverlay
         // never overflows either axis.
         _sy = scaleY > 0 ? scaleY : scale; // 0 = misma escala que x
         _scale = Math.Min(_sx, _sy);
-        q.Clear();
+        _textQueue.Clear();
         // The entry animation restarts on the first draw and whenever the filters submenu is
         // entered or left.
         if (_t0 < 0 || InFilters != _lastFilters) { _t0 = now; _lastNow = now; _lastFilters = InFilters; }
