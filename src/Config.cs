@@ -185,7 +185,7 @@ namespace CoolSpotPort
         /// branch.
         /// </summary>
         public static string FullscreenText(FullscreenMode m) => m switch { FullscreenMode.Original => "ORIGINAL", FullscreenMode.Widescreen => "WIDESCREEN", _ => "NO" };
-        /// <summary>Guarda las calidades/gráficos del overlay + los que vienen del juego, EN EL MISMO config.ini.</summary>
+        /// <summary>Guarda las calidades/gráficos del overlay + los que vienen del juego, EN EL MISMO Config.cfg.</summary>
         public void SaveOverlayKeys()
         {
             // Each Set reads and rewrites the file, so this writes it nine times. StartLevel,
@@ -202,7 +202,7 @@ namespace CoolSpotPort
             Set("FilterEffects", FilterEffects.ToString());
         }
 
-        /// <summary>Test: crea/carga/guarda el config.ini con el que se trabaja en el juego. Devuelve 0 si todo OK.</summary>
+        /// <summary>Test: crea/carga/guarda el Config.cfg con el que se trabaja en el juego. Devuelve 0 si todo OK.</summary>
         public static int SelfTest(string path)
         {
             // The file at path is deleted and, at the end, left holding only MaxFps and
@@ -445,7 +445,7 @@ namespace CoolSpotPort
         public bool KeyDown(int i) => Raylib.IsKeyDown(Keys[i]);
 
         /// <summary>Bits active-low de fire/jump y el eje X/Y del mando elegido, leidos cada frame.</summary>
-        public (byte p0, bool active, ushort jx, ushort jy, ushort ext, ushort mem) PollHook()
+        public (byte p0, bool active, ushort jx, ushort jy, ushort centerX, ushort centerY) PollHook()
         {
             // Active-low: 0xFF means nothing pressed. Fire clears 0x10 and jump clears 0x20, so
             // both held gives 0xCF.
@@ -460,21 +460,21 @@ namespace CoolSpotPort
         }
 
         // Navegacion de las pestanas (SOUND/Config) con el mando: stick/D-pad arriba-abajo, fire/jump = derecha.
-        private bool pu, pd;
+        private bool prevUp, prevDown;
         /// <summary>(arriba, abajo, derecha) pulsados de este frame en el mando seleccionado.</summary>
         public (bool u, bool d, bool right) NavPoll()
         {
-            // Returns early without updating pu and pd.
+            // Returns early without updating prevUp and prevDown.
             if (!JoystickActive) return (false, false, false);
             int g = JoystickIndex;
             float ay = Raylib.GetGamepadAxisMovement(g, GamepadAxis.LeftY);
             bool up = ay < -0.5f || Raylib.IsGamepadButtonDown(g, GamepadButton.LeftFaceUp);
             bool dn = ay > 0.5f || Raylib.IsGamepadButtonDown(g, GamepadButton.LeftFaceDown);
-            bool dq = Raylib.IsGamepadButtonPressed(g, PadFire) || Raylib.IsGamepadButtonPressed(g, PadJump);
+            bool fireOrJump = Raylib.IsGamepadButtonPressed(g, PadFire) || Raylib.IsGamepadButtonPressed(g, PadJump);
             // Up and down report true only on the frame they start, using last frame's state. This
             // must be called once per frame, or presses are missed or repeated.
-            var r = (up && !pu, dn && !pd, dq);
-            pu = up; pd = dn;
+            var r = (up && !prevUp, dn && !prevDown, fireOrJump);
+            prevUp = up; prevDown = dn;
             return r;
         }
 

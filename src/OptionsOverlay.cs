@@ -62,7 +62,7 @@ public sealed class OptionsOverlay
     /// TTF text is queued in render coordinates with its center y, and the queue is drawn and
     /// cleared by DrawText.
     /// </summary>
-    readonly List<(float x, float y, string t, Color c, float size)> q = new();
+    readonly List<(float x, float y, string t, Color c, float size)> _textQueue = new();
     float _fade = 1;
     const double EnterSecs = 0.15;
     double _t0 = -1, _lastNow;
@@ -322,8 +322,7 @@ public sealed class OptionsOverlay
             {
                 // The three fullscreen modes cycle in both directions. Adding 3 keeps the operand
                 // non-negative before the modulo.
-                int idx = ((int)gc.Fullscreen + d + 3) % 3;
-                gc.Fullscreen = (FullscreenMode)idx;
+                gc.Fullscreen = (FullscreenMode)(((int)gc.Fullscreen + d + 3) % 3);
                 gc.SaveOverlayKeys();
                 OnFullscreen?.Invoke(gc.Fullscreen);
                 break;
@@ -394,7 +393,7 @@ public sealed class OptionsOverlay
                 if (Row != 0) break;
                 int v = gc.LivesAtStart + d;
                 // Same rule as volume, over 1..6: Enter from 6 gives 1, and Right at 6 stays at 6.
-                v = (wrap && v > 6) ? 1 : Math.Clamp(v, 1, 6);
+                v = (wrap && v > GameConfig.MaxLives) ? 1 : Math.Clamp(v, 1, GameConfig.MaxLives);
                 if (v != gc.LivesAtStart)
                 {
                     gc.LivesAtStart = v;
@@ -623,7 +622,7 @@ public sealed class OptionsOverlay
     {
         // The queued y is the line's vertical center (top + HalfH). DrawText later centers the
         // capital height on it.
-        if (Ttf(size, out _)) q.Add((x, y + HalfH(size), Pretty(t), A(c), size));
+        if (Ttf(size, out _)) _textQueue.Add((x, y + HalfH(size), Pretty(t), A(c), size));
         else f.PrintPx((int)x, (int)y, t, 0, A(c), size >= TitleSize ? 2 : 1);
     }
 
@@ -632,7 +631,7 @@ public sealed class OptionsOverlay
     {
         // Must run after Draw in the same frame: Draw clears the queue at its start, and this
         // method clears it at the end.
-        foreach (var (x, y, t, c2, size) in q)
+        foreach (var (x, y, t, c2, size) in _textQueue)
         {
             int px = (int)Math.Round(size * _scale);
             if (!TryFont(px, out Font fo)) continue;
@@ -643,7 +642,7 @@ public sealed class OptionsOverlay
             // per-axis scale.
             Raylib.DrawTextEx(fo, t, new Vector2(dst.X + (x - c.x) * _sx, by), px, Spc * _scale, c2);
         }
-        q.Clear();
+        _textQueue.Clear();
     }
 
     /// <summary>
@@ -849,8 +848,7 @@ public sealed class OptionsOverlay
         Rect(ix + 4, iy + 3, 1, 1, TextOn);
 
         // With TTF the title is drawn uppercase. The bitmap path keeps the lowercase string.
-        bool big = Ttf(TitleSize, out _)
-            ;
+        bool big = Ttf(TitleSize, out _);
         Txt(f, px + 36, py + 9, big ? "COOL SPOT" : "cool spot", TextOn, TitleSize);
         string tagShow = Ttf(TS, out _) ? tag.ToUpperInvariant() : tag;
         int bw = (int)Math.Ceiling(W(tagShow)) + 12;
@@ -918,7 +916,7 @@ public sealed class OptionsOverlay
         // never overflows either axis.
         _sy = scaleY > 0 ? scaleY : scale; // 0 = misma escala que x
         _scale = Math.Min(_sx, _sy);
-        q.Clear();
+        _textQueue.Clear();
         // The entry animation restarts on the first draw and whenever the filters submenu is
         // entered or left.
         if (_t0 < 0 || InFilters != _lastFilters) { _t0 = now; _lastNow = now; _lastFilters = InFilters; }
@@ -936,14 +934,14 @@ public sealed class OptionsOverlay
 
         // The panel is a fixed 296x192 render pixels, centered in c and lowered by the entry
         // slide.
-        int px_ = c.x + (c.w - 296) / 2, py_ = c.y + (c.h - 192) / 2 + _dy;
+        int px = c.x + (c.w - 296) / 2, py = c.y + (c.h - 192) / 2 + _dy;
         Raylib.DrawRectangleGradientV(c.x, c.y, c.w, c.h, A(ScrimTop), A(ScrimBot));
-        Frame(f, px_, py_, 296, 192, InFilters ? "filters" : "options");
+        Frame(f, px, py, 296, 192, InFilters ? "filters" : "options");
 
-        if (InFilters) { DrawFilters(f, px_, py_, 296, 192, now, pulse); return; }
+        if (InFilters) { DrawFilters(f, px, py, 296, 192, now, pulse); return; }
 
         // 4 pestanas de ancho fijo centradas sobre el panel.
-        int tx = px_ + 8, tw = 280, X1 = tx + tw - 5;
+        int tx = px + 8, tw = 280, X1 = tx + tw - 5;
         // tileW = (280 - 9) / 4 = 67. Four tiles plus three 3-px gaps take 277 px, so pad adds
         // (280 - 277) / 2 = 1 px on the left.
         int tileW = (tw - 9) / 4;
@@ -951,7 +949,7 @@ public sealed class OptionsOverlay
         var tileIcons = new[] { BmSpot, BmMonitor, BmSpeaker, BmPad };
         for (int ti = 0; ti < TabNames.Length; ti++)
         {
-            int cx = pad + ti * (tileW + 3), cy = py_ + 33;
+            int cx = pad + ti * (tileW + 3), cy = py + 33;
             bool sel = ti == TabIndex, onRow = sel && Row < 0;
             if (onRow)
             {
@@ -977,17 +975,17 @@ public sealed class OptionsOverlay
         {
             // Rows sit 15 px apart starting 51 px below the panel top. iy is the row's vertical
             // center.
-            int ry = py_ + 51 + r * 15, iy = ry + 6;
+            int ry = py + 51 + r * 15, iy = ry + 6;
             bool sel = r == Row;
-            // cap marks the game action rows. cborder marks exit game, which gets danger styling
+            // action marks the game action rows. danger marks exit game, which gets danger styling
             // when not selected.
-            bool cap = TabIndex == TabGame && r >= 1;
+            bool action = TabIndex == TabGame && r >= 1;
             bool keys = TabIndex == TabController && r >= 1;
             bool act = TabIndex == TabGraphics && r == 4;
-            bool cflt = TabIndex == TabGraphics && (r == 1 || r == 3);
-            bool cborder = TabIndex == TabGame && r == 2;
+            bool toggle = TabIndex == TabGraphics && (r == 1 || r == 3);
+            bool danger = TabIndex == TabGame && r == 2;
             bool vol = TabIndex == TabSound;
-            Card(tx, ry, tw, 13, sel, cborder, Capturing && sel, pulse);
+            Card(tx, ry, tw, 13, sel, danger, Capturing && sel, pulse);
             Badge(tx + 3, iy, RowIcon(r), sel);
             string lbl = RowLabel(r);
             string val = Show(RowValue(r));
@@ -996,10 +994,10 @@ public sealed class OptionsOverlay
             float maxW = X1 - (lx + W(lbl)) - 10;
             // The switch id is TabIndex*100 + r, at most 304, so it never collides with the filter
             // ids from 1000, and each switch keeps its own animation.
-            if (cflt) Switch(f, TabIndex * 100 + r, X1, iy, val == "on", sel);
-            else if (cap)
+            if (toggle) Switch(f, TabIndex * 100 + r, X1, iy, val == "on", sel);
+            else if (action)
             {
-                Dot(X1 - 5, iy, 5, cborder ? (sel ? AccentHi : Accent) : (sel ? new Color(60, 130, 190, 255) : new Color(36, 84, 130, 255)));
+                Dot(X1 - 5, iy, 5, danger ? (sel ? AccentHi : Accent) : (sel ? new Color(60, 130, 190, 255) : new Color(36, 84, 130, 255)));
                 Chev(X1 - 7, iy, true, TextOn);
             }
             else if (act)
@@ -1045,7 +1043,7 @@ public sealed class OptionsOverlay
         }
 
         // The hint line sits just below the last row, so it moves with RowCount.
-        int foot = py_ + 51 + rows * 15 + 1;
+        int foot = py + 51 + rows * 15 + 1;
         string? hint = TabIndex == TabGame ? "applies to a new game"
             : (TabIndex == TabController && cc.UseJoystick ? "d-pad / stick: left, right"
             : (TabIndex == TabController && Pads().Count == 0 ? "no joystick detected" : null));
@@ -1054,7 +1052,7 @@ public sealed class OptionsOverlay
             Dot(tx + 7, foot + 4, 2, Cyan);
             Txt(f, tx + 14, foot, hint, TextDim);
         }
-        Footer(f, px_, py_, 296, 192, false);
+        Footer(f, px, py, 296, 192, false);
     }
 
     void DrawFilters(MenuFont f, int px, int py, int pw, int ph, double now, float pulse)
@@ -1131,7 +1129,7 @@ public sealed class OptionsOverlay
         ov.Step(RightIn());
         Ok("-> WIDESCREEN", gc.Fullscreen == FullscreenMode.Widescreen && fs == FullscreenMode.Widescreen && File.ReadAllText(cfgPath).Contains("Fullscreen=WIDESCREEN"));
         ov.Step(ActivateIn());                        // Enter cicla de vuelta a NO
-        Ok("Enter cicla -> NO", (int)gc.Fullscreen == 0 && File.ReadAllText(cfgPath).Contains("Fullscreen=NO"));
+        Ok("Enter cicla -> NO", gc.Fullscreen == FullscreenMode.No && File.ReadAllText(cfgPath).Contains("Fullscreen=NO"));
         ov.Step(DownIn()); ov.Step(ActivateIn());         // fila 1 show fps
         Ok("Show FPS alterna a T", gc.ShowFps && File.ReadAllText(cfgPath).Contains("ShowFps=T"));
         // max fps + remove borders + submenu filters
@@ -1160,7 +1158,7 @@ public sealed class OptionsOverlay
         ov.Step(DownIn()); ov.Step(RightIn());         // fila 1 sharp bilinear sustituye a bilinear
         Ok("Sharp Bilinear on desactiva Bilinear (un filtro por grupo)",
             gc.FilterScaling == FilterScaling.SharpBilinear && !ov.FilterOn(0) && File.ReadAllText(cfgPath).Contains("FilterScaling=SharpBilinear"));
-        ov.Step(RightIn()); Ok("Sharp Bilinear off -> Off", (int)gc.FilterScaling == 0 && File.ReadAllText(cfgPath).Contains("FilterScaling=Off"));
+        ov.Step(RightIn()); Ok("Sharp Bilinear off -> Off", gc.FilterScaling == FilterScaling.Off && File.ReadAllText(cfgPath).Contains("FilterScaling=Off"));
         ov.Step(DownIn()); ov.Step(RightIn());         // fsr
         Ok("FSR seleccionable (on)", gc.FilterScaling == FilterScaling.FSR && ov.FilterValue(2) == "on");
         ov.Step(DownIn()); ov.Step(RightIn()); ov.Step(DownIn()); ov.Step(RightIn()); // xbr luego scale3x
@@ -1173,8 +1171,8 @@ public sealed class OptionsOverlay
         ov.Step(new() { Close = true });      // esc vuelve a Graphics del overlay, no lo cierra
         Ok("Esc vuelve a Graphics sin cerrar el overlay", !ov.InFilters && !ov.Closed && ov.Row == 4);
         // Resets the filters before the reload check so the cfg ends with every group off.
-        gc.FilterScaling = 0; gc.FilterPixelArt = 0; gc.FilterEffects = 0; gc.SaveOverlayKeys();
-        Ok("Config.cfg releido conserva filtros", (int)GameConfig.LoadOrCreate(cfgPath).FilterScaling == 0 && File.ReadAllText(cfgPath).Contains("FilterEffects=Off"));
+        gc.FilterScaling = FilterScaling.Off; gc.FilterPixelArt = FilterPixelArt.Off; gc.FilterEffects = FilterEffects.Off; gc.SaveOverlayKeys();
+        Ok("Config.cfg releido conserva filtros", GameConfig.LoadOrCreate(cfgPath).FilterScaling == FilterScaling.Off && File.ReadAllText(cfgPath).Contains("FilterEffects=Off"));
         for (int k = 0; k < 5; k++) ov.Step(UpIn());      // de la fila 4 a las pestanas
         Ok("arriba x5: foco en pestanas", ov.Row == -1);
         ov.Step(RightIn()); ov.Step(DownIn()); // tab Sound
