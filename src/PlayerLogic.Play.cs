@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace CoolSpotPort;
 
 /// <summary>
-/// Parte 2: el player en juego. Palabras del bloque del player (102 bytes, SpawnPlayer):
+/// El player en juego. Palabras del bloque del player (102 bytes, SpawnPlayer):
 /// +14/+16 X (centro) e Y (arriba); +22..+28 caja de contacto (-12, -1, 24x32), el pie en
 /// Y + [+24] + [+28]; +36..+40 animación; +46 mira a la izquierda (FF); +58 espera del disparo;
 /// +62 tiempo de golpe (lo ponen también C3AC/A560 y el soltarse de A40A: mientras corre no hay

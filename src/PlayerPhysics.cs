@@ -100,7 +100,7 @@ public sealed class PlayerPhysics
     #endregion
     
 
-    // ----------------- Parte de comprobación -----------------
+    // ----------------- Comprobación -----------------
     
     /// <summary>
     /// Imprime por consola la prueba de aterrizaje y las simulaciones de salto.
