@@ -140,7 +140,7 @@ public sealed class GameState
         // NUsed 0 plus word 0 = 4096 turns the heap into one free block. This must come before
         // SpawnPlayer so the player is placed in the emptied heap.
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         PlayerOff = Updater.SpawnPlayer(R(16867), R(16869));
         Heap.Wr16(PlayerOff + 6, handler);
     }
@@ -193,11 +193,11 @@ public sealed class GameState
         ushort sb = Updater.Sparkles_4944(23280);
         Updater.G2EA = 64;
         Updater.G2EC = 48;
-        ushort b1 = Heap.AllocBlock(58);
+        ushort b1 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b1, sb, 64, 48);
         Heap.Wr16(b1 + 6, 18676);
         Heap.SetAnimClear(b1, 23372);
-        ushort b2 = Heap.AllocBlock(58);
+        ushort b2 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b2, sb, 64, 48);
         Heap.Wr16(b2 + 6, 18629);
         Heap.SetAnimClear(b2, 23142);
@@ -227,7 +227,7 @@ public sealed class GameState
         ushort off = (ushort)(Heap.Rd16(0) & 0x7ff);
         // Visits at most NUsed-1 used blocks and stops once the offset reaches 4096.
         int k = Heap.NUsed - 1;
-        while (k > 0 && off < 4096)
+        while (k > 0 && off < EntityHeap.Size)
         {
             ushort w = Heap.Rd16(off);
             if ((w & 0x8000) == 0)
@@ -280,11 +280,11 @@ public sealed class GameState
         Updater.Sparkles_4944(23280);
         Updater.WrCs(16845, 7);
         ushort sh = Updater.Sparkles_4944(23170);
-        ushort b1 = Heap.AllocBlock(58);
+        ushort b1 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b1, sh, Updater.G2EA, Updater.G2EC);
         Heap.Wr16(b1 + 6, 17787);
         Updater.MarkSign(Updater.SpawnList(31890), 3);
-        ushort b2 = Heap.AllocBlock(58);
+        ushort b2 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b2, sh, Updater.G2EA, Updater.G2EC);
         Heap.Wr16(b2 + 6, 38770);
         Updater.WrCs(16853, 0);
@@ -659,7 +659,7 @@ public sealed class GameState
         Updater.SpriteQueue.Clear();
         Updater.SpriteQueueBack.Clear();
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         Trans.Arm_1FD2();
         PlayerOff = Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869));
         Heap.Wr16(PlayerOff + 6, 40930);
@@ -774,7 +774,7 @@ public sealed class GameState
         HidePlayer = false;
         EndKind = 0;
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         Updater.WrCs(16895, 0);
         // A pending completion in 16911 wins over losing a life.
         if (Updater.RdCs(16911) != 0)
@@ -852,7 +852,7 @@ public sealed class GameState
         EndKind = 1;
         Updater.WrCs(16853, 0);
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         PlayerOff = Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869));
         Heap.Wr16(PlayerOff + 6, 40930);
         Heap.Wr16(PlayerOff + 14, 144);
@@ -904,7 +904,7 @@ public sealed class GameState
         Updater.SpriteQueue.Clear();
         Updater.SpriteQueueBack.Clear();
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         PlayerOff = Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869));
         Heap.Wr16(PlayerOff + 6, 40930);
         Heap.SetAnimClear(PlayerOff, 28953);
@@ -922,7 +922,7 @@ public sealed class GameState
         HidePlayer = false;
         EndKind = 0;
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         Hud?.ResetGame_13A4();
         // Game and level parameters are reset and the start delay recomputed before the respawn.
         // The respawn does not restart music.

@@ -472,7 +472,7 @@ public sealed partial class PlayerLogic
         GameConfig.Current.Invincible = false;
         // Enemigo a los pies del player con caja de 16x16; su update (8808) no hace nada.
         var p = new Entity(h, pl);
-        ushort b = h.AllocBlock(58);
+        ushort b = h.AllocBlock(Entity.Size);
         h.InitDefaults(b, 0, p.X, (ushort)Foot(p, (short)p.Y));
         foreach (var (o, v) in new[] { (8, 38432), (12, 0x6000), (22, -8), (24, -16), (26, 16), (28, 16) })
             h.Wr16(b + o, (ushort)v);
