@@ -482,7 +482,7 @@ public sealed class GameState
         // start levels above 0 spawn at 16867/16869.
         PlayerOff = demoMode != 0 || startLevel > 0
             ? Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869))
-            : Updater.SpawnPlayer(124, 751);
+            : Updater.SpawnPlayer(PlayerPhysics.StartX, PlayerPhysics.StartY);
         Updater.BuildFramBoxes_9C4E();
         if (Program.DemoEntities)
             Entities.SpawnEntityList(data, Heap, 31878);
