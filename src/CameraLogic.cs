@@ -19,8 +19,8 @@ public sealed class CameraLogic
     {
         ushort p = _u.PlayerOff.GetValueOrDefault();
         int px = unchecked((short)_u.Heap.Rd16(p + 14)), py = unchecked((short)_u.Heap.Rd16(p + 16));
-        int cx = Math.Max(0, Math.Min(px - 144, _u.RdCs(16883) - 288));
-        int cy = Math.Max(0, Math.Min(py - 88, _u.RdCs(16885) - 160));
+        int cx = Math.Max(0, Math.Min(px - 144, _u.RdCs(16883) - Hud.ViewW));
+        int cy = Math.Max(0, Math.Min(py - 88, _u.RdCs(16885) - Hud.ViewH));
         _u.Cam744 = (ushort)cx;
         _u.Cam746 = (ushort)cy;
         _u.WrCs(3496, unchecked((ushort)(px - cx)));
