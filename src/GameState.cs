@@ -88,14 +88,14 @@ public sealed class GameState
         Updater.WrCs(338, 1);
     }
 
-    private void Music246F(byte al)
+    private void Music246F(byte track)
     {
         // Unlike Music2460, this also requires 3472 to be nonzero.
         if (R(3472) == 0)
             return;
         if (unchecked((short)R(3470)) < 2)
             return;
-        SoundBank.PlayMusic(al);
+        SoundBank.PlayMusic(track);
         Updater.WrCs(338, 1);
     }
 
