@@ -12,7 +12,7 @@ public sealed class PlayerPhysics
 {
     /// <summary>Entradas + sentinela; el sentinela mantiene el índice en el aire.</summary>
     public const int JumpTableLength = 26;
-    private const int JumpTableLength1 = JumpTableLength - 1; // Sentinela
+    private const int JumpSentinel = JumpTableLength - 1; // Sentinela
     public const int WalkSpeed = 4;
     public const int RunSpeed = 8; // Sin uso
     public const int StartX = 124;
@@ -77,13 +77,13 @@ public sealed class PlayerPhysics
         }
         if (!jumpHeld)
         {
-            while (JumpIndex < JumpTableLength1 && JumpFlagNeg[JumpIndex]) JumpIndex++; // Corta la subida
+            while (JumpIndex < JumpSentinel && JumpFlagNeg[JumpIndex]) JumpIndex++; // Corta la subida
         }
 
         int dy = JumpDy[JumpIndex];
         // At the sentinel the index stays put, so the fall continues at 14 px per step until
         // landing.
-        if (JumpIndex < JumpTableLength1) JumpIndex++;
+        if (JumpIndex < JumpSentinel) JumpIndex++;
 
         // X e Y son top-left; sumando FootOffset se obtiene el pie de Spot,
         // que es lo que usa el mapa de formas de colision.
@@ -126,7 +126,7 @@ public sealed class PlayerPhysics
             for (int s = 1; s < k; s++) phys.Step(0, s == 1, true);
             int idx = phys.JumpIndex;
             int q = idx;
-            while (q < JumpTableLength1 && JumpFlagNeg[q]) q++;
+            while (q < JumpSentinel && JumpFlagNeg[q]) q++;
             Console.WriteLine($"  corte: JumpIndex {idx} -> {q}");
         }
     }
@@ -163,7 +163,7 @@ public sealed class PlayerPhysics
             int yBefore = phys.Y;
             phys.Step(0, false, false);
             // Recomputes the dy used on step s from the start index, capped at the sentinel.
-            int dy = JumpDy[Math.Min(JumpTableLength1, startIdx + s - 1)];
+            int dy = JumpDy[Math.Min(JumpSentinel, startIdx + s - 1)];
             if (!phys.InAir)
             {
                 int foot = phys.Y + FootOffset, shape = level.GetShape(X >> 4, foot >> 4);
