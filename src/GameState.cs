@@ -204,8 +204,7 @@ public sealed class GameState
 
         if (R(16859) != 0)
         {
-            var ent = Updater.SpawnList(31880);
-            Updater.MarkSign(ent, 6);
+            Updater.MarkSign(Updater.SpawnList(31880), 6);
             Heap.WrB(PlayerOff + 48, 0);
             Heap.WrB(PlayerOff + 49, 30);
             _endPhase = 1;
@@ -247,8 +246,7 @@ public sealed class GameState
     // Phase_43EE
     private void Phase_43EE()
     {
-        var ents = Updater.SpawnList(31882);
-        Updater.MarkSign(ents, 7);
+        Updater.MarkSign(Updater.SpawnList(31882), 7);
         Heap.WrB(PlayerOff + 48, 255);
         Heap.WrB(PlayerOff + 49, 30);
         _endPhase = 2;
