@@ -114,8 +114,7 @@ public sealed class PlayerPhysics
         // -1.
         Console.WriteLine($"Apogeo (subida total): {apogee} px (esperado 130)");
         
-        var releases = new[] { 2, 4 };
-        foreach (int k in releases)
+        foreach (int k in new[] { 2, 4 })
         {
             Console.WriteLine($"-- salto con boton soltado en paso {k} --");
             int up = Simulate(k, print: false);
