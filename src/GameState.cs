@@ -88,14 +88,14 @@ public sealed class GameState
         Updater.WrCs(338, 1);
     }
 
-    private void Music246F(byte al)
+    private void Music246F(byte track)
     {
         // Unlike Music2460, this also requires 3472 to be nonzero.
         if (R(3472) == 0)
             return;
         if (unchecked((short)R(3470)) < 2)
             return;
-        SoundBank.PlayMusic(al);
+        SoundBank.PlayMusic(track);
         Updater.WrCs(338, 1);
     }
 
@@ -140,7 +140,7 @@ public sealed class GameState
         // NUsed 0 plus word 0 = 4096 turns the heap into one free block. This must come before
         // SpawnPlayer so the player is placed in the emptied heap.
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         PlayerOff = Updater.SpawnPlayer(R(16867), R(16869));
         Heap.Wr16(PlayerOff + 6, handler);
     }
@@ -193,19 +193,18 @@ public sealed class GameState
         ushort sb = Updater.Sparkles_4944(23280);
         Updater.G2EA = 64;
         Updater.G2EC = 48;
-        ushort b1 = Heap.AllocBlock(58);
+        ushort b1 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b1, sb, 64, 48);
         Heap.Wr16(b1 + 6, 18676);
         Heap.SetAnimClear(b1, 23372);
-        ushort b2 = Heap.AllocBlock(58);
+        ushort b2 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b2, sb, 64, 48);
         Heap.Wr16(b2 + 6, 18629);
         Heap.SetAnimClear(b2, 23142);
 
         if (R(16859) != 0)
         {
-            var ent = Updater.SpawnList(31880);
-            Updater.MarkSign(ent, 6);
+            Updater.MarkSign(Updater.SpawnList(31880), 6);
             Heap.WrB(PlayerOff + 48, 0);
             Heap.WrB(PlayerOff + 49, 30);
             _endPhase = 1;
@@ -227,7 +226,7 @@ public sealed class GameState
         ushort off = (ushort)(Heap.Rd16(0) & 0x7ff);
         // Visits at most NUsed-1 used blocks and stops once the offset reaches 4096.
         int k = Heap.NUsed - 1;
-        while (k > 0 && off < 4096)
+        while (k > 0 && off < EntityHeap.Size)
         {
             ushort w = Heap.Rd16(off);
             if ((w & 0x8000) == 0)
@@ -247,8 +246,7 @@ public sealed class GameState
     // Phase_43EE
     private void Phase_43EE()
     {
-        var ents = Updater.SpawnList(31882);
-        Updater.MarkSign(ents, 7);
+        Updater.MarkSign(Updater.SpawnList(31882), 7);
         Heap.WrB(PlayerOff + 48, 255);
         Heap.WrB(PlayerOff + 49, 30);
         _endPhase = 2;
@@ -280,11 +278,11 @@ public sealed class GameState
         Updater.Sparkles_4944(23280);
         Updater.WrCs(16845, 7);
         ushort sh = Updater.Sparkles_4944(23170);
-        ushort b1 = Heap.AllocBlock(58);
+        ushort b1 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b1, sh, Updater.G2EA, Updater.G2EC);
         Heap.Wr16(b1 + 6, 17787);
         Updater.MarkSign(Updater.SpawnList(31890), 3);
-        ushort b2 = Heap.AllocBlock(58);
+        ushort b2 = Heap.AllocBlock(Entity.Size);
         Heap.InitDefaults(b2, sh, Updater.G2EA, Updater.G2EC);
         Heap.Wr16(b2 + 6, 38770);
         Updater.WrCs(16853, 0);
@@ -482,7 +480,7 @@ public sealed class GameState
         // start levels above 0 spawn at 16867/16869.
         PlayerOff = demoMode != 0 || startLevel > 0
             ? Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869))
-            : Updater.SpawnPlayer(124, 751);
+            : Updater.SpawnPlayer(PlayerPhysics.StartX, PlayerPhysics.StartY);
         Updater.BuildFramBoxes_9C4E();
         if (Program.DemoEntities)
             Entities.SpawnEntityList(data, Heap, 31878);
@@ -659,7 +657,7 @@ public sealed class GameState
         Updater.SpriteQueue.Clear();
         Updater.SpriteQueueBack.Clear();
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         Trans.Arm_1FD2();
         PlayerOff = Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869));
         Heap.Wr16(PlayerOff + 6, 40930);
@@ -774,7 +772,7 @@ public sealed class GameState
         HidePlayer = false;
         EndKind = 0;
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         Updater.WrCs(16895, 0);
         // A pending completion in 16911 wins over losing a life.
         if (Updater.RdCs(16911) != 0)
@@ -852,7 +850,7 @@ public sealed class GameState
         EndKind = 1;
         Updater.WrCs(16853, 0);
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         PlayerOff = Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869));
         Heap.Wr16(PlayerOff + 6, 40930);
         Heap.Wr16(PlayerOff + 14, 144);
@@ -904,7 +902,7 @@ public sealed class GameState
         Updater.SpriteQueue.Clear();
         Updater.SpriteQueueBack.Clear();
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         PlayerOff = Updater.SpawnPlayer(Updater.RdCs(16867), Updater.RdCs(16869));
         Heap.Wr16(PlayerOff + 6, 40930);
         Heap.SetAnimClear(PlayerOff, 28953);
@@ -922,7 +920,7 @@ public sealed class GameState
         HidePlayer = false;
         EndKind = 0;
         Heap.NUsed = 0;
-        Heap.Wr16(0, 4096);
+        Heap.Wr16(0, EntityHeap.Size);
         Hud?.ResetGame_13A4();
         // Game and level parameters are reset and the start delay recomputed before the respawn.
         // The respawn does not restart music.

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace CoolSpotPort;
 
 /// <summary>
-/// Parte 2: el player en juego. Palabras del bloque del player (102 bytes, SpawnPlayer):
+/// El player en juego. Palabras del bloque del player (102 bytes, SpawnPlayer):
 /// +14/+16 X (centro) e Y (arriba); +22..+28 caja de contacto (-12, -1, 24x32), el pie en
 /// Y + [+24] + [+28]; +36..+40 animación; +46 mira a la izquierda (FF); +58 espera del disparo;
 /// +62 tiempo de golpe (lo ponen también C3AC/A560 y el soltarse de A40A: mientras corre no hay
@@ -472,7 +472,7 @@ public sealed partial class PlayerLogic
         GameConfig.Current.Invincible = false;
         // Enemigo a los pies del player con caja de 16x16; su update (8808) no hace nada.
         var p = new Entity(h, pl);
-        ushort b = h.AllocBlock(58);
+        ushort b = h.AllocBlock(Entity.Size);
         h.InitDefaults(b, 0, p.X, (ushort)Foot(p, (short)p.Y));
         foreach (var (o, v) in new[] { (8, 38432), (12, 0x6000), (22, -8), (24, -16), (26, 16), (28, 16) })
             h.Wr16(b + o, (ushort)v);
