@@ -168,9 +168,9 @@ public sealed class MusDriver
         m[0xFD]  = id;
         // For ids below 32 this equals 11 * id (rotate left 3, then add 3 * id). For example, song
         // 14 gives 154, its first channel-list slot.
-        byte temperatura = (byte)((id << 3) | (id >> 5));
-        temperatura = (byte)(temperatura + id + id + id);
-        m[0xA30] = temperatura;
+        byte slot = (byte)((id << 3) | (id >> 5));
+        slot = (byte)(slot + id + id + id);
+        m[0xA30] = slot;
         m[0x89F] = m[0x17F + id];   // ticks por paso de la canción
         // The value 1 makes the first SequencerStep skip reading; the counter then reaches 0 and
         // the second step reads.
@@ -227,8 +227,8 @@ public sealed class MusDriver
         // RhythmTrigger write nothing.
         int insBase = m[Ix(0x989, di)] << 4;
         // 10 registros de operador (Op1 + Op2)
-        int[] lvl = { 0x8B7, 0x8C2, 0x8CD, 0x8D8, 0x8E3, 0x8EE, 0x8F9, 0x904, 0x90F, 0x91A };
-        for (int k = 0; k < 10; k++) m[Ix(lvl[k], di)] = m[insBase + 0x2D82 + k];
+        int[] opRegs = { 0x8B7, 0x8C2, 0x8CD, 0x8D8, 0x8E3, 0x8EE, 0x8F9, 0x904, 0x90F, 0x91A };
+        for (int k = 0; k < 10; k++) m[Ix(opRegs[k], di)] = m[insBase + 0x2D82 + k];
 
         byte v = m[insBase + 0x2D8C];                    // inst[10]: inicio del arpegio
         m[Ix(0x93B, di)] = v;
@@ -286,10 +286,10 @@ public sealed class MusDriver
         switch (di) { case 6: reg = 0xA6; break; case 9: reg = 0xA8; break; default: reg = 0xA7; break; }
         byte fnum;
         switch (di) { case 6: fnum = 9; break; case 9: fnum = 2; break; default: fnum = 1; break; }
-        byte fnumM = di == 6 ? (byte)6 : (byte)0;
+        byte feedback = di == 6 ? (byte)6 : (byte)0;
         OplWrite(reg, 0x80);
         OplWrite((byte)(reg + 0x10), fnum);
-        OplWrite((byte)(reg + 0x20), fnumM);
+        OplWrite((byte)(reg + 0x20), feedback);
         m[0xA31] |= RhOr[di];
         OplWrite(0xBD, m[0xA31]);                          // bit del instrumento de ritmo
     }
@@ -322,13 +322,13 @@ public sealed class MusDriver
             {
                 // The channel list pointer is the word at 0xA43 + 2 * (channel + m[0xA30]); for
                 // song 14, channel 2 this is 0xB7B.
-                int base2 = Rd16((0xA43 + ((di + m[0xA30]) << 1)) & 0xFFFF);
+                int channelList = Rd16((0xA43 + ((di + m[0xA30]) << 1)) & 0xFFFF);
                 int off = m[Ix(0x968, di)];
-                byte cmd = m[(base2 + off) & 0xFFFF];
+                byte cmd = m[(channelList + off) & 0xFFFF];
                 m[Ix(0x97E, di)] = cmd;
                 // Returning true stops the remaining channels and skips the step counter update
                 // this tick.
-                if (cmd == 0xFC) { PlayMusic(m[(base2 + off + 1) & 0xFFFF]); return true; }   // saltar a otra canción
+                if (cmd == 0xFC) { PlayMusic(m[(channelList + off + 1) & 0xFFFF]); return true; }   // saltar a otra canción
                 if (cmd == 0xFF) { m[Ix(0x973, di)] = 0; m[Ix(0x968, di)] = 0; continue; }     // fin de lista: repetir
                 if (cmd == 0xFE) {  // fin de canción
                     // Without a pending resume the song ends silent; otherwise the saved song
@@ -473,8 +473,8 @@ public sealed class MusDriver
                 }
             }
             if ((fl & 0x10) != 0) {       // volume slide down del operador 2
-                byte ve3 = m[Ix(0x9D6, di)];
-                if (ve3 != 0) m[Ix(0x9D6, di)] = (byte)(ve3 - 1);
+                byte b = m[Ix(0x9D6, di)];
+                if (b != 0) m[Ix(0x9D6, di)] = (byte)(b - 1);
                 else {
                     m[Ix(0x9D6, di)] = m[Ix(0x946, di)];
                     if (m[Ix(0x8F9, di)] != 0x3F) m[Ix(0x8F9, di)]++;
