@@ -58,16 +58,16 @@ public static class Inventory
             var unportedHit = new List<ushort>();
             var hook08Ok = true;
             string? error = null;
-            var punt = false;
+            var spawnPorted = false;
             try
             {
                 u.UnportedTypes.Clear();
                 u.SpawnObjectEntry(g.Logic.Seg714, at, t, room, fx * 16);
-                punt = !u.UnportedTypes.Contains(t);
+                spawnPorted = !u.UnportedTypes.Contains(t);
                 // Walks heap blocks: the low 11 bits give the size, bit 15 marks in use, and size
                 // 0 ends the walk. The words at +6, +8 and +10 come from the first block whose +4
                 // word equals the table offset.
-                for (int o = 0; o < 4096; )
+                for (int o = 0; o < EntityHeap.Size; )
                 {
                     var w = h.Rd16(o); var sz = w & 0x07ff; if (sz == 0) break;
                     if ((w & 0x8000) != 0 && h.Rd16(o + 4) == at && at != 0)
@@ -82,10 +82,9 @@ public static class Inventory
                     u.Cam746 = (ushort)Math.Max(0, fx * 16 - 32);
                     if (hitHook != 0)
                     {
-                        var p = g.PlayerOff;
                         // Snapshot so that only "hit:" stubs added by this call count as failures.
                         var before = new HashSet<string>(g.Logic.Stubs);
-                        g.Logic.HitHookForTest(p, spawned[0], hitHook);
+                        g.Logic.HitHookForTest(g.PlayerOff, spawned[0], hitHook);
                         hook08Ok = !g.Logic.Stubs.Any(x => !before.Contains(x) && x.StartsWith("hit:"));
                     }
                     u.Unported.Clear();
@@ -100,7 +99,7 @@ public static class Inventory
                     if (hit != 0 && hit != 0x2265)
                     {
                         u.Unported.Clear();
-                        for (int o = 0; o < 4096;)
+                        for (int o = 0; o < EntityHeap.Size;)
                         {
                             var w = h.Rd16(o); var sz = w & 0x07ff; if (sz == 0) break;
                             if ((w & 0x8000) != 0 && h.Rd16(o + 4) == at && at != 0 && h.Rd16(o + 10) == hit)
@@ -112,7 +111,7 @@ public static class Inventory
                 }
             }
             catch (Exception ex) { error = ex.GetType().Name + " " + ex.Message; Console.WriteLine($"  EXC nivel {level} tipo {t}: {error}"); }
-            rows.Add(new(level, t, count, spawnWord, punt, upd, hit, unported, spawned.Count, hitHook, hook08Ok, unportedHit, error));
+            rows.Add(new(level, t, count, spawnWord, spawnPorted, upd, hit, unported, spawned.Count, hitHook, hook08Ok, unportedHit, error));
         }
         return rows;
     }
