@@ -61,18 +61,18 @@ public static partial class Program
         TileCache tiles, float alpha, int we = 0)
     {
         // Camera interpolation between the previous and current logic step.
-        float camF = game.PrevCamX + (game.CurCamX - game.PrevCamX) * alpha;
+        float camXF = game.PrevCamX + (game.CurCamX - game.PrevCamX) * alpha;
         float camYF = game.PrevCamY + (game.CurCamY - game.PrevCamY) * alpha;
         // The playfield starts at (16, 32) of the frame, so the camera is moved back by that
         // amount.
-        int camX = (int)MathF.Round(camF) - 16;
+        int camX = (int)MathF.Round(camXF) - 16;
         int camY = (int)MathF.Round(camYF) - 32;
 
         parallax ??= new ParallaxBg(game.Logic.Gfx, palette);
         int extW = 2 * we;
         // In widescreen the background reaches the left edge and the far right. For e = 54, bgR =
         // 108 + 320 - 16 - 288 = 124, so it spans 16 + 288 + 124 = 428 columns.
-        int bgF = we > 0 ? 16 : 0;
+        int bgL = we > 0 ? 16 : 0;
         int bgR = we > 0 ? extW + ScreenWidth - 16 - 288 : 0;
         if (game.Dying)
             DrawDeathBackground(game.Updater, palette, we);
@@ -82,28 +82,28 @@ public static partial class Program
             // Sprite set 7 and above (the bonus levels) get a flat fill in palette colour 64
             // instead of parallax.
             if (track >= 7)
-                DrawRectangle(16 - bgF, 32, 288 + bgF + bgR, 160, palette[64]);
+                DrawRectangle(16 - bgL, 32, 288 + bgL + bgR, 160, palette[64]);
             else
-                parallax.Draw(track, camF, camYF, game.Updater.RdCs(698) - 2 + alpha, bgF, bgR);
+                parallax.Draw(track, camXF, camYF, game.Updater.RdCs(698) - 2 + alpha, bgL, bgR);
             // Tiles are drawn in two passes with different masks. The second pass comes after
             // sprites and the player, so its tiles cover them.
             tiles.Draw(camX, camY, 0xC000, 0, extW);
         }
         DrawQueue(game, bank, textures, palette, camX, camY, alpha, we);
 
-        if (!game.HidePlayer && !game.CurSprHide && bank.Player(game.SprValue, out var pf, out bool pflip, out int px, out int py2))
+        if (!game.HidePlayer && !game.CurSprHide && bank.Player(game.SprValue, out var pf, out bool pflip, out int xOff, out int yOff))
         {
             var pkey = (pf, (byte)0);
             if (!textures.TryGetValue(pkey, out var pt)) textures[pkey] = pt = BuildTexture(pf, palette);
             float renderX = game.PrevSprX + (game.CurSprX - game.PrevSprX) * alpha;
             float renderY = game.PrevSprY + (game.CurSprY - game.PrevSprY) * alpha;
-            int px2 = (int)MathF.Round(renderX - camX);
-            int py3 = (int)MathF.Round(renderY + py2 - camY);
+            int drawX = (int)MathF.Round(renderX - camX);
+            int drawY = (int)MathF.Round(renderY + yOff - camY);
             // A mirrored sprite's offset is reflected around its width. With width 32 and offset
             // 4, the flipped shift is -32 + 1 - 4 = -35.
-            if (px != 0) px2 += pflip ? -pf.Width + 1 - px : px;
+            if (xOff != 0) drawX += pflip ? -pf.Width + 1 - xOff : xOff;
             Rectangle src = new(0, 0, pflip ? -pt.Width : pt.Width, pt.Height);
-            DrawTextureRec(pt, src, new(px2, py3), Color.White);
+            DrawTextureRec(pt, src, new(drawX, drawY), Color.White);
         }
 
         if (!game.Dying)
