@@ -112,9 +112,9 @@ public sealed class Hud
         _u.WrCs(0x0762, n);
         int s = _u.RdCs(0x41DB);    // tiempo en segundos
         // Minutes, tens of seconds, units: 125 s gives 2, 0, 5.
-        int t = s / 60;               // en tres digitos
-        int m = s % 60;
-        int[] want = { t, m / 10, m % 10 };
+        int min = s / 60;             // en tres digitos
+        int sec = s % 60;
+        int[] want = { min, sec / 10, sec % 10 };
         for (int i = 0; i < 3; i++)
         {
             ushort a = (ushort)(0x076C + i * 2); // 1900 1902 1904
@@ -246,10 +246,10 @@ public sealed class Hud
         else if (bn < 100) { Nibble(bn / 10, 232, 16); Nibble(bn % 10, 240, 16); }
         else { Nibble(bn / 100, 224, 16); Nibble((bn / 10) % 10, 232, 16); Nibble(bn % 10, 240, 16); }
         // tiempo mm:ss
-        int z = _u.RdCs(0x41DB);
-        int n = z / 60, l = z % 60;
-        Nibble(n, 264, 16);
-        Nibble(l / 10, 280, 16);
-        Nibble(l % 10, 288, 16);
+        int time = _u.RdCs(0x41DB);
+        int min = time / 60, sec = time % 60;
+        Nibble(min, 264, 16);
+        Nibble(sec / 10, 280, 16);
+        Nibble(sec % 10, 288, 16);
     }
 }
