@@ -214,8 +214,8 @@ public sealed class Hud
         Raylib.DrawRectangle(0, 0, 320, 32, Color.Black);    // tira del marcador
         if (!wide)
         {
-            Raylib.DrawRectangle(0, 32, 16, 160, Color.Black);
-            Raylib.DrawRectangle(304, 32, 16, 160, Color.Black);
+            Raylib.DrawRectangle(0, ViewY, ViewX, ViewH, Color.Black);
+            Raylib.DrawRectangle(ViewX + ViewW, ViewY, ViewX, ViewH, Color.Black);
         }
         Raylib.DrawRectangle(0, 192, 320, 8, Color.Black);
         Raylib.DrawTexture(Opaque(8, pal), 16, 0, Color.White);
