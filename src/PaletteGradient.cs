@@ -43,18 +43,18 @@ namespace CoolSpotPort
             {
                 // Each low bit of p2 sets where a component starts (0 or 0x3FFF), and p1's bit
                 // sets where it ends. Equal bits hold the component constant.
-                bool bor = (p2 & 1) != 0, bor1 = (p1 & 1) != 0;
+                bool startHigh = (p2 & 1) != 0, endHigh = (p1 & 1) != 0;
                 p2 >>= 1; p1 >>= 1;
-                if (!bor)
+                if (!startHigh)
                 {
                     acc[k] = 0;
-                    delta[k] = bor1 ? (ushort)step : (ushort)0;
+                    delta[k] = endHigh ? (ushort)step : (ushort)0;
                 }
                 else
                 {
                     acc[k] = 0x3FFF;
                     // -step en complemento a 2 de 16 bits
-                    delta[k] = bor1 ? (ushort)0 : (ushort)(-step);
+                    delta[k] = endHigh ? (ushort)0 : (ushort)(-step);
                 }
             }
 
