@@ -21,12 +21,12 @@ public static class XunSprite
             return LoadXis(data);
         }
 
-        // Bit 15 of the first word is not part of the offset. szB is where the single RLE stream
+        // Bit 15 of the first word is not part of the offset, which is where the single RLE stream
         // starts.
-        int szB = BitConverter.ToUInt16(data, 0) & 0x7FFF, count = BitConverter.ToUInt16(data, 2);
+        int offset = BitConverter.ToUInt16(data, 0) & 0x7FFF, count = BitConverter.ToUInt16(data, 2);
         // One stream holds every frame. Each frame's size then advances ri through the expanded
         // bytes.
-        byte[] raster = ExpandRle(data, szB);
+        byte[] raster = ExpandRle(data, offset);
         var frames = new List<SpriteFrame>();
         int ri = 0;
         for (int i = 0; i < count; i++)
@@ -59,7 +59,7 @@ public static class XunSprite
             // First byte = mask for long runs; cmd bit7 = count+1 literal pixels, cmd & mask =
             // 14-bit count+1 run, else count+1 run, the run value being the next byte. Pixels are
             // stored column by column.
-            byte ztrans = data[ri++];
+            byte longRunMask = data[ri++];
             while (di < n)
             {
                 byte b = data[ri++];
@@ -77,7 +77,7 @@ public static class XunSprite
                 {
                     // For example, with mask 0x40, b = 0x41 followed by 0x02 gives (0x4102 &
                     // 0x3FFF) + 1 = 259 pixels.
-                    int rl = (ztrans & b) != 0 ? ((b << 8 | data[ri++]) & 0x3FFF) + 1 : b + 1;
+                    int rl = (longRunMask & b) != 0 ? ((b << 8 | data[ri++]) & 0x3FFF) + 1 : b + 1;
                     byte v = data[ri++];
                     for (int k = 0; k < rl && di < n; k++)
                     {
