@@ -231,10 +231,10 @@ public sealed class MenuBackground
     {
         // Transparent where the tile is clear, so the layers stack.
         var g = new LevelGfx();
-        var mzm = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(dir, $"li_{name}.pam")));
+        var pam = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(dir, $"li_{name}.pam")));
         g.Blk = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(dir, $"li_{name}.pac")));
-        int w = mzm[0] | mzm[1] << 8, h = mzm[2] | mzm[3] << 8;
-        g.SetMap(mzm, w, h);
+        int w = pam[0] | pam[1] << 8, h = pam[2] | pam[3] << 8;
+        g.SetMap(pam, w, h);
         var img = GenImageColor(w * 16, h * 16, new Color(0, 0, 0, 0));
         var px = new byte[256]; var vis = new bool[256];
         for (int v = 0; v < h; v++)
