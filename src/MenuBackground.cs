@@ -42,7 +42,7 @@ public sealed class MenuBackground
     {
         if (layers != "newa")
         {
-            DrawTextureRec(sky, new Rectangle(0, 0, SkyW, 144), new Vector2(OffsetX, dy), Color.White);
+            DrawTextureRec(sky, new Rectangle(0, 0, SkyW, RippleY0), new Vector2(OffsetX, dy), Color.White);
             for (int row = 0; row < RippleRows; row++)
             {
                 // Parsed as ((mult * D9A) % 576) >> 1, so x stays 0..287. mult grows by one every
@@ -102,7 +102,7 @@ public sealed class MenuBackground
             if (!skyWide.HasValue || l != skyWideL || r != skyWideR)
             { if (skyWide.HasValue) UnloadTexture(skyWide.Value);
               skyWide = BuildSkyMirrored(l, r); skyWideL = l; skyWideR = r; }
-            DrawTextureRec(skyWide.Value, new Rectangle(0, 0, l + SkyW + r, 144),
+            DrawTextureRec(skyWide.Value, new Rectangle(0, 0, l + SkyW + r, RippleY0),
                 new Vector2(x0 - l, dy), Color.White);
             for (int row = 0; row < RippleRows; row++)
             {
