@@ -22,8 +22,7 @@ public sealed class LevelGfx
             // Little-endian; map must hold at least 4 + 2*cols*rows bytes. Example: id 0x0012
             // becomes 0x8012, while 0x4012 stays unchanged.
             int hv = (id & 0x4000) ^ 0x4000;
-            int angle = hv << 1;
-            Cells[i] = (ushort)(id | angle);
+            Cells[i] = (ushort)(id | (hv << 1));
         }
     }
 
