@@ -46,9 +46,9 @@ public sealed class LevelGfx
         int t = tile * 8;
         // Signed, so any format with bit 15 set takes the raw path, as does zero.
         short format = (short)(Blk[t] | Blk[t + 1] << 8);
-        int rLen = Blk[t + 2] | Blk[t + 3] << 8, rStart = Blk[t + 4] | Blk[t + 5] << 8;
+        int rOff = Blk[t + 2] | Blk[t + 3] << 8, rStart = Blk[t + 4] | Blk[t + 5] << 8;
         int mask = Blk[t + 6] | Blk[t + 7] << 8;
-        int s = rStart * 16 + rLen;
+        int s = rStart * 16 + rOff;
         start = s;
 
         Array.Clear(opaque);
