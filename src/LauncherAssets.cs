@@ -23,14 +23,14 @@ public static class LauncherAssets
         var pam = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(originalDir, "li_nsky.pam")));
         var pac = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(originalDir, "li_nsky.pac")));
         // The .pam starts with a little-endian width and height in metatiles, followed by 16-bit
-        // entries. The word for column r of row c sits at 4 + 2*(c*ww + r).
+        // entries. The word for metatile (col, row) sits at 4 + 2*(row*ww + col).
         int ww = pam[0] | (pam[1] << 8), wh = pam[2] | (pam[3] << 8);
         // 288x192 is 18 columns by 12 rows of 16-pixel metatiles.
         var sky = Raylib.GenImageColor(288, 192, Color.Black);
         for (int tr = 0; tr < 12; tr++)
             for (int tc = 0; tc < 18; tc++)
             {
-                int r = tc % ww, c = tr % wh, p = 4 + 2 * (c * ww + r);
+                int col = tc % ww, row = tr % wh, p = 4 + 2 * (row * ww + col);
                 // The low 11 bits pick a 256-byte tile in the .pac, and the offset is kept to 16
                 // bits: entry 3 reads from byte 768.
                 int w = (pam[p] | (pam[p + 1] << 8)) & 0x7ff, off = (w << 8) & 0xffff;
