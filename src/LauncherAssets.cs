@@ -26,7 +26,7 @@ public static class LauncherAssets
         // entries. The word for metatile (col, row) sits at 4 + 2*(row*ww + col).
         int ww = pam[0] | (pam[1] << 8), wh = pam[2] | (pam[3] << 8);
         // 288x192 is 18 columns by 12 rows of 16-pixel metatiles.
-        var sky = Raylib.GenImageColor(288, 192, Color.Black);
+        var sky = Raylib.GenImageColor(MenuBackground.SkyW, MenuBackground.SkyH, Color.Black);
         for (int tr = 0; tr < 12; tr++)
             for (int tc = 0; tc < 18; tc++)
             {
