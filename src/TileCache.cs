@@ -52,8 +52,8 @@ public sealed class TileCache
         int x0 = Math.Max(0, left > 0 ? camX - left >> 4 : camX / 16);
         // The view is 320×200. Dividing the far edge includes a part-visible cell: camX 8 gives
         // columns up to 328 / 16 = 20.
-        int x1 = Math.Min(_g.Cols - 1, (camX + 320 + right) / 16);
-        int y0 = Math.Max(0, camY / 16), y1 = Math.Min(_g.Rows - 1, (camY + 200) / 16);
+        int x1 = Math.Min(_g.Cols - 1, (camX + Program.ScreenWidth + right) / 16);
+        int y0 = Math.Max(0, camY / 16), y1 = Math.Min(_g.Rows - 1, (camY + Program.ScreenHeight) / 16);
         for (int rr = y0; rr <= y1; rr++)
         {
             int cellBase = rr * _g.Cols;
