@@ -21,8 +21,8 @@ public sealed class ParallaxBg
     private readonly Color[] _pal;
     private Texture2D _tex;
     private bool _init;
-    private Color[] _buf = new Color[288 * 160];
-    private int _bufW = 288;
+    private Color[] _buf = new Color[Hud.ViewW * Hud.ViewH];
+    private int _bufW = Hud.ViewW;
 
     public ParallaxBg(LevelGfx g, Color[] pal)
     {
@@ -76,17 +76,17 @@ public sealed class ParallaxBg
         x0 = ((x0 % pw) + pw) % pw;
         y0 = ((y0 % ph) + ph) % ph;
 
-        int maxX = 288 + left + right;
+        int maxX = Hud.ViewW + left + right;
         if (maxX != _bufW)
         {
-            _buf = new Color[maxX * 160];
+            _buf = new Color[maxX * Hud.ViewH];
             _bufW = maxX;
             // A new width needs a texture of that size, so the old one is dropped here and rebuilt
             // below.
             if (_init) { Raylib.UnloadTexture(_tex); _init = false; }
         }
 
-        for (int y = 0; y < 160; y++)
+        for (int y = 0; y < Hud.ViewH; y++)
         {
             int gy = (y0 + y) % ph;
             int bRow = gy >> 4, py2 = gy & 15;
@@ -107,14 +107,14 @@ public sealed class ParallaxBg
 
         if (!_init)
         {
-            Image img = Raylib.GenImageColor(maxX, 160, Color.Black);
+            Image img = Raylib.GenImageColor(maxX, Hud.ViewH, Color.Black);
             _tex = Raylib.LoadTextureFromImage(img);
             Raylib.UnloadImage(img);
             _init = true;
         }
         Raylib.UpdateTexture(_tex, _buf);
         // Shifted left by `left`, so buffer column `left` lands at screen X 16.
-        Raylib.DrawTexture(_tex, 16 - left, 32, Color.White);
+        Raylib.DrawTexture(_tex, Hud.ViewX - left, Hud.ViewY, Color.White);
         return true;
     }
 }
