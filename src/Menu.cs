@@ -70,7 +70,7 @@ public sealed class Menu
     }
 
     /// <summary>
-    /// Interpret the logical option row only. Compact OptionRow values are visibility slots and never semantics.
+    /// Interpret the logical option row only. Compact Row values are visibility slots and never semantics.
     /// </summary>
     public void ActivateOption(int logicalRow)
     {
