@@ -42,7 +42,7 @@ public sealed class MenuBackground
     {
         if (layers != "newa")
         {
-            DrawTextureRec(sky, new Rectangle(0, 0, SkyW, 144), new Vector2(OffsetX, dy), Color.White);
+            DrawTextureRec(sky, new Rectangle(0, 0, SkyW, RippleY0), new Vector2(OffsetX, dy), Color.White);
             for (int row = 0; row < RippleRows; row++)
             {
                 // Parsed as ((mult * D9A) % 576) >> 1, so x stays 0..287. mult grows by one every
@@ -102,7 +102,7 @@ public sealed class MenuBackground
             if (!skyWide.HasValue || l != skyWideL || r != skyWideR)
             { if (skyWide.HasValue) UnloadTexture(skyWide.Value);
               skyWide = BuildSkyMirrored(l, r); skyWideL = l; skyWideR = r; }
-            DrawTextureRec(skyWide.Value, new Rectangle(0, 0, l + SkyW + r, 144),
+            DrawTextureRec(skyWide.Value, new Rectangle(0, 0, l + SkyW + r, RippleY0),
                 new Vector2(x0 - l, dy), Color.White);
             for (int row = 0; row < RippleRows; row++)
             {
@@ -231,10 +231,10 @@ public sealed class MenuBackground
     {
         // Transparent where the tile is clear, so the layers stack.
         var g = new LevelGfx();
-        var mzm = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(dir, $"li_{name}.pam")));
+        var pam = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(dir, $"li_{name}.pam")));
         g.Blk = PlayerLogic.PacDecode(File.ReadAllBytes(Path.Combine(dir, $"li_{name}.pac")));
-        int w = mzm[0] | mzm[1] << 8, h = mzm[2] | mzm[3] << 8;
-        g.SetMap(mzm, w, h);
+        int w = pam[0] | pam[1] << 8, h = pam[2] | pam[3] << 8;
+        g.SetMap(pam, w, h);
         var img = GenImageColor(w * 16, h * 16, new Color(0, 0, 0, 0));
         var px = new byte[256]; var vis = new bool[256];
         for (int v = 0; v < h; v++)
