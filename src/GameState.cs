@@ -587,17 +587,17 @@ public sealed class GameState
         Updater.SpriteQueueBack.Clear();
         Updater.WideRight = 2 * Program.WideExtra();
         bool endFlag;
-        foreach (var (button, type, index, x) in ObjectTable.Sweep(
+        foreach (var (off, type, px, py) in ObjectTable.Sweep(
                 Logic.Seg714, Updater.Cam744, Updater.Cam746, out endFlag, Updater.WideRight))
         {
             int heapBefore = Heap.NUsed;
             bool unported = Updater.UnportedTypes.Contains(type);
-            Updater.SpawnObjectEntry(Logic.Seg714, button, type, index, x);
+            Updater.SpawnObjectEntry(Logic.Seg714, off, type, px, py);
             if (Program.DumpEntries)
             {
                 var root = Program.FindProjectRoot();
                 File.AppendAllText(Path.Combine(root, "TMP", "entries.txt"),
-                    $"paso={Ticks} cam=({Updater.Cam744},{Updater.Cam746}) entrada@{button} tipo={type} pos=({index},{x}) " +
+                    $"paso={Ticks} cam=({Updater.Cam744},{Updater.Cam746}) entrada@{off} tipo={type} pos=({px},{py}) " +
                     $"heap {heapBefore}->{Heap.NUsed} sinPortar={(unported ? "SI" : "no")}" + Environment.NewLine);
             }
         }

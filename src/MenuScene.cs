@@ -75,7 +75,7 @@ public sealed class MenuScene
         }
     }
 
-    int Rd16(int a) => zx[a + 512] | zx[a + 513] << 8;
+    int Rd16(int a) => zx[a + Entities.CsToFile] | zx[a + Entities.CsToFile + 1] << 8;
 
     /// <summary>Un paso (3/70 s). Con G41D5 puesto la escena queda quieta.</summary>
     public void Step()
@@ -129,8 +129,8 @@ public sealed class MenuScene
     {
         for (int g = 0; g < 64 && a.Path != 0; g++)
         {
-            int b = zx[a.Path + 512];
-            sbyte arg = (sbyte)zx[a.Path + 513];
+            int b = zx[a.Path + Entities.CsToFile];
+            sbyte arg = (sbyte)zx[a.Path + Entities.CsToFile + 1];
             if (b == 0x85)
             {
                 if (arg < 0) { a.Count = -arg; a.Path += 2; continue; }

@@ -30,7 +30,7 @@ public sealed class SpriteBank
 
         // Each mode has a 2-byte entry in the table. For example, mode 2 reads bytes 3849 and
         // 3850, and the path list starts 0x200 past that value.
-        int o = 0x200 + (zxFile[3845 + 2 * mode760] | zxFile[3845 + 2 * mode760 + 1] << 8);
+        int o = Entities.CsToFile + (zxFile[3845 + 2 * mode760] | zxFile[3845 + 2 * mode760 + 1] << 8);
         while (zxFile[o] != 0)
         {
             int nul = Array.IndexOf(zxFile, (byte)0, o);

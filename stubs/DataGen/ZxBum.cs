@@ -53,7 +53,7 @@ public static partial class Program
 
         // 31824 + 2k (k 0..33): spawn-list pointers (Entities.SpawnEntityList; GameState's start
         // sign 31824 + 2*[16855] and scene lists, 31878 = 0x7C86 for SpawnDebrisBurst_6F5E and the
-        // stage entities). Entries are (animation, path, y, x, flip) ending at 0xFFFF; (160, 80)
+        // stage entities). Entries are (animation, path, x, y, flip) ending at 0xFFFF; (160, 80)
         // puts the entity at (144, 80). The continue
         // and bonus scenes (31884, 31886, 31888) and 31878 get one entity whose animation ends the
         // scene, on a path that stays in place (CameraSprite_99E7 frees it when the path ends).
