@@ -471,8 +471,8 @@ void main()
         // Both fullscreen modes use borderless windowed mode. The toggle happens only when the
         // windowed/borderless state must change, so switching between 4:3 fullscreen and
         // widescreen only changes _fs.
-        bool want = m != FullscreenMode.No, is43 = IsWindowState(ConfigFlags.BorderlessWindowMode);
-        if (want != is43) ToggleBorderlessWindowed();
+        bool want = m != FullscreenMode.No, borderless = IsWindowState(ConfigFlags.BorderlessWindowMode);
+        if (want != borderless) ToggleBorderlessWindowed();
         _fs = m;
         // Only the windowed mode sets a size. Fullscreen sizes come from the screen through
         // DstRect.
