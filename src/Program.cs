@@ -1573,8 +1573,8 @@ void main()
     private static void TestPlayer(string[] args)
     {
         var g = new GameState(Path.Combine(Environment.GetEnvironmentVariable("COOLSPOT_ROOT") ?? FindProjectRoot(), "Original", "zx.bum"), 0, -1);
-        int testPlayer = Array.IndexOf(args, "--test-player");
-        int steps = testPlayer + 1 < args.Length && int.TryParse(args[testPlayer + 1], out var s) ? s : 10;
+        int playerArg = Array.IndexOf(args, "--test-player");
+        int steps = playerArg + 1 < args.Length && int.TryParse(args[playerArg + 1], out var s) ? s : 10;
         // Without --idle the second input is held on every step. With it, nothing is pressed.
         bool idle = !Array.Exists(args, a => a == "--idle");
         for (int step = 0; step < steps; step++)
