@@ -562,7 +562,7 @@ void main()
     private static void FinishCapture(ref Image cap)
     {
         ImageCrop(ref cap, new(_content.X0, _content.Y0, _content.W, _content.H));
-        ImageResizeNN(ref cap, _content.W * 3, _content.H * 3);
+        ImageResizeNN(ref cap, _content.W * DisplayScale, _content.H * DisplayScale);
     }
 
     private static void ExportCapture(Texture2D tex, string path)
