@@ -1198,7 +1198,7 @@ void main()
                 {
                     // A part list is a series of 6-byte records ending with 0xFFFF. Each record's
                     // index plus 342 is its frame in the bank.
-                    maxIdx = Math.Max(maxIdx, (bank.Fram[p] | bank.Fram[p + 1] << 8) + 342);
+                    maxIdx = Math.Max(maxIdx, (bank.Fram[p] | bank.Fram[p + 1] << 8) + SpriteBank.FramIdBase);
                     p += 6;
                 }
             }
