@@ -1075,18 +1075,18 @@ void main()
             int covered = 0, steps = 0;
             // The playfield is 288x160 = 46080 pixels. After exactly N steps every pixel must be
             // revealed, and none may go back to hidden.
-            var seen = new bool[288 * 160];
+            var seen = new bool[Hud.ViewW * Hud.ViewH];
             bool monotone = true;
             while (tr.Active && steps < 40)
             {
                 tr.Step_201C();
                 steps++;
-                for (int y = 0; y < 160; y++)
-                    for (int x = 0; x < 288; x++)
+                for (int y = 0; y < Hud.ViewH; y++)
+                    for (int x = 0; x < Hud.ViewW; x++)
                     {
                         bool revealed = tr.Revealed(x, y);
-                        if (seen[y * 288 + x] && !revealed) monotone = false;
-                        if (revealed) seen[y * 288 + x] = true;
+                        if (seen[y * Hud.ViewW + x] && !revealed) monotone = false;
+                        if (revealed) seen[y * Hud.ViewW + x] = true;
                     }
             }
             foreach (bool s in seen) if (s) covered++;
@@ -2603,15 +2603,15 @@ void main()
                         tr.Step_201C();
                         done++;
                     }
-                    int x0 = wide ? 0 : 16, x1 = wide ? stride : 304;
-                    for (int y = 0; y < 160; y++)
+                    int x0 = wide ? 0 : Hud.ViewX, x1 = wide ? stride : Hud.ViewX + Hud.ViewW;
+                    for (int y = 0; y < Hud.ViewH; y++)
                         for (int x = x0; x < x1; x++)
                         {
                             // Images read from textures are bottom-up, so playfield row y (screen
                             // row 32 + y) is image row 199 - (32 + y). For example, y = 0 is row
                             // 167.
-                            int i = (199 - (32 + y)) * stride + x;
-                            mixed[i] = tr.Revealed(x - 16, y) ? toPx[i] : fromPx[i];
+                            int i = (199 - (Hud.ViewY + y)) * stride + x;
+                            mixed[i] = tr.Revealed(x - Hud.ViewX, y) ? toPx[i] : fromPx[i];
                         }
                     UpdateTextureColors(tex, mixed);
                 }
