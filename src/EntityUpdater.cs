@@ -19,7 +19,7 @@ public sealed partial class EntityUpdater
     /// Every address given to RdCs, WrCs16, RdCsB and WrCsB is shifted by this many bytes into zx.
     /// The instance Rd16 and EntityPathMove_7512 apply the same shift.
     /// </summary>
-    const int CsToFileOff = 512;
+    const int CsToFileOff = Entities.CsToFile;
     public byte[]? Seg714;
     public int CreditsX;
     public int CreditsLen;
@@ -229,11 +229,11 @@ public sealed partial class EntityUpdater
     {
         int v = (short)(Cam744 - w);
         if ((short)G2EA < v) return false;
-        v = (short)(v + 288 + w + w + WideRight);
+        v = (short)(v + Hud.ViewW + w + w + WideRight);
         if ((short)G2EA > v) return false;
         v = (short)(Cam746 - h);
         if ((short)G2EC < v) return false;
-        v = (short)(v + 160 + h + h);
+        v = (short)(v + Hud.ViewH + h + h);
         return (short)G2EC <= v;
     }
 
@@ -654,7 +654,7 @@ public sealed partial class EntityUpdater
                     PlayerHurt_C3AC(p);
                     Heap.WrB(p + 82, 0);
                     Heap.Wr16(p + 62, 124);
-                    Heap.SetAnimClear(p, 20454);
+                    Heap.SetAnimClear(p, PlayerLogic.AnimKnock);
                     SetEntityAnim_7651(e, 23204);
                 }
             }
@@ -1176,7 +1176,7 @@ public sealed partial class EntityUpdater
         Heap.Wr16(a + 26, 24);
         Heap.Wr16(a + 24, 0xFFFF);
         Heap.Wr16(a + 28, 32);
-        Heap.SetAnimClear(a, RdCs(0x4229) != 0 ? (ushort)20150 : (ushort)21264);
+        Heap.SetAnimClear(a, RdCs(0x4229) != 0 ? (ushort)20150 : PlayerLogic.AnimIdle);
         Heap.WrB(a + 80, 0xFF);
         Heap.WrB(a + 93, 0xFF);
         foreach (int o in new[] { 58, 60, 62, 64, 66, 68, 70, 74, 76, 78 })
