@@ -1629,11 +1629,11 @@ public sealed partial class EntityUpdater
                 {
                     // Random value between the second and first words inclusive: 10 and 4 give a
                     // range of 7 and values 4..10.
-                    ushort low = Rd16(ip); ip += 2;
-                    ushort span = Rd16(ip);
-                    bool cf = low < span;
-                    G22C = (ushort)(low - span + 1);
-                    a = (ushort)(Random_F56D_CF(cf) + span);
+                    ushort high = Rd16(ip); ip += 2;
+                    ushort low = Rd16(ip);
+                    bool cf = high < low;
+                    G22C = (ushort)(high - low + 1);
+                    a = (ushort)(Random_F56D_CF(cf) + low);
                     ip += 2;
                     e.W2C = a;
                     break;
