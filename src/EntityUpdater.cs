@@ -393,11 +393,11 @@ public sealed partial class EntityUpdater
                 // 0 falls through past the target word. A zero W36 falls through at once.
                 case 3:
                 {
-                    ushort y = e.W36;
-                    if (y != 0)
+                    ushort loops = e.W36;
+                    if (loops != 0)
                     {
-                        y--; e.W36 = y;
-                        if (y != 0) { ip = Rd16(ip); continue; }
+                        loops--; e.W36 = loops;
+                        if (loops != 0) { ip = Rd16(ip); continue; }
                     }
                     ip += 2; continue;
                 }
