@@ -981,7 +981,7 @@ public sealed class OptionsOverlay
             // when not selected.
             bool action = TabIndex == TabGame && r >= 1;
             bool keys = TabIndex == TabController && r >= 1;
-            bool act = TabIndex == TabGraphics && r == 4;
+            bool act = TabIndex == TabGraphics && r == GraphicsFiltersRow;
             bool toggle = TabIndex == TabGraphics && (r == 1 || r == 3);
             bool danger = TabIndex == TabGame && r == 2;
             bool vol = TabIndex == TabSound;
