@@ -981,7 +981,7 @@ public sealed class OptionsOverlay
             // when not selected.
             bool action = TabIndex == TabGame && r >= 1;
             bool keys = TabIndex == TabController && r >= 1;
-            bool act = TabIndex == TabGraphics && r == GraphicsFiltersRow;
+            bool filtersRow = TabIndex == TabGraphics && r == GraphicsFiltersRow;
             bool toggle = TabIndex == TabGraphics && (r == 1 || r == 3);
             bool danger = TabIndex == TabGame && r == 2;
             bool vol = TabIndex == TabSound;
@@ -1000,7 +1000,7 @@ public sealed class OptionsOverlay
                 Dot(X1 - 5, iy, 5, danger ? (sel ? AccentHi : Accent) : (sel ? new Color(60, 130, 190, 255) : new Color(36, 84, 130, 255)));
                 Chev(X1 - 7, iy, true, TextOn);
             }
-            else if (act)
+            else if (filtersRow)
             {
                 int axx = X1 - 32;
                 RR(axx, iy - 4, 32, 9, 4, CapBg);
