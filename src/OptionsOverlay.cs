@@ -1002,11 +1002,11 @@ public sealed class OptionsOverlay
             }
             else if (filtersRow)
             {
-                int axx = X1 - 32;
-                RR(axx, iy - 4, 32, 9, 4, CapBg);
-                RRLine(axx, iy - 4, 32, 9, 4, sel ? Accent : PanelLine);
-                for (int i = 0; i < 3; i++) Rect(axx + 6 + i * 4, iy, 2, 2, sel ? TextOn : TextDim);
-                Chev(axx + 22, iy, true, sel ? TextOn : TextDim);
+                int boxX = X1 - 32;
+                RR(boxX, iy - 4, 32, 9, 4, CapBg);
+                RRLine(boxX, iy - 4, 32, 9, 4, sel ? Accent : PanelLine);
+                for (int i = 0; i < 3; i++) Rect(boxX + 6 + i * 4, iy, 2, 2, sel ? TextOn : TextDim);
+                Chev(boxX + 22, iy, true, sel ? TextOn : TextDim);
             }
             else if (keys)
             {
