@@ -1014,13 +1014,13 @@ public sealed class OptionsOverlay
                 val = Fit(val, maxW - 10);
                 int kw = (int)Math.Ceiling(W(val)) + 10;
                 int kx = X1 - kw;
-                bool cap2 = Capturing && sel;
-                Color bg = cap2 ? Mix(Accent, AccentHi, pulse) : (sel ? new Color(46, 64, 118, 255) : KeyCap);
+                bool capturing = Capturing && sel;
+                Color bg = capturing ? Mix(Accent, AccentHi, pulse) : (sel ? new Color(46, 64, 118, 255) : KeyCap);
                 RR(kx, iy - 4, kw, 10, 3, KeyShadow);
                 RR(kx, iy - 5, kw, 9, 3, bg);
-                RRLine(kx, iy - 5, kw, 9, 3, cap2 ? TextOn : (sel ? AccentHi : PanelLine));
+                RRLine(kx, iy - 5, kw, 9, 3, capturing ? TextOn : (sel ? AccentHi : PanelLine));
                 // While capturing, the text blinks, switching every 0.25 s.
-                Txt(f, kx + 5, iy - 5, val, cap2 && (int)(now * 4) % 2 == 0 ? TextOff : TextOn);
+                Txt(f, kx + 5, iy - 5, val, capturing && (int)(now * 4) % 2 == 0 ? TextOff : TextOn);
             }
             else if (vol)
             {
