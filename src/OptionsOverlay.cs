@@ -848,8 +848,7 @@ public sealed class OptionsOverlay
         Rect(ix + 4, iy + 3, 1, 1, TextOn);
 
         // With TTF the title is drawn uppercase. The bitmap path keeps the lowercase string.
-        bool big = Ttf(TitleSize, out _);
-        Txt(f, px + 36, py + 9, big ? "COOL SPOT" : "cool spot", TextOn, TitleSize);
+        Txt(f, px + 36, py + 9, Ttf(TitleSize, out _) ? "COOL SPOT" : "cool spot", TextOn, TitleSize);
         string tagShow = Ttf(TS, out _) ? tag.ToUpperInvariant() : tag;
         int bw = (int)Math.Ceiling(W(tagShow)) + 12;
         RR(px + pw - 12 - bw, py + 10, bw, 11, 5, Green);
