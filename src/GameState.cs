@@ -190,15 +190,15 @@ public sealed class GameState
         Updater.WrCs(16845, 15);
         Updater.Sparkles_4944(23170);
         Updater.WrCs(16845, 15);
-        ushort sb = Updater.Sparkles_4944(23280);
+        ushort lastVy = Updater.Sparkles_4944(23280);
         Updater.G2EA = 64;
         Updater.G2EC = 48;
         ushort b1 = Heap.AllocBlock(Entity.Size);
-        Heap.InitDefaults(b1, sb, 64, 48);
+        Heap.InitDefaults(b1, lastVy, 64, 48);
         Heap.Wr16(b1 + 6, 18676);
         Heap.SetAnimClear(b1, 23372);
         ushort b2 = Heap.AllocBlock(Entity.Size);
-        Heap.InitDefaults(b2, sb, 64, 48);
+        Heap.InitDefaults(b2, lastVy, 64, 48);
         Heap.Wr16(b2 + 6, 18629);
         Heap.SetAnimClear(b2, 23142);
 
@@ -277,13 +277,13 @@ public sealed class GameState
         Updater.WrCs(16845, 7);
         Updater.Sparkles_4944(23280);
         Updater.WrCs(16845, 7);
-        ushort sh = Updater.Sparkles_4944(23170);
+        ushort lastVy = Updater.Sparkles_4944(23170);
         ushort b1 = Heap.AllocBlock(Entity.Size);
-        Heap.InitDefaults(b1, sh, Updater.G2EA, Updater.G2EC);
+        Heap.InitDefaults(b1, lastVy, Updater.G2EA, Updater.G2EC);
         Heap.Wr16(b1 + 6, 17787);
         Updater.MarkSign(Updater.SpawnList(31890), 3);
         ushort b2 = Heap.AllocBlock(Entity.Size);
-        Heap.InitDefaults(b2, sh, Updater.G2EA, Updater.G2EC);
+        Heap.InitDefaults(b2, lastVy, Updater.G2EA, Updater.G2EC);
         Heap.Wr16(b2 + 6, 38770);
         Updater.WrCs(16853, 0);
         Updater.WrCsB(540, 0);
