@@ -848,8 +848,7 @@ public sealed class OptionsOverlay
         Rect(ix + 4, iy + 3, 1, 1, TextOn);
 
         // With TTF the title is drawn uppercase. The bitmap path keeps the lowercase string.
-        bool big = Ttf(TitleSize, out _);
-        Txt(f, px + 36, py + 9, big ? "COOL SPOT" : "cool spot", TextOn, TitleSize);
+        Txt(f, px + 36, py + 9, Ttf(TitleSize, out _) ? "COOL SPOT" : "cool spot", TextOn, TitleSize);
         string tagShow = Ttf(TS, out _) ? tag.ToUpperInvariant() : tag;
         int bw = (int)Math.Ceiling(W(tagShow)) + 12;
         RR(px + pw - 12 - bw, py + 10, bw, 11, 5, Green);
@@ -981,7 +980,7 @@ public sealed class OptionsOverlay
             // when not selected.
             bool action = TabIndex == TabGame && r >= 1;
             bool keys = TabIndex == TabController && r >= 1;
-            bool act = TabIndex == TabGraphics && r == 4;
+            bool filtersRow = TabIndex == TabGraphics && r == GraphicsFiltersRow;
             bool toggle = TabIndex == TabGraphics && (r == 1 || r == 3);
             bool danger = TabIndex == TabGame && r == 2;
             bool vol = TabIndex == TabSound;
@@ -1000,13 +999,13 @@ public sealed class OptionsOverlay
                 Dot(X1 - 5, iy, 5, danger ? (sel ? AccentHi : Accent) : (sel ? new Color(60, 130, 190, 255) : new Color(36, 84, 130, 255)));
                 Chev(X1 - 7, iy, true, TextOn);
             }
-            else if (act)
+            else if (filtersRow)
             {
-                int axx = X1 - 32;
-                RR(axx, iy - 4, 32, 9, 4, CapBg);
-                RRLine(axx, iy - 4, 32, 9, 4, sel ? Accent : PanelLine);
-                for (int i = 0; i < 3; i++) Rect(axx + 6 + i * 4, iy, 2, 2, sel ? TextOn : TextDim);
-                Chev(axx + 22, iy, true, sel ? TextOn : TextDim);
+                int boxX = X1 - 32;
+                RR(boxX, iy - 4, 32, 9, 4, CapBg);
+                RRLine(boxX, iy - 4, 32, 9, 4, sel ? Accent : PanelLine);
+                for (int i = 0; i < 3; i++) Rect(boxX + 6 + i * 4, iy, 2, 2, sel ? TextOn : TextDim);
+                Chev(boxX + 22, iy, true, sel ? TextOn : TextDim);
             }
             else if (keys)
             {
@@ -1014,13 +1013,13 @@ public sealed class OptionsOverlay
                 val = Fit(val, maxW - 10);
                 int kw = (int)Math.Ceiling(W(val)) + 10;
                 int kx = X1 - kw;
-                bool cap2 = Capturing && sel;
-                Color bg = cap2 ? Mix(Accent, AccentHi, pulse) : (sel ? new Color(46, 64, 118, 255) : KeyCap);
+                bool capturing = Capturing && sel;
+                Color bg = capturing ? Mix(Accent, AccentHi, pulse) : (sel ? new Color(46, 64, 118, 255) : KeyCap);
                 RR(kx, iy - 4, kw, 10, 3, KeyShadow);
                 RR(kx, iy - 5, kw, 9, 3, bg);
-                RRLine(kx, iy - 5, kw, 9, 3, cap2 ? TextOn : (sel ? AccentHi : PanelLine));
+                RRLine(kx, iy - 5, kw, 9, 3, capturing ? TextOn : (sel ? AccentHi : PanelLine));
                 // While capturing, the text blinks, switching every 0.25 s.
-                Txt(f, kx + 5, iy - 5, val, cap2 && (int)(now * 4) % 2 == 0 ? TextOff : TextOn);
+                Txt(f, kx + 5, iy - 5, val, capturing && (int)(now * 4) % 2 == 0 ? TextOff : TextOn);
             }
             else if (vol)
             {
