@@ -910,9 +910,9 @@ public sealed partial class EntityUpdater
     {
         G2EA = e.X; G2EC = e.Y;
         ushort si = e.W(58);
-        ushort line = RdCs((ushort)(0x4630 + 2 * e.W(60)));
-        WrCs(0x41CD, line);
-        if (line == 0x8000)
+        ushort spacing = RdCs((ushort)(0x4630 + 2 * e.W(60)));
+        WrCs(0x41CD, spacing);
+        if (spacing == 0x8000)
         {
             while (RdCsB(si++) != 0) { }
             if (RdCsB(si) == 0) { WrCs(0x41D5, 0xFFFF); si = e.W(58); }
