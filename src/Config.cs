@@ -232,7 +232,7 @@ namespace CoolSpotPort
             // 864x576.
             Console.WriteLine($"config: creado={createdOk} default={def} tras_cambio={changed} " +
                               $"RemoveBorders F={gF.RemoveBorders} anadida={borderAdded} T={gT.RemoveBorders}; " +
-                              $"ventana F={w1 * 3}x{ContentRect(gF.RemoveBorders).h * 3} T={w2 * 3}x{ContentRect(gT.RemoveBorders).h * 3}");
+                              $"ventana F={w1 * Program.DisplayScale}x{ContentRect(gF.RemoveBorders).h * Program.DisplayScale} T={w2 * Program.DisplayScale}x{ContentRect(gT.RemoveBorders).h * Program.DisplayScale}");
 
             // Pestana Config: los extremos se respetan, las claves que faltan se anaden,
             // y "GUARDAR" persiste y se relee igual.
@@ -267,7 +267,7 @@ namespace CoolSpotPort
             File.WriteAllText(path, "MaxFps=60" + Environment.NewLine + "RemoveBorders=F" + Environment.NewLine);
             // Returns 0 only when every check passes, otherwise 1.
             return (createdOk && def == DefaultMaxFps && changed == 30 && gF.RemoveBorders == false && borderAdded
-                    && gT.RemoveBorders == true && w1 * 3 == 960 && w2 * 3 == 864 && clampOk && addedOk && defaultsOk && saveOk) ? 0 : 1;
+                    && gT.RemoveBorders == true && w1 * Program.DisplayScale == 960 && w2 * Program.DisplayScale == 864 && clampOk && addedOk && defaultsOk && saveOk) ? 0 : 1;
         }
     }
 
