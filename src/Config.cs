@@ -39,7 +39,7 @@ namespace CoolSpotPort
 
         /// <summary>Rectangulo del contenido: con borde -> recorta el marco; sin borde -> pantalla completa.</summary>
         public static (int x, int y, int w, int h) ContentRect(bool removeBorders) =>
-            removeBorders ? (16, 0, 288, 192) : (0, 0, 320, 200);
+            removeBorders ? (16, 0, 288, 192) : (0, 0, Program.ScreenWidth, Program.ScreenHeight);
 
         /// <summary>Lee la configuracion; si no existe, crea el archivo con los valores por defecto.</summary>
         public static GameConfig LoadOrCreate(string path)
